@@ -1,0 +1,5 @@
+using System.Collections.Generic;
+
+internal class ConfiguracaoInterna {
+    internal static Dictionary<string, int> Valores;
+}
