@@ -57,7 +57,8 @@ namespace SellaTro
         Primario,
         Alerta,
         Perigo,
-        Fantasma
+        Fantasma,
+        Aviso
     }
 
     public enum OrdemServicos

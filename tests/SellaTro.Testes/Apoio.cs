@@ -6,6 +6,8 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace SellaTro.Testes
 {
     // Apoio dos testes: base MaxMind DB v2 (tipo City) pequena, escrita aqui mesmo,

@@ -947,7 +947,7 @@ namespace SellaTro.Modelo {
                 foreach (var d in uso.Destinos) {
                     if (d == null) continue;
                     double bytes = sessao ? d.BytesSessao : d.Bytes60;
-                    if (bytes <= 0d) continue;
+                    if (bytes <= 0d || string.IsNullOrEmpty(d.Endereco)) continue;
                     itens.Add(d);
                     valores.Add(bytes);
                 }

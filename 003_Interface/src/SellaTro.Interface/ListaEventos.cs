@@ -168,6 +168,10 @@ namespace SellaTro
             {
                 cursor = Math.Min(cursor + Math.Max(0, vista.Count - antes), vista.Count - 1);
             }
+            if (ancora >= 0)
+            {
+                ancora = Math.Min(ancora + Math.Max(0, vista.Count - antes), vista.Count - 1);
+            }
             LimitarTopo();
             hover = -1;
             Invalidate();

@@ -165,7 +165,7 @@ namespace SellaTro
                  concluido = estado == EstadoRelatorio.Concluido;
             Periodos.Enabled = CaixaIps.Enabled = BotaoAlterarPasta.Enabled = CaixaAbrir.Enabled = !gerando;
             BotaoGerar.Text = gerando ? "Cancelar" : "Gerar";
-            BotaoGerar.Estilo = gerando ? EstiloBotao.Secundario : EstiloBotao.Primario;
+            BotaoGerar.Estilo = gerando ? EstiloBotao.Neutro : EstiloBotao.Primario;
             Dicas.SetToolTip(BotaoGerar, gerando ? "Interrompe a geração do relatório" : "Gerar o relatório (Enter)");
             Barra.Visible = gerando;
 

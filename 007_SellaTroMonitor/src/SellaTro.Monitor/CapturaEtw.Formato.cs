@@ -272,15 +272,15 @@ namespace SellaTro.Monitor
         [DllImport("advapi32.dll")]
         public static extern uint CloseTrace(ulong handle);
 
-        public const uint ErroJaExiste = 183;
+        public const uint ERROR_ALREADY_EXISTS = 183;
         public const uint ErroAcessoNegado = 5;
-        public const uint ErroInstanciaNaoEncontrada = 4201;
-        public const uint ControleParar = 1;
-        public const uint HabilitarProvedor = 1;
+        public const uint ERROR_WMI_INSTANCE_NOT_FOUND = 4201;
+        public const uint EVENT_TRACE_CONTROL_STOP = 1;
+        public const uint EVENT_CONTROL_CODE_ENABLE_PROVIDER = 1;
         public const byte NivelInformativo = 4;
         public const ulong PalavrasChaveIp = 0x30;
-        public const uint ModoTempoReal = 0x100;
-        public const uint ModoEventRecord = 0x10000000;
+        public const uint PROCESS_TRACE_MODE_REAL_TIME = 0x100;
+        public const uint PROCESS_TRACE_MODE_EVENT_RECORD = 0x10000000;
         public const uint FlagGuidRastreado = 0x00020000;
         public const uint TamanhoBufferKb = 64;
         public const uint IntervaloFlushS = 1;
@@ -315,7 +315,7 @@ namespace SellaTro.Monitor
                 Zerar(id, TamFiltroId);
                 Zerar(desc, TamDescritorFiltro);
                 Zerar(param, TamParametros);
-                Marshal.WriteByte(id, 0, (byte)HabilitarProvedor);
+                Marshal.WriteByte(id, 0, (byte)EVENT_CONTROL_CODE_ENABLE_PROVIDER);
                 Marshal.WriteInt16(id, 2, 1);
                 Marshal.WriteInt16(id, 4, (short)idEvento);
                 Marshal.WriteInt64(desc, 0, id.ToInt64());
@@ -324,7 +324,7 @@ namespace SellaTro.Monitor
                 Marshal.WriteInt32(param, 0, VersaoParametrosHabilitar);
                 Marshal.WriteInt64(param, DeslocParamFiltro, desc.ToInt64());
                 Marshal.WriteInt32(param, DeslocParamContagem, 1);
-                return EnableTraceEx2(sessao, ref provedor, HabilitarProvedor, nivel, palavras, 0, 0, param);
+                return EnableTraceEx2(sessao, ref provedor, EVENT_CONTROL_CODE_ENABLE_PROVIDER, nivel, palavras, 0, 0, param);
             }
             finally
             {
@@ -353,7 +353,7 @@ namespace SellaTro.Monitor
             pr.Wnode.BufferSize = (uint)total;
             pr.Wnode.Flags = FlagGuidRastreado;
             pr.Wnode.ClientContext = 1;
-            pr.LogFileMode = ModoTempoReal;
+            pr.LogFileMode = PROCESS_TRACE_MODE_REAL_TIME;
             pr.LoggerNameOffset = (uint)tamStruct;
             pr.BufferSize = TamanhoBufferKb;
             pr.FlushTimer = IntervaloFlushS;

@@ -597,7 +597,7 @@ namespace SellaTro.Monitor {
         else item.Nome = Processos.NomeProvisorio(pa.Key);
         item.EhProxy = pidProxy != 0 && pa.Key == pidProxy;
         // Processo encerrado mantém o mesmo sentinela do sumário atual, evitando um nome vazio no banco.
-        if (!item.EhProxy && item.Caminho.Length == 0 && item.Nome == Processos.NomeProvisorio(pa.Key))
+        if (!item.EhProxy && pa.Key != 0 && pa.Key != 4 && item.Caminho.Length == 0 && item.Nome == Processos.NomeProvisorio(pa.Key))
           item.Nome = NomeSemProcessoHistorico;
         string[] svcs;
         if (servicos.TryGetValue(pa.Key, out svcs)) item.Servicos = svcs;

@@ -115,6 +115,8 @@ namespace SellaTro {
 					fundo = Tema.VerdeForte; borda = Tema.VerdeForte; texto = Tema.TextoSobreVerde; return;
 				case EstiloBotao.Alerta:
 					fundo = Tema.Tinta(Tema.Ambar, 0.13f); borda = Tema.Tinta(Tema.Ambar, 0.55f); texto = Tema.Ambar; return;
+				case EstiloBotao.Aviso:
+					fundo = Tema.Tinta(Tema.Ambar, 0.22f); borda = Tema.Ambar; texto = Tema.Mistura(Tema.Ambar, Color.White, 0.35f); return;
 				case EstiloBotao.Perigo:
 					fundo = Tema.Tinta(Tema.Vermelho, 0.13f); borda = Tema.Tinta(Tema.Vermelho, 0.55f); texto = Tema.Vermelho; return;
 				case EstiloBotao.Fantasma:

@@ -52,24 +52,27 @@ namespace SellaTro.Monitor
 
     internal static class ApiIdentidade
     {
-        public const uint ProcessQueryLimitedInformation = 0x1000;
-        public const uint TokenQuery = 0x0008;
-        public const int TokenElevationClasse = 20;
+        public const uint PROCESS_QUERY_LIMITED_INFORMATION = 0x1000;
+        public const uint TOKEN_QUERY = 0x0008;
+        public const int TokenElevation = 20;
         public const int ProcessCommandLineInformation = 60;
-        public const uint Th32csSnapProcess = 0x00000002;
+        public const uint TH32CS_SNAPPROCESS = 0x00000002;
         public const int TcpTableOwnerPidListener = 3;
-        public const int UdpTableOwnerPid = 1;
-        public const int AfInet = 2;   // AF_INET
-        public const int AfInet6 = 23; // AF_INET6
+        public const int UDP_TABLE_OWNER_PID = 1;
+        public const int AF_INET = 2;   // AF_INET
+        public const int AF_INET6 = 23; // AF_INET6
         public const int ErroBufferInsuficiente = 122;
-        public const int ErroAcessoNegado = 5;
+        public const int ERROR_ACCESS_DENIED = 5;
+        public const int NO_ERROR = 0;
+        public const string BCRYPT_SHA256_ALGORITHM = "SHA256";
+        public const string BCRYPT_SHA1_ALGORITHM = "SHA1";
         public const uint WtdUiNone = 2;
         public const uint WtdRevokeNone = 0;
         public const uint WtdChoiceFile = 1;
         public const uint WtdChoiceCatalog = 2;
         public const uint WtdStateActionIgnore = 0;
-        public const uint WtdRevocationCheckNone = 0x00000010;
-        public const uint WtdCacheOnlyUrlRetrieval = 0x00001000;
+        public const uint WTD_REVOCATION_CHECK_NONE = 0x00000010;
+        public const uint WTD_CACHE_ONLY_URL_RETRIEVAL = 0x00001000;
         public static readonly Guid AcaoGenericVerifyV2 = new Guid("00AAC56B-CD44-11d0-8CC2-00C04FC295EE");
 
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]

@@ -1,0 +1,110 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Windows.Forms;
+using Xunit;
+
+namespace SellaTro.Testes
+{
+    // Base da interface: lista de eventos, textos e janelas desenhadas no tema escuro.
+    public class TestesInterface
+    {
+        private static LinhaEvento Linha(int minuto, string nivel, string texto)
+        {
+            return new LinhaEvento { Hora = new DateTime(2026, 12, 10, 9, minuto, 0), Nivel = nivel, Origem = "bandeja", Texto = texto };
+        }
+
+        [Fact]
+        public void ListaDoPainelFiltraFalhasAgrupaRepetidosECopiaSelecao()
+        {
+            using (var painel = new PainelRede())
+            {
+                var lista = painel.Lista;
+                lista.Adicionar(Linha(1, "INFO", "iniciou"));
+                lista.Adicionar(Linha(2, "FALHA", "sem rede"));
+                lista.Adicionar(Linha(3, "FALHA", "sem rede"));
+                lista.Adicionar(Linha(4, "INFO", "voltou"));
+                lista.Reconstruir();
+                Assert.Equal(3, lista.TotalVisivel);
+                Assert.Equal(1, lista.RepeticoesAgrupadas);
+                Assert.Equal(2, lista.TotalFalhas);
+
+                painel.Agrupar.Marcada = false;
+                Assert.Equal(4, lista.TotalVisivel);
+                painel.Abas.Definir(0, "Todos", Tema.TextoSecundario);
+                painel.Abas.Definir(1, "Falhas", Tema.Vermelho);
+                lista.Filtro = FiltroEventos.Falhas;
+                Assert.Equal(2, lista.TotalVisivel);
+
+                lista.SelecionarTudo();
+                lista.Copiar(false);
+                string copiado = Clipboard.GetText();
+                Assert.Contains("FALHA\tbandeja\tsem rede", copiado);
+                Assert.DoesNotContain("iniciou", copiado);
+            }
+        }
+
+        [Fact]
+        public void FiltroAgrupaSoRepeticoesSeguidasEGuardaPrimeiraEUltima()
+        {
+            var a = Linha(1, "FALHA", "x");
+            var b = Linha(2, "FALHA", "x");
+            var c = Linha(3, "INFO", "y");
+            var d = Linha(4, "FALHA", "x");
+            var todas = new List<LinhaEvento> { a, b, c, d };
+            var grupos = FiltroEventos.Aplicar(todas, FiltroEventos.Todos, true);
+            Assert.Equal(3, grupos.Count);
+            Assert.Same(a, grupos[0].Primeira);
+            Assert.Same(b, grupos[0].Ultima);
+            Assert.Equal(2, grupos[0].Contagem);
+            var falhas = FiltroEventos.Aplicar(todas, FiltroEventos.Falhas, true);
+            Assert.Single(falhas);
+            Assert.Equal(3, falhas[0].Contagem);
+            Assert.Equal(3, FiltroEventos.ContarFalhas(todas));
+            Assert.Contains("(×3)", FiltroEventos.TextoParaCopiar(falhas));
+            Assert.Equal("", FiltroEventos.TextoParaCopiar(new List<GrupoEvento>()));
+        }
+
+        [Fact]
+        public void TextosDeHoraVolumeETaxaECaixaAvisaSoNaMudanca()
+        {
+            var agora = new DateTime(2026, 12, 10, 18, 0, 0);
+            Assert.Equal("09:05:07", Formato.Hora(new DateTime(2026, 12, 10, 9, 5, 7), agora));
+            Assert.Equal("09/12 09:05", Formato.Hora(new DateTime(2026, 12, 9, 9, 5, 7), agora));
+            Assert.Equal("512 B", Formato.Bytes(512));
+            Assert.Equal("1,5 KB", Formato.Bytes(1536));
+            Assert.Equal("2,00 GB", Formato.Bytes(2d * 1024 * 1024 * 1024));
+            Assert.Equal("12,3 KB/s", Formato.Taxa(12.3 * 1024));
+            Assert.Equal("800 B/s", Formato.Taxa(800f));
+
+            var caixa = new Caixa();
+            int avisos = 0;
+            caixa.MarcadaMudou += (s, e) => avisos++;
+            caixa.Marcada = true;
+            caixa.Marcada = true;
+            caixa.Marcada = false;
+            Assert.Equal(2, avisos);
+        }
+
+        [Fact]
+        public void JanelasAbremEPintamSemExcecao()
+        {
+            var janelas = new Form[] { new PainelRede(), new JanelaSonda(new HistoricoSonda()), new JanelaRelatorio(), new JanelaLicenca(), new JanelaPlacas() };
+            foreach (var j in janelas)
+            {
+                j.Show();
+                Application.DoEvents();
+                using (var bmp = new Bitmap(Math.Max(1, j.Width), Math.Max(1, j.Height)))
+                {
+                    j.DrawToBitmap(bmp, new Rectangle(Point.Empty, j.Size));
+                    float brilho = 0;
+                    for (int x = 0; x < bmp.Width; x += 8)
+                        for (int y = 0; y < bmp.Height; y += 8) brilho += bmp.GetPixel(x, y).GetBrightness();
+                    Assert.True(brilho / ((bmp.Width / 8 + 1) * (bmp.Height / 8 + 1)) < 0.3f, j.GetType().Name + " não está no tema escuro");
+                }
+                j.Close();
+                j.Dispose();
+            }
+        }
+    }
+}
