@@ -21,6 +21,35 @@ namespace SellaTro.Testes
             return p;
         }
 
+        // Pasta do estado nova e isolada (Comum.PastaDoEstado() segue XDG_DATA_HOME no Mono).
+        public static string NovoEstado()
+        {
+            string raiz = PastaTemporaria();
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", raiz);
+            return Path.Combine(raiz, "sellatro");
+        }
+
+        // Roda o SellaTro.exe da pasta dos testes com o mono, no estado dado.
+        public static System.Diagnostics.Process Programa(string pastaExe, string argumentos)
+        {
+            var info = new System.Diagnostics.ProcessStartInfo("mono", "\"" + Path.Combine(pastaExe, "SellaTro.exe") + "\" " + argumentos)
+            {
+                UseShellExecute = false
+            };
+            info.EnvironmentVariables["XDG_DATA_HOME"] = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+            return System.Diagnostics.Process.Start(info);
+        }
+
+        public static bool Esperar(Func<bool> condicao, int ms = 20000)
+        {
+            for (int i = 0; i < ms / 50; i++)
+            {
+                if (condicao()) return true;
+                Thread.Sleep(50);
+            }
+            return condicao();
+        }
+
         // Redes IPv4: (rede, prefixo, latitude, longitude, país, cidade).
         public static byte[] BaseMmdb(params (string rede, int prefixo, double lat, double lon, string pais, string cidade)[] redes)
         {
