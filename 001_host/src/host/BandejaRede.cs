@@ -73,7 +73,9 @@ namespace SellaTro.Host {
       Process outra = OutraBandeja(pasta);
       if (outra == null) return 0;
       File.WriteAllText(Path.Combine(pasta, ArquivoSair), "");
-      if (!outra.WaitForExit(EsperaSairMs)) Comum.RegistrarEvento("AVISO", "bandeja", "A bandeja não terminou a tempo depois do --sair.");
+      // WaitForExit de um processo que nao e filho nao espera no Mono: vale a pasta do estado.
+      for (int t = 0; t < EsperaSairMs / 100 && OutraBandeja(pasta) != null; t++) Thread.Sleep(100);
+      if (OutraBandeja(pasta) != null) Comum.RegistrarEvento("AVISO", "bandeja", "A bandeja não terminou a tempo depois do --sair.");
       return 0;
     }
 
@@ -104,6 +106,7 @@ namespace SellaTro.Host {
 
       CarregarPreferencias();
       CarregarEventos();
+      PrepararPainel();
       Relogio.Interval = 1000;
       Relogio.Tick += (s, e) => Tique();
     }
@@ -111,6 +114,7 @@ namespace SellaTro.Host {
     public void Iniciar() {
       Icone.Visible = true;
       MostrarPainel();
+      IniciarMonitor();
       Relogio.Start();
     }
 
@@ -140,11 +144,13 @@ namespace SellaTro.Host {
       if (Painel.Visible) Painel.Hide(); else MostrarPainel();
     }
 
-    private void Tique() {
+    public void Tique() {
       if (File.Exists(Path.Combine(Comum.PastaDoEstado(), ArquivoSair))) {
         File.Delete(Path.Combine(Comum.PastaDoEstado(), ArquivoSair));
         Sair();
+        return;
       }
+      TiquePainel();
     }
 
     public void Sair() {
@@ -152,6 +158,7 @@ namespace SellaTro.Host {
       SalvarPreferencias();
       saindo = true;
       Relogio.Stop();
+      Monitor.Parar();
       Icone.Visible = false;
       Painel.Close();
       Application.ExitThread();
@@ -270,6 +277,7 @@ namespace SellaTro.Host {
 
     public void Dispose() {
       Relogio.Dispose();
+      Monitor.Dispose();
       Icone.Dispose();
       Menu.Dispose();
       if (!Painel.IsDisposed) Painel.Dispose();

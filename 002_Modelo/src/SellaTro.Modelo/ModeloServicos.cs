@@ -730,7 +730,7 @@ namespace SellaTro.Modelo {
             return ip.Split('%')[0].Trim();
         }
 
-        private static string MascararEndereco(string ip) {
+        internal static string MascararEndereco(string ip) {
             string semEscopo = SemEscopoIp(ip);
             if (semEscopo.Length == 0) return "";
             IPAddress addr;

@@ -90,6 +90,12 @@ namespace SellaTro
             {
                 recebidos = -1; enviados = -1;
             }
+            catch (NotImplementedException)
+            {
+                // Mono no Linux só guarda os contadores IPv4.
+                IPv4InterfaceStatistics s4 = ni.GetIPv4Statistics();
+                recebidos = s4.BytesReceived; enviados = s4.BytesSent;
+            }
         }
 
         /// <summary>Taxa em bytes/s entre duas leituras acumuladas; nunca negativa (reset de contador).</summary>
