@@ -77,5 +77,39 @@ namespace SellaTro.Testes
                 Assert.Equal(0, b.EncerrarFirefox());
             }
         }
+        [Fact]
+        public void FaixaDesligaERelisgaOMonitor()
+        {
+            TestesNativo.NovoFeed();
+            using (var b = BandejaCom("lo", "eth0"))
+            {
+                b.LigarMonitor();
+                Assert.True(b.Monitor.Ativo);
+                Assert.Equal("ok", b.Painel.Faixa.Estado);
+                b.DesligarMonitor();
+                Assert.False(b.Monitor.Ativo);
+                Assert.Equal("inativo", b.Painel.Faixa.Estado);
+                b.Tique();
+                Assert.Null(b.UltimaCaptura);
+                b.LigarMonitor();
+                b.Tique();
+                Assert.True(b.UltimaCaptura.Ativo);
+            }
+        }
+
+        [Fact]
+        public void PermitirERemoverARedeAtualMudaALista()
+        {
+            using (var b = BandejaCom("eth0", "lo"))
+            {
+                Assert.True(b.PermitirRedeAtual());
+                string assinatura = b.RedesPermitidas().Keys.Single();
+                Assert.Equal(32, assinatura.Length);
+                Assert.Contains("permitidas\":{\"" + assinatura, File.ReadAllText(Path.Combine(Host.Comum.PastaDoEstado(), "preferencias.json")).Replace("redesPermitidas", "permitidas"));
+                b.RemoverRede(assinatura);
+                Assert.Empty(b.RedesPermitidas());
+            }
+        }
     }
 }
+
