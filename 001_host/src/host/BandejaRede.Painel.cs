@@ -159,6 +159,7 @@ namespace SellaTro.Host {
     }
 
     public void LigarMonitor() {
+      monitorDesligado = false;
       if (Monitor.Iniciar()) {
         monitorDesde = DateTime.Now;
         Painel.OcultarAlerta();
@@ -174,6 +175,7 @@ namespace SellaTro.Host {
     }
 
     public void DesligarMonitor() {
+      monitorDesligado = true;
       Monitor.Parar();
       UltimaCaptura = null;
       Faixa("inativo", "Monitor desligado", "Ligue pelo botão para voltar a monitorar", "Ligar");

@@ -107,6 +107,7 @@ namespace SellaTro.Host {
       CarregarPreferencias();
       CarregarEventos();
       PrepararPainel();
+      PrepararSonda();
       Relogio.Interval = 1000;
       Relogio.Tick += (s, e) => Tique();
     }
@@ -151,6 +152,7 @@ namespace SellaTro.Host {
         return;
       }
       TiquePainel();
+      TiqueSonda();
     }
 
     public void Sair() {

@@ -1,0 +1,77 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using SellaTro.Host;
+using Xunit;
+
+namespace SellaTro.Testes
+{
+    // A sonda da bandeja: vazamento do Firefox pela Ethernet, reconhecimento e placa ausente.
+    public class TestesSonda
+    {
+        private static void Clicar(Control c)
+        {
+            typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(c, new object[] { EventArgs.Empty });
+        }
+
+        private static BandejaRede Bandeja(string wifi, string ethernet)
+        {
+            string estado = Apoio.NovoEstado();
+            Directory.CreateDirectory(estado);
+            File.WriteAllText(Path.Combine(estado, "preferencias.json"), "{\"placaWifi\":\"" + wifi + "\",\"placaEthernet\":\"" + ethernet + "\"}");
+            TestesNativo.NovoFeed();
+            return new BandejaRede();
+        }
+
+        [Fact]
+        public void VazamentoDoFirefoxDaUmAlertaCriticoSoEUmInfoQuandoPara()
+        {
+            string falso = Path.Combine(Apoio.PastaTemporaria(), "firefox");
+            File.Copy("/bin/sleep", falso);
+            Process.Start("chmod", "+x " + falso).WaitForExit();
+            using (var firefox = Process.Start(falso, "30"))
+            using (var b = Bandeja("lo", "eth0"))
+            {
+                b.LigarMonitor();
+                b.Monitor.Registrar(10, TestesMonitor.CargaTcp(firefox.Id, 5000, BandejaRede.Ipv4(b.PlacaEthernet), "8.8.8.8", 50000, 443));
+                Assert.True(Apoio.Esperar(() => { b.Tique(); return b.UltimaCaptura.Ethernet.Any(u => u.Info != null && u.Info.Nome == "firefox"); }, 5000));
+                b.Sondar(false);
+                b.Sondar(false);
+                Assert.Single(b.Sonda.Lista(), a => a.Chave == "firefox-ethernet");
+                Assert.Equal(1, b.Sonda.PendentesCriticos);
+                Assert.Equal("falha", b.Painel.Faixa.Estado);
+                Assert.True(b.Painel.Cabecalho.BotaoSonda.Critico);
+
+                for (int i = 0; i < 61; i++) b.Monitor.Capturar();
+                b.Tique();
+                b.Sondar(false);
+                Assert.Contains(b.Sonda.Lista(), a => a.Chave == "firefox-ethernet" && a.Nivel == AlertaSonda.Info);
+                Assert.NotEqual("falha", b.Painel.Faixa.Estado);
+
+                b.Painel.Show();
+                typeof(BandejaRede).GetMethod("AbrirSonda", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(b, null);
+                var janela = Application.OpenForms.OfType<JanelaSonda>().Single();
+                Clicar(janela.BotaoReconhecer);
+                Assert.Equal(0, b.Sonda.PendentesCriticos);
+                Assert.Equal(0, b.Painel.Cabecalho.BotaoSonda.Pendentes);
+                janela.Close();
+                firefox.Kill();
+            }
+        }
+
+        [Fact]
+        public void PlacaAusenteDaAviso()
+        {
+            using (var b = Bandeja("nao-existe", "eth0"))
+            {
+                b.Sondar(true);
+                var alerta = b.Sonda.Lista().Single(a => a.Chave == "placa-wifi");
+                Assert.Equal(AlertaSonda.Aviso, alerta.Nivel);
+                Assert.Equal(b.Sonda.Pendentes, b.Painel.Cabecalho.BotaoSonda.Pendentes);
+            }
+        }
+    }
+}
