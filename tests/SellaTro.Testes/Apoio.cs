@@ -26,6 +26,7 @@ namespace SellaTro.Testes
         {
             string raiz = PastaTemporaria();
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", raiz);
+            SellaTro.Host.BandejaRede.ArquivoLicenca = Path.Combine(raiz, "licenca.dat");
             return Path.Combine(raiz, "sellatro");
         }
 

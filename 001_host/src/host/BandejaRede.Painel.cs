@@ -160,6 +160,7 @@ namespace SellaTro.Host {
 
     public void LigarMonitor() {
       monitorDesligado = false;
+      if (LicencaBloqueia()) return;
       if (Monitor.Iniciar()) {
         monitorDesde = DateTime.Now;
         Painel.OcultarAlerta();

@@ -108,6 +108,7 @@ namespace SellaTro.Host {
       CarregarEventos();
       PrepararPainel();
       PrepararSonda();
+      PrepararLicenca();
       Relogio.Interval = 1000;
       Relogio.Tick += (s, e) => Tique();
     }
@@ -153,6 +154,7 @@ namespace SellaTro.Host {
       }
       TiquePainel();
       TiqueSonda();
+      TiqueLicenca();
     }
 
     public void Sair() {
