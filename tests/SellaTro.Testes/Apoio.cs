@@ -41,6 +41,13 @@ namespace SellaTro.Testes
             return System.Diagnostics.Process.Start(info);
         }
 
+        // Um clique como o do usuário, pelo OnClick do controle.
+        public static void Clicar(System.Windows.Forms.Control c)
+        {
+            typeof(System.Windows.Forms.Control).GetMethod("OnClick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                .Invoke(c, new object[] { EventArgs.Empty });
+        }
+
         public static bool Esperar(Func<bool> condicao, int ms = 20000)
         {
             for (int i = 0; i < ms / 50; i++)

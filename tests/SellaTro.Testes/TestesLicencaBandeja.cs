@@ -56,12 +56,12 @@ namespace SellaTro.Testes
                     b.AbrirLicenca();
                     var j = Application.OpenForms.OfType<JanelaLicenca>().Single();
                     j.CaixaChave.Text = "rp ab12c";
-                    typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(j.BotaoAtivar, new object[] { EventArgs.Empty });
+                    Apoio.Clicar(j.BotaoAtivar);
                     Assert.True(Apoio.Esperar(() => { Application.DoEvents(); return !j.Ocupado; }));
                     Assert.Contains("não parece correta", j.TextoFeedback);
 
                     j.CaixaChave.Text = TestesLicenca.ChaveBemFormada();
-                    typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(j.BotaoAtivar, new object[] { EventArgs.Empty });
+                    Apoio.Clicar(j.BotaoAtivar);
                     Assert.True(Apoio.Esperar(() => { Application.DoEvents(); return !j.Ocupado && j.TextoFeedback.Length > 0; }));
                     Assert.Equal("Chave não reconhecida pelo servidor de licenças.", j.TextoFeedback);
 

@@ -12,11 +12,6 @@ namespace SellaTro.Testes
     // A sonda da bandeja: vazamento do Firefox pela Ethernet, reconhecimento e placa ausente.
     public class TestesSonda
     {
-        private static void Clicar(Control c)
-        {
-            typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(c, new object[] { EventArgs.Empty });
-        }
-
         private static BandejaRede Bandeja(string wifi, string ethernet)
         {
             string estado = Apoio.NovoEstado();
@@ -54,7 +49,7 @@ namespace SellaTro.Testes
                 b.Painel.Show();
                 typeof(BandejaRede).GetMethod("AbrirSonda", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(b, null);
                 var janela = Application.OpenForms.OfType<JanelaSonda>().Single();
-                Clicar(janela.BotaoReconhecer);
+                Apoio.Clicar(janela.BotaoReconhecer);
                 Assert.Equal(0, b.Sonda.PendentesCriticos);
                 Assert.Equal(0, b.Painel.Cabecalho.BotaoSonda.Pendentes);
                 janela.Close();

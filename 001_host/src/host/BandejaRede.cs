@@ -109,6 +109,7 @@ namespace SellaTro.Host {
       PrepararPainel();
       PrepararSonda();
       PrepararLicenca();
+      PrepararPlacas();
       Relogio.Interval = 1000;
       Relogio.Tick += (s, e) => Tique();
     }
@@ -117,6 +118,7 @@ namespace SellaTro.Host {
       Icone.Visible = true;
       MostrarPainel();
       IniciarMonitor();
+      ConferirPlacas();
       Relogio.Start();
     }
 
