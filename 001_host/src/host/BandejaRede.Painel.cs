@@ -92,6 +92,7 @@ namespace SellaTro.Host {
       Trafego.DefinirPlacas(PlacaWifi == null ? "" : PlacaWifi.Name, PlacaEthernet == null ? "" : PlacaEthernet.Name);
       if (chave != enderecosAtuais) {
         enderecosAtuais = chave;
+        assinaturas.Clear();
         Monitor.DefinirEnderecosLocais(wifi, ethernet);
       }
       AtualizarCartoes();

@@ -110,6 +110,8 @@ namespace SellaTro.Host {
       PrepararSonda();
       PrepararLicenca();
       PrepararPlacas();
+      PrepararFluxo();
+      PrepararHistorico();
       Relogio.Interval = 1000;
       Relogio.Tick += (s, e) => Tique();
     }
@@ -157,6 +159,8 @@ namespace SellaTro.Host {
       TiquePainel();
       TiqueSonda();
       TiqueLicenca();
+      TiqueHistorico();
+      TiqueFluxo();
     }
 
     public void Sair() {
@@ -284,6 +288,8 @@ namespace SellaTro.Host {
     public void Dispose() {
       Relogio.Dispose();
       Monitor.Dispose();
+      if (Download != null) Download.Dispose();
+      if (Base != null) Base.Dispose();
       Icone.Dispose();
       Menu.Dispose();
       if (!Painel.IsDisposed) Painel.Dispose();

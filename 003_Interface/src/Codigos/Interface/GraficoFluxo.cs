@@ -101,6 +101,9 @@ namespace SellaTro {
             tx = enviados == null ? new float[0] : (float[])enviados.Clone();
             this.preenchidas = Math.Max(0, preenchidas);
             hora = horaUltimaAmostra;
+            if (indiceHover >= rx.Length) {
+                indiceHover = -1;
+            }
             AplicarEscala();
             Invalidate();
         }

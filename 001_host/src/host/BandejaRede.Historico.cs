@@ -1,0 +1,177 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Windows.Forms;
+using SellaTro.Geo;
+using SellaTro.Modelo;
+using SellaTro.Monitor;
+using SellaTro.Rede;
+
+namespace SellaTro.Host {
+  // Globo, base de localizacao (DB-IP) e historico: a origem do usuario por rede, o download da
+  // base, a gravacao dos intervalos do monitor e o ajuste do historico.
+  public sealed partial class BandejaRede {
+    public const string VariavelBaseGeo = "SELLATRO_BASE_GEO_URL";
+    private const int TiquesDia = 86400;
+
+    public DownloadBaseGeo Download;
+    private readonly Dictionary<bool, string> assinaturas = new Dictionary<bool, string>();
+    private int tiquesHistorico;
+
+    public static string PastaGeo() { return Path.Combine(Comum.PastaDoEstado(), "geo"); }
+
+    private void PrepararHistorico() {
+      string caminho = Path.Combine(PastaGeo(), BaseGeo.NomeArquivo);
+      if (File.Exists(caminho)) {
+        try {
+          Base = BaseGeo.Abrir(caminho);
+        } catch (Exception erro) when (erro is InvalidDataException || erro is IOException || erro is UnauthorizedAccessException) {
+          Registrar("FALHA", "geo", "A base de localização não abriu: " + erro.Message);
+        }
+      }
+      Expurgar();
+    }
+
+    private void Expurgar() {
+      int dias = AjusteHistorico.NormalizarRetencao(Pref("retencaoDias", AjusteHistorico.RetencaoPadraoDias));
+      int apagados = Historico.Expurgar(dias, DateTime.UtcNow);
+      Historico.Compactar(DateTime.UtcNow);
+      if (apagados > 0) Registrar("INFO", "historico", apagados + " dia(s) de histórico apagados pela retenção de " + dias + " dias.");
+    }
+
+    private void TiqueHistorico() {
+      if (Monitor.Ativo) {
+        IntervaloHistorico intervalo = Monitor.DrenarIntervalo();
+        if (Pref("gravarHistorico", true)) Historico.Gravar(intervalo);
+      }
+      if (++tiquesHistorico % TiquesDia == 0) Expurgar();
+      if (Download == null) return;
+      string estado = Download.Estado;
+      if (estado == DownloadBaseGeo.EstadoConcluido) {
+        if (Base != null) Base.Dispose();
+        Base = BaseGeo.Abrir(Path.Combine(PastaGeo(), BaseGeo.NomeArquivo));
+        Registrar("INFO", "geo", "Base de localização instalada (" + Base.DataBase.ToString("MM/yyyy") + ").");
+      } else if (estado == DownloadBaseGeo.EstadoFalhou || estado == DownloadBaseGeo.EstadoParado) {
+        Registrar("FALHA", "geo", "A base de localização não foi baixada: " + Download.Erro);
+      } else {
+        return;
+      }
+      Download.Dispose();
+      Download = null;
+    }
+
+    public void BaixarBase() {
+      if (Download != null) return;
+      Download = new DownloadBaseGeo(PastaGeo());
+      string origem = Environment.GetEnvironmentVariable(VariavelBaseGeo);
+      if (!string.IsNullOrEmpty(origem)) Download.DefinirOrigemParaTeste(origem.TrimEnd('/') + "/free/dbip-city-lite-{0}.mmdb.gz", 0, 0);
+      Download.Iniciar(DateTime.UtcNow);
+      Registrar("INFO", "geo", "Baixando a base de localização…");
+    }
+
+    private string TextoBase() {
+      if (Download != null) return "Baixando a base… " + Download.Percentual + "%";
+      return Base == null ? ModeloServicos.EstadoGloboSemBase : "DB-IP City Lite de " + Base.DataBase.ToString("MM/yyyy");
+    }
+
+    // A assinatura da rede de cada placa (a mesma impressao que o codigo salga com "Origem").
+    private string Assinatura(bool wifi) {
+      var ni = wifi ? PlacaWifi : PlacaEthernet;
+      if (ni == null) return "";
+      try {
+        return AssinaturaRede.Calcular(ni.Name);
+      } catch (Exception erro) when (erro is DllNotFoundException || erro is EntryPointNotFoundException) {
+        return "";
+      }
+    }
+
+    // Origens salvas: assinatura da rede -> [latitude, longitude, nome].
+    public Dictionary<string, object[]> Origens() {
+      return Pref("origens", new Dictionary<string, object[]>());
+    }
+
+    private void PrepararJanelaGlobo(JanelaFluxo j) {
+      j.Globo.AcaoPedida += (s, e) => BaixarBase();
+      j.Globo.AcaoOrigem += (s, e) => {
+        string acao = j.Globo.UltimaAcaoOrigem;
+        if (acao == "salvar" || acao == "confirmar") SalvarOrigem(j.Wifi, j.Globo.PropostaLatitude, j.Globo.PropostaLongitude, j.Globo.PropostaNome);
+        AlimentarFluxo(j, true);
+      };
+      j.Globo.ProcessoSelecionadoMudou += (s, e) => {
+        if (j.Globo.ProcessoSelecionado.Length > 0) AbrirDetalhes(j, j.Globo.ProcessoSelecionado); else j.FecharGaveta();
+      };
+      j.Servicos.ChaveExpandidaMudou += (s, e) => j.Globo.ProcessoSelecionado = j.Servicos.ChaveExpandida ?? "";
+      j.HistoricoPedido += (s, e) => AbrirAjusteHistorico(j);
+    }
+
+    public void SalvarOrigem(bool wifi, double latitude, double longitude, string nome) {
+      string rede = Assinatura(wifi);
+      if (rede.Length == 0) return;
+      var origens = Origens();
+      origens[rede] = new object[] { latitude, longitude, nome };
+      DefinirPref("origens", origens);
+      Registrar("INFO", "globo", "Origem desta rede: " + nome + ".");
+    }
+
+    public VisaoGlobo VisaoDoGlobo(JanelaFluxo j, ResultadoGlobo g) {
+      var v = new VisaoGlobo { Disponivel = g.Disponivel, Estado = g.Estado, NaoLocalizados = g.NaoLocalizados, Pontos = g.Pontos, Processos = g.Processos };
+      if (Base == null) {
+        v.Estado = TextoBase();
+        v.TextoAcao = Download == null ? "Baixar base" : "";
+        return v;
+      }
+      v.Rodape = "Localização: DB-IP.com · base de " + Base.DataBase.ToString("MM/yyyy");
+      string rede;
+      object[] origem;
+      if (!assinaturas.TryGetValue(j.Wifi, out rede)) assinaturas[j.Wifi] = rede = Assinatura(j.Wifi);
+      if (rede.Length > 0 && Origens().TryGetValue(rede, out origem) && origem.Length == 3) {
+        v.TemOrigem = true;
+        v.OrigemLatitude = Convert.ToDouble(origem[0]);
+        v.OrigemLongitude = Convert.ToDouble(origem[1]);
+        v.OrigemLocal = Convert.ToString(origem[2]);
+        v.OrigemFonte = "Escolhida no mapa para esta rede";
+      } else {
+        v.CartaoOrigem = OrigemEnderecoGlobo.CartaoEscolher;
+        v.CartaoTitulo = "De onde sai o tráfego?";
+        v.CartaoDetalhe = rede.Length > 0 ? "Escolha no mapa o seu lugar nesta rede." : "Esta rede não pôde ser identificada (sem gateway no cache ARP).";
+      }
+      return v;
+    }
+
+    // O ajuste do historico, num menu suspenso do botao Historico da janela de fluxo.
+    public AjusteHistorico AbrirAjusteHistorico(JanelaFluxo j) {
+      var ajuste = new AjusteHistorico { Gravar = Pref("gravarHistorico", true), RetencaoDias = Pref("retencaoDias", AjusteHistorico.RetencaoPadraoDias) };
+      AtualizarAjuste(ajuste);
+      ajuste.GravarMudou += (s, e) => {
+        DefinirPref("gravarHistorico", ajuste.Gravar);
+        Registrar("INFO", "historico", ajuste.Gravar ? "Gravação do histórico ligada." : "Gravação do histórico desligada.");
+      };
+      ajuste.RetencaoMudou += (s, e) => { DefinirPref("retencaoDias", ajuste.RetencaoDias); Expurgar(); AtualizarAjuste(ajuste); };
+      ajuste.ApagarPedido += (s, e) => {
+        if (MessageBox.Show(j, "Apagar todo o histórico gravado? Isto não se desfaz.", Comum.NomeApp, MessageBoxButtons.YesNo,
+          MessageBoxIcon.Warning) != DialogResult.Yes) return;
+        ApagarHistorico();
+        AtualizarAjuste(ajuste);
+      };
+      ajuste.BaseGeoPedida += (s, e) => { BaixarBase(); AtualizarAjuste(ajuste); };
+      var menu = new ToolStripDropDown { Padding = Padding.Empty, Renderer = new MenuEscuro() };
+      menu.Items.Add(new ToolStripControlHost(ajuste) { Margin = Padding.Empty, Padding = Padding.Empty, AutoSize = false, Size = ajuste.Size });
+      menu.Closed += (s, e) => menu.BeginInvoke(new Action(menu.Dispose));
+      menu.Show(j.BotaoHistorico, new System.Drawing.Point(0, j.BotaoHistorico.Height));
+      return ajuste;
+    }
+
+    public void ApagarHistorico() {
+      int n = Historico.ApagarTudo();
+      Registrar("AVISO", "historico", "Histórico apagado (" + n + " dia(s)).");
+    }
+
+    public void AtualizarAjuste(AjusteHistorico ajuste) {
+      ResumoHistorico r = Historico.Resumo();
+      ajuste.Resumo = r.Dias == 0 ? "Nada gravado ainda." : r.Dias + " dia(s), " + Formato.Bytes(r.BytesEmDisco) + " em disco, desde " +
+        r.MaisAntigoUtc.ToLocalTime().ToString("dd/MM/yyyy");
+      ajuste.BaseGeo = TextoBase();
+      ajuste.TextoBaseGeo = Base == null ? "Baixar base" : "Atualizar base";
+    }
+  }
+}

@@ -1,0 +1,196 @@
+using System;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using SellaTro.Geo;
+using SellaTro.Host;
+using SellaTro.Monitor;
+using Xunit;
+
+namespace SellaTro.Testes
+{
+    // Janela de fluxo: ao vivo, período gravado, gaveta, imagem, globo, base de localização e histórico.
+    public class TestesFluxo
+    {
+        private static BandejaRede Bandeja(bool comBase)
+        {
+            string estado = Apoio.NovoEstado();
+            Directory.CreateDirectory(Path.Combine(estado, "geo"));
+            File.WriteAllText(Path.Combine(estado, "preferencias.json"), "{\"placaWifi\":\"lo\",\"placaEthernet\":\"eth0\"}");
+            if (comBase) File.WriteAllBytes(Path.Combine(estado, "geo", BaseGeo.NomeArquivo), Apoio.BaseDeTeste());
+            TestesNativo.NovoFeed();
+            return new BandejaRede();
+        }
+
+        private static void Trafego(BandejaRede b, int pid, string destino, uint bytes)
+        {
+            b.Monitor.Registrar(11, TestesMonitor.CargaTcp(pid, bytes, BandejaRede.Ipv4(b.PlacaEthernet), destino, 50000, 443));
+        }
+
+        private static T Campo<T>(object o, string nome)
+        {
+            return (T)o.GetType().GetField(nome, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
+        }
+
+        [Fact]
+        public void AoVivoMostraOsProcessosDaPlacaEOGraficoAnda()
+        {
+            using (var b = Bandeja(false))
+            {
+                b.LigarMonitor();
+                Trafego(b, 4242, "8.8.8.8", 5000);
+                b.Tique();
+                var j = b.AbrirFluxo(false);
+                Assert.Same(j, b.AbrirFluxo(false));
+                int antes = Campo<int>(j.Grafico, "preenchidas");
+                b.Tique();
+                Assert.Equal("4242", j.Servicos.Visao.Linhas.Single().Chave);
+                Assert.True(Campo<int>(j.Grafico, "preenchidas") > antes);
+                Assert.False(j.Grafico.ModoPeriodo);
+                j.Close();
+            }
+        }
+
+        [Fact]
+        public void AbaDe24hMostraASerieEATabelaDoHistorico()
+        {
+            using (var b = Bandeja(false))
+            {
+                IntervaloHistorico i;
+                using (var m = TestesMonitor.MonitorComTrafego()) i = m.DrenarIntervalo();
+                i.InicioUtc = DateTime.UtcNow.AddHours(-2);
+                i.Segundos = 60;
+                b.Historico.Gravar(i);
+                var j = b.AbrirFluxo(false);
+                j.Periodos.Selecionada = 1;
+                Assert.True(j.Grafico.ModoPeriodo);
+                var s = j.Grafico.SerieDoPeriodo;
+                Assert.Equal(96, s.Rx.Length);
+                Assert.True(s.UltimoParcial);
+                Assert.Equal(500, Enumerable.Range(0, s.Tx.Length).Sum(k => s.Tx[k] * s.DuracaoDoBalde(k)), 0);
+                Assert.Contains("500 B", j.Total.TextoValor);
+                Assert.Single(j.Servicos.Visao.Linhas);
+                Assert.StartsWith("Histórico de", j.Servicos.Visao.Estado);
+                j.Close();
+            }
+        }
+
+        [Fact]
+        public void ExpandirUmaLinhaAbreAGavetaEImagemGravaPng()
+        {
+            using (var b = Bandeja(false))
+            {
+                b.LigarMonitor();
+                Trafego(b, System.Diagnostics.Process.GetCurrentProcess().Id, "8.8.8.8", 5000);
+                b.Tique();
+                var j = b.AbrirFluxo(false);
+                Application.DoEvents();
+                string chave = j.Servicos.Visao.Linhas.Single().Chave;
+                var r = j.Servicos.RetanguloLinha(chave);
+                typeof(Control).GetMethod("OnMouseClick", BindingFlags.NonPublic | BindingFlags.Instance)
+                    .Invoke(j.Servicos, new object[] { new MouseEventArgs(MouseButtons.Left, 1, r.X + 40, r.Y + r.Height / 2, 0) });
+                Assert.True(j.Gaveta.Aberta);
+                Assert.Equal(chave, j.Gaveta.Chave);
+                Assert.True(Apoio.Esperar(() => { Application.DoEvents(); b.Tique(); return j.Gaveta.Ficha != null && j.Gaveta.Ficha.Estado == "pronta"; }, 10000));
+
+                string png = Path.Combine(Apoio.PastaTemporaria(), "grafico.png");
+                b.SalvarImagem(j, "grafico", png);
+                Assert.Equal(new byte[] { 0x89, 0x50, 0x4E, 0x47 }, File.ReadAllBytes(png).Take(4).ToArray());
+                j.Close();
+            }
+        }
+
+        [Fact]
+        public void GloboAgrupaDestinosLocalizadosEContaOsOutros()
+        {
+            using (var b = Bandeja(true))
+            {
+                b.LigarMonitor();
+                Trafego(b, 4242, "8.8.8.8", 5000);
+                Trafego(b, 4242, "8.8.8.4", 1000);
+                Trafego(b, 4343, "9.9.9.9", 700);
+                b.Tique();
+                var j = b.AbrirFluxo(false);
+                var v = j.Globo.Visao;
+                Assert.True(v.Disponivel);
+                Assert.Equal("US", v.Pontos.Single().Pais);
+                Assert.Equal("4242", v.Processos.Single().Chave);
+                Assert.Equal(1, v.NaoLocalizados);
+                Assert.Contains("DB-IP", v.Rodape);
+                Assert.Equal(OrigemEnderecoGlobo.CartaoEscolher, v.CartaoOrigem);
+                j.Close();
+            }
+        }
+
+        [Fact]
+        public void BaseBaixadaPeloBotaoEntraSemReiniciarEFalhaDizPorque()
+        {
+            var gz = new MemoryStream();
+            using (var z = new GZipStream(gz, CompressionMode.Compress, true)) { byte[] d = Apoio.BaseDeTeste(); z.Write(d, 0, d.Length); }
+            using (var b = Bandeja(false))
+            {
+                using (var srv = new Apoio.ServidorHttp((c, corpo) => (404, new byte[0], null)))
+                {
+                    Environment.SetEnvironmentVariable(BandejaRede.VariavelBaseGeo, srv.Base);
+                    b.BaixarBase();
+                    Assert.True(Apoio.Esperar(() => { b.Tique(); return b.Download == null; }));
+                    Assert.Null(b.Base);
+                    Assert.Contains("não foi baixada", File.ReadAllText(Path.Combine(Comum.PastaDoEstado(), "eventos.jsonl")));
+                }
+                using (var srv = new Apoio.ServidorHttp((c, corpo) => (200, gz.ToArray(), null)))
+                {
+                    Environment.SetEnvironmentVariable(BandejaRede.VariavelBaseGeo, srv.Base);
+                    var j = b.AbrirFluxo(false);
+                    Assert.Equal("Baixar base", j.Globo.Visao.TextoAcao);
+                    b.BaixarBase();
+                    Assert.True(Apoio.Esperar(() => { b.Tique(); return b.Download == null; }));
+                    Assert.Equal("US", b.Base.Localizar("8.8.8.8").Pais);
+                    b.Tique();
+                    Assert.True(j.Globo.Visao.Disponivel);
+                    j.Close();
+                }
+            }
+        }
+
+        [Fact]
+        public void OrigemSalvaVoltaParaAMesmaRede()
+        {
+            using (var b = Bandeja(true))
+                b.SalvarOrigem(false, -23.5, -46.6, "São Paulo");
+            using (var b = new BandejaRede())
+            {
+                var j = b.AbrirFluxo(false);
+                var v = j.Globo.Visao;
+                Assert.True(v.TemOrigem);
+                Assert.Equal("São Paulo", v.OrigemLocal);
+                Assert.Equal(-46.6, v.OrigemLongitude, 3);
+                j.Close();
+            }
+        }
+
+        [Fact]
+        public void AjusteDoHistoricoParaDeGravarApagaEResume()
+        {
+            using (var b = Bandeja(false))
+            {
+                b.LigarMonitor();
+                Trafego(b, 4242, "8.8.8.8", 5000);
+                b.Tique();
+                Assert.Equal(1, b.Historico.Resumo().Dias);
+                var j = b.AbrirFluxo(false);
+                var ajuste = b.AbrirAjusteHistorico(j);
+                Assert.StartsWith("1 dia(s)", ajuste.Resumo);
+                b.ApagarHistorico();
+                b.AtualizarAjuste(ajuste);
+                Assert.Equal("Nada gravado ainda.", ajuste.Resumo);
+                ajuste.CaixaGravar.Marcada = false;
+                Trafego(b, 4242, "8.8.8.8", 5000);
+                b.Tique();
+                Assert.Equal(0, b.Historico.Resumo().Dias);
+                j.Close();
+            }
+        }
+    }
+}
