@@ -112,6 +112,7 @@ namespace SellaTro.Host {
       PrepararPlacas();
       PrepararFluxo();
       PrepararHistorico();
+      PrepararRelatorio();
       Relogio.Interval = 1000;
       Relogio.Tick += (s, e) => Tique();
     }
