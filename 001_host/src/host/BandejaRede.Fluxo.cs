@@ -42,7 +42,8 @@ namespace SellaTro.Host {
       }
       j = new JanelaFluxo(wifi);
       janelasFluxo[wifi] = j;
-      NetworkInterfaceNome(j);
+      var placa = wifi ? PlacaWifi : PlacaEthernet;
+      j.DefinirPlaca(placa == null ? "sem placa" : placa.Name);
       j.Servicos.ValoresVisiveis = Painel.IpsVisiveis;
       j.Globo.ValoresVisiveis = Painel.IpsVisiveis;
       j.PeriodoMudou += (s, e) => AlimentarFluxo(j, true);
@@ -50,16 +51,12 @@ namespace SellaTro.Host {
       j.Servicos.VisibilidadeMudou += (s, e) => DefinirIpsVisiveis(j.Servicos.ValoresVisiveis);
       j.DetalhesPedido += (s, e) => AbrirDetalhes(j, e.Chave);
       j.ImagemPedida += (s, e) => PedirImagem(j, e.Bloco);
-      j.FormClosed += (s, e) => janelasFluxo.Remove(wifi);
+      // Leituras pendentes voltam pela janela que fecha: sem ela, os PIDs ficariam marcados como lendo para sempre.
+      j.FormClosed += (s, e) => { janelasFluxo.Remove(wifi); lendoIdentidade.Clear(); };
       PrepararJanelaGlobo(j);
       j.Show();
       AlimentarFluxo(j, true);
       return j;
-    }
-
-    private void NetworkInterfaceNome(JanelaFluxo j) {
-      var ni = j.Wifi ? PlacaWifi : PlacaEthernet;
-      j.DefinirPlaca(ni == null ? "sem placa" : ni.Name);
     }
 
     // O olho da tabela e o do painel sao uma configuracao so.

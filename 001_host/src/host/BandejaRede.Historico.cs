@@ -5,7 +5,6 @@ using System.Windows.Forms;
 using SellaTro.Geo;
 using SellaTro.Modelo;
 using SellaTro.Monitor;
-using SellaTro.Rede;
 
 namespace SellaTro.Host {
   // Globo, base de localizacao (DB-IP) e historico: a origem do usuario por rede, o download da
@@ -74,17 +73,6 @@ namespace SellaTro.Host {
       return Base == null ? ModeloServicos.EstadoGloboSemBase : "DB-IP City Lite de " + Base.DataBase.ToString("MM/yyyy");
     }
 
-    // A assinatura da rede de cada placa (a mesma impressao que o codigo salga com "Origem").
-    private string Assinatura(bool wifi) {
-      var ni = wifi ? PlacaWifi : PlacaEthernet;
-      if (ni == null) return "";
-      try {
-        return AssinaturaRede.Calcular(ni.Name);
-      } catch (Exception erro) when (erro is DllNotFoundException || erro is EntryPointNotFoundException) {
-        return "";
-      }
-    }
-
     // Origens salvas: assinatura da rede -> [latitude, longitude, nome].
     public Dictionary<string, object[]> Origens() {
       return Pref("origens", new Dictionary<string, object[]>());
@@ -105,7 +93,7 @@ namespace SellaTro.Host {
     }
 
     public void SalvarOrigem(bool wifi, double latitude, double longitude, string nome) {
-      string rede = Assinatura(wifi);
+      string rede = AssinaturaDe(wifi ? PlacaWifi : PlacaEthernet);
       if (rede.Length == 0) return;
       var origens = Origens();
       origens[rede] = new object[] { latitude, longitude, nome };
@@ -123,7 +111,7 @@ namespace SellaTro.Host {
       v.Rodape = "Localização: DB-IP.com · base de " + Base.DataBase.ToString("MM/yyyy");
       string rede;
       object[] origem;
-      if (!assinaturas.TryGetValue(j.Wifi, out rede)) assinaturas[j.Wifi] = rede = Assinatura(j.Wifi);
+      if (!assinaturas.TryGetValue(j.Wifi, out rede)) assinaturas[j.Wifi] = rede = AssinaturaDe(j.Wifi ? PlacaWifi : PlacaEthernet);
       if (rede.Length > 0 && Origens().TryGetValue(rede, out origem) && origem.Length == 3) {
         v.TemOrigem = true;
         v.OrigemLatitude = Convert.ToDouble(origem[0]);

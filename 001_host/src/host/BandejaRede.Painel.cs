@@ -56,8 +56,12 @@ namespace SellaTro.Host {
       string id = Pref(wifi ? "placaWifi" : "placaEthernet", "");
       if (id.Length > 0) return NetworkInterface.GetAllNetworkInterfaces().FirstOrDefault(n => n.Id == id);
       NetworkInterface[] c = Candidatas(wifi);
-      NetworkInterface[] ligadas = c.Where(n => n.OperationalStatus == OperationalStatus.Up).ToArray();
+      NetworkInterface[] ligadas = c.Where(Ligada).ToArray();
       return c.Length == 1 ? c[0] : ligadas.Length == 1 ? ligadas[0] : null;
+    }
+
+    public static bool Ligada(NetworkInterface ni) {
+      return ni != null && ni.OperationalStatus == OperationalStatus.Up;
     }
 
     public static string[] Enderecos(NetworkInterface ni) {
@@ -101,8 +105,7 @@ namespace SellaTro.Host {
     public void AtualizarCartoes() {
       PintarRota(Painel.CartaoFirefox, PlacaWifi, true, Trafego.TaxaWifi);
       PintarRota(Painel.CartaoChrome, PlacaEthernet, false, Trafego.TaxaEthernet);
-      bool wifiOk = PlacaWifi != null && PlacaWifi.OperationalStatus == OperationalStatus.Up;
-      bool ethOk = PlacaEthernet != null && PlacaEthernet.OperationalStatus == OperationalStatus.Up;
+      bool wifiOk = Ligada(PlacaWifi), ethOk = Ligada(PlacaEthernet);
       Painel.Rodape.Texto = Monitor.Ativo ? "Monitorando desde " + monitorDesde.ToString("HH:mm") : "Monitor desligado";
       Painel.Rodape.TextoDireita = "Wi-Fi " + (wifiOk ? "ok" : "fora") + " · Ethernet " + (ethOk ? "ok" : "fora");
       Painel.Rodape.CorPonto = wifiOk && ethOk ? Tema.Verde : Tema.Ambar;
@@ -117,9 +120,12 @@ namespace SellaTro.Host {
       c.DefinirLinha(1, "Gateway", Ip(Gateway(ni)), Tema.TextoPrimario);
       string dns = ni == null ? "" : string.Join(", ", ni.GetIPProperties().DnsAddresses.Select(a => Ip(a.ToString())));
       c.DefinirLinha(2, wifi ? "Proxy" : "DNS", wifi ? EnderecoProxy : (dns.Length > 0 ? dns : "—"), Tema.TextoPrimario);
-      bool up = ni != null && ni.OperationalStatus == OperationalStatus.Up;
-      c.DefinirRodape("ponto", ni == null ? "Placa não encontrada" : up ? "Conectada" : "Desconectada",
-        up ? Tema.Verde : Tema.Vermelho, Formato.Taxa(taxa));
+      PintarRodape(c, ni, taxa);
+    }
+
+    private static void PintarRodape(CartaoRota c, NetworkInterface ni, float taxa) {
+      c.DefinirRodape("ponto", ni == null ? "Placa não encontrada" : Ligada(ni) ? "Conectada" : "Desconectada",
+        Ligada(ni) ? Tema.Verde : Tema.Vermelho, Formato.Taxa(taxa));
     }
 
     // Um segundo do painel: amostra o trafego e le a captura do monitor.
@@ -128,17 +134,9 @@ namespace SellaTro.Host {
       Trafego.Amostrar();
       Fluxo(Painel.FluxoWifi, true, PlacaWifi);
       Fluxo(Painel.FluxoEthernet, false, PlacaEthernet);
-      Painel.CartaoFirefox.DefinirRodape("ponto", RodapeRota(PlacaWifi), CorRota(PlacaWifi), Formato.Taxa(Trafego.TaxaWifi));
-      Painel.CartaoChrome.DefinirRodape("ponto", RodapeRota(PlacaEthernet), CorRota(PlacaEthernet), Formato.Taxa(Trafego.TaxaEthernet));
+      PintarRodape(Painel.CartaoFirefox, PlacaWifi, Trafego.TaxaWifi);
+      PintarRodape(Painel.CartaoChrome, PlacaEthernet, Trafego.TaxaEthernet);
       UltimaCaptura = Monitor.Ativo ? Monitor.Capturar() : null;
-    }
-
-    private static string RodapeRota(NetworkInterface ni) {
-      return ni == null ? "Placa não encontrada" : ni.OperationalStatus == OperationalStatus.Up ? "Conectada" : "Desconectada";
-    }
-
-    private static Color CorRota(NetworkInterface ni) {
-      return ni != null && ni.OperationalStatus == OperationalStatus.Up ? Tema.Verde : Tema.Vermelho;
     }
 
     private void Fluxo(CartaoFluxo cartao, bool wifi, NetworkInterface ni) {
@@ -241,10 +239,11 @@ namespace SellaTro.Host {
       return Pref("redesPermitidas", new Dictionary<string, string>());
     }
 
-    public string AssinaturaWifi() {
-      if (PlacaWifi == null) return "";
+    // A assinatura da rede de uma placa (a mesma impressao que o codigo salga com "Origem"), ou "".
+    public static string AssinaturaDe(NetworkInterface ni) {
+      if (ni == null) return "";
       try {
-        return AssinaturaRede.Calcular(PlacaWifi.Name);
+        return AssinaturaRede.Calcular(ni.Name);
       } catch (Exception erro) when (erro is DllNotFoundException || erro is EntryPointNotFoundException) {
         Comum.RegistrarEvento("FALHA", "redes", "Assinatura da rede indisponível: " + erro.GetType().Name);
         return "";
@@ -252,7 +251,7 @@ namespace SellaTro.Host {
     }
 
     public bool PermitirRedeAtual() {
-      string assinatura = AssinaturaWifi();
+      string assinatura = AssinaturaDe(PlacaWifi);
       if (assinatura.Length == 0) {
         Registrar("AVISO", "redes", "A rede Wi-Fi atual não pôde ser identificada (sem placa, sem gateway ou gateway fora do cache ARP).");
         return false;

@@ -55,7 +55,7 @@ namespace SellaTro.Host {
     public FichaAdaptador Ficha(NetworkInterface ni, bool wifi) {
       string titulo = wifi ? "Wi-Fi pessoal · Firefox" : "Ethernet da empresa · Chrome e Windows";
       if (ni == null) return new FichaAdaptador("", "Sem placa", titulo, "Nenhuma placa escolhida para esta rota.", "falha");
-      bool up = ni.OperationalStatus == OperationalStatus.Up;
+      bool up = Ligada(ni);
       var ficha = new FichaAdaptador(ni.Id, ni.Name, titulo, up ? "Conectada" : "Desconectada", up ? "ok" : "falha");
       var placa = new SecaoAdaptador("Adaptador");
       placa.Adicionar(new LinhaAdaptador("Nome", ni.Name, "", ""));
@@ -88,11 +88,7 @@ namespace SellaTro.Host {
       ficha.Adicionar(enderecos);
 
       var rede = new SecaoAdaptador("Rede");
-      string assinatura = "";
-      try {
-        assinatura = SellaTro.Rede.AssinaturaRede.Calcular(ni.Name);
-      } catch (Exception erro) when (erro is DllNotFoundException || erro is EntryPointNotFoundException) {
-      }
+      string assinatura = AssinaturaDe(ni);
       rede.Adicionar(new LinhaAdaptador("Assinatura", assinatura.Length > 0 ? assinatura : "desconhecida (sem gateway no cache ARP)", "", assinatura.Length > 0 ? "" : "mudo"));
       if (wifi && assinatura.Length > 0) {
         bool permitida = RedesPermitidas().ContainsKey(assinatura);

@@ -38,10 +38,6 @@ namespace SellaTro.Host {
       if (somLigado && Sonda.PendentesCriticos > 0) SystemSounds.Exclamation.Play();
     }
 
-    private static bool Ligada(NetworkInterface ni) {
-      return ni != null && ni.OperationalStatus == OperationalStatus.Up;
-    }
-
     private static string NomeDe(UsoProcesso u) {
       return u.Info == null ? "" : Path.GetFileNameWithoutExtension(u.Info.Nome ?? "").ToLowerInvariant();
     }
@@ -54,7 +50,7 @@ namespace SellaTro.Host {
       if (!Ligada(PlacaEthernet)) c.Add(new Condicao { Chave = "placa-ethernet", Nivel = AlertaSonda.Aviso,
         Texto = "A placa Ethernet da empresa não está presente ou não está ligada.", Fim = "A placa Ethernet voltou." });
       var redes = RedesPermitidas();
-      if (redes.Count > 0 && Ligada(PlacaWifi) && !redes.ContainsKey(AssinaturaWifi())) c.Add(new Condicao { Chave = "rede-wifi",
+      if (redes.Count > 0 && Ligada(PlacaWifi) && !redes.ContainsKey(AssinaturaDe(PlacaWifi))) c.Add(new Condicao { Chave = "rede-wifi",
         Nivel = AlertaSonda.Critico, Texto = "O Wi-Fi está numa rede que não está entre as permitidas.", Fim = "O Wi-Fi voltou a uma rede permitida." });
       Captura cap = UltimaCaptura;
       if (!monitorDesligado && (!Monitor.Ativo || (cap != null && !string.IsNullOrEmpty(cap.Erro)))) c.Add(new Condicao {
