@@ -41,6 +41,27 @@ namespace SellaTro.Testes
             return System.Diagnostics.Process.Start(info);
         }
 
+        // Feed ETW novo e vazio para o substituto stubs/win32.
+        public static string NovoFeed()
+        {
+            string feed = Path.Combine(PastaTemporaria(), "feed.txt");
+            File.WriteAllText(feed, "");
+            Environment.SetEnvironmentVariable("SELLATRO_ETW_FEED", feed);
+            return feed;
+        }
+
+        // Bandeja num estado novo com as placas escolhidas, um feed vazio e, se dada, a base de localização.
+        public static SellaTro.Host.BandejaRede BandejaCom(string placaWifi, string placaEthernet, byte[] baseGeo = null)
+        {
+            string estado = NovoEstado();
+            Directory.CreateDirectory(Path.Combine(estado, "geo"));
+            File.WriteAllText(Path.Combine(estado, "preferencias.json"),
+                "{\"placaWifi\":\"" + placaWifi + "\",\"placaEthernet\":\"" + placaEthernet + "\"}");
+            if (baseGeo != null) File.WriteAllBytes(Path.Combine(estado, "geo", SellaTro.Geo.BaseGeo.NomeArquivo), baseGeo);
+            NovoFeed();
+            return new SellaTro.Host.BandejaRede();
+        }
+
         // Um clique como o do usuário, pelo OnClick do controle.
         public static void Clicar(System.Windows.Forms.Control c)
         {

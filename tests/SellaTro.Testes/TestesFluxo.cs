@@ -14,16 +14,6 @@ namespace SellaTro.Testes
     // Janela de fluxo: ao vivo, período gravado, gaveta, imagem, globo, base de localização e histórico.
     public class TestesFluxo
     {
-        private static BandejaRede Bandeja(bool comBase)
-        {
-            string estado = Apoio.NovoEstado();
-            Directory.CreateDirectory(Path.Combine(estado, "geo"));
-            File.WriteAllText(Path.Combine(estado, "preferencias.json"), "{\"placaWifi\":\"lo\",\"placaEthernet\":\"eth0\"}");
-            if (comBase) File.WriteAllBytes(Path.Combine(estado, "geo", BaseGeo.NomeArquivo), Apoio.BaseDeTeste());
-            TestesNativo.NovoFeed();
-            return new BandejaRede();
-        }
-
         private static void Trafego(BandejaRede b, int pid, string destino, uint bytes)
         {
             b.Monitor.Registrar(11, TestesMonitor.CargaTcp(pid, bytes, BandejaRede.Ipv4(b.PlacaEthernet), destino, 50000, 443));
@@ -37,7 +27,7 @@ namespace SellaTro.Testes
         [Fact]
         public void AoVivoMostraOsProcessosDaPlacaEOGraficoAnda()
         {
-            using (var b = Bandeja(false))
+            using (var b = Apoio.BandejaCom("lo", "eth0"))
             {
                 b.LigarMonitor();
                 Trafego(b, 4242, "8.8.8.8", 5000);
@@ -56,7 +46,7 @@ namespace SellaTro.Testes
         [Fact]
         public void AbaDe24hMostraASerieEATabelaDoHistorico()
         {
-            using (var b = Bandeja(false))
+            using (var b = Apoio.BandejaCom("lo", "eth0"))
             {
                 IntervaloHistorico i;
                 using (var m = TestesMonitor.MonitorComTrafego()) i = m.DrenarIntervalo();
@@ -80,7 +70,7 @@ namespace SellaTro.Testes
         [Fact]
         public void ExpandirUmaLinhaAbreAGavetaEImagemGravaPng()
         {
-            using (var b = Bandeja(false))
+            using (var b = Apoio.BandejaCom("lo", "eth0"))
             {
                 b.LigarMonitor();
                 Trafego(b, System.Diagnostics.Process.GetCurrentProcess().Id, "8.8.8.8", 5000);
@@ -105,7 +95,7 @@ namespace SellaTro.Testes
         [Fact]
         public void GloboAgrupaDestinosLocalizadosEContaOsOutros()
         {
-            using (var b = Bandeja(true))
+            using (var b = Apoio.BandejaCom("lo", "eth0", Apoio.BaseDeTeste()))
             {
                 b.LigarMonitor();
                 Trafego(b, 4242, "8.8.8.8", 5000);
@@ -129,7 +119,7 @@ namespace SellaTro.Testes
         {
             var gz = new MemoryStream();
             using (var z = new GZipStream(gz, CompressionMode.Compress, true)) { byte[] d = Apoio.BaseDeTeste(); z.Write(d, 0, d.Length); }
-            using (var b = Bandeja(false))
+            using (var b = Apoio.BandejaCom("lo", "eth0"))
             {
                 using (var srv = new Apoio.ServidorHttp((c, corpo) => (404, new byte[0], null)))
                 {
@@ -157,7 +147,7 @@ namespace SellaTro.Testes
         [Fact]
         public void OrigemSalvaVoltaParaAMesmaRede()
         {
-            using (var b = Bandeja(true))
+            using (var b = Apoio.BandejaCom("lo", "eth0", Apoio.BaseDeTeste()))
                 b.SalvarOrigem(false, -23.5, -46.6, "São Paulo");
             using (var b = new BandejaRede())
             {
@@ -173,7 +163,7 @@ namespace SellaTro.Testes
         [Fact]
         public void AjusteDoHistoricoParaDeGravarApagaEResume()
         {
-            using (var b = Bandeja(false))
+            using (var b = Apoio.BandejaCom("lo", "eth0"))
             {
                 b.LigarMonitor();
                 Trafego(b, 4242, "8.8.8.8", 5000);

@@ -12,18 +12,10 @@ namespace SellaTro.Testes
     // Pelo substituto stubs/win32: captura ao vivo por um feed, cartão de identidade e o arrasto do cabeçalho.
     public class TestesNativo
     {
-        public static string NovoFeed()
-        {
-            string feed = Path.Combine(Apoio.PastaTemporaria(), "feed.txt");
-            File.WriteAllText(feed, "");
-            Environment.SetEnvironmentVariable("SELLATRO_ETW_FEED", feed);
-            return feed;
-        }
-
         [Fact]
         public void CapturaAoVivoDoFeedComNomeRealPorPlacaEDns()
         {
-            string feed = NovoFeed();
+            string feed = Apoio.NovoFeed();
             using (var sleep = Process.Start("sleep", "30"))
             using (var m = new MonitorRede())
             {

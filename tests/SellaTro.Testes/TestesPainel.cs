@@ -17,19 +17,10 @@ namespace SellaTro.Testes
             return (string)typeof(CartaoRota).GetField(nome, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(c);
         }
 
-        private static BandejaRede BandejaCom(string placaWifi, string placaEthernet)
-        {
-            string estado = Apoio.NovoEstado();
-            Directory.CreateDirectory(estado);
-            File.WriteAllText(Path.Combine(estado, "preferencias.json"),
-                "{\"placaWifi\":\"" + placaWifi + "\",\"placaEthernet\":\"" + placaEthernet + "\"}");
-            return new BandejaRede();
-        }
-
         [Fact]
         public void CartaoDeTrafegoSegueAPlacaEscolhida()
         {
-            using (var b = BandejaCom("lo", "eth0"))
+            using (var b = Apoio.BandejaCom("lo", "eth0"))
             {
                 b.Tique();
                 var srv = new HttpListener();
@@ -50,7 +41,7 @@ namespace SellaTro.Testes
         [Fact]
         public void CartoesDasRotasMascaramOIpAteOOlhoMostrar()
         {
-            using (var b = BandejaCom("lo", "eth0"))
+            using (var b = Apoio.BandejaCom("lo", "eth0"))
             {
                 Assert.Equal("127.0.x.x", Campo(b.Painel.CartaoFirefox, "ip"));
                 Assert.Equal(BandejaRede.EnderecoProxy, Campo(b.Painel.CartaoFirefox, "valor2"));
@@ -69,7 +60,7 @@ namespace SellaTro.Testes
             File.Copy("/bin/sleep", falso);
             Process.Start("chmod", "+x " + falso).WaitForExit();
             using (var p = Process.Start(falso, "60"))
-            using (var b = BandejaCom("lo", "eth0"))
+            using (var b = Apoio.BandejaCom("lo", "eth0"))
             {
                 Assert.True(Apoio.Esperar(() => Process.GetProcessesByName("firefox").Length > 0, 5000));
                 Assert.Equal(1, b.EncerrarFirefox());
@@ -80,8 +71,7 @@ namespace SellaTro.Testes
         [Fact]
         public void FaixaDesligaERelisgaOMonitor()
         {
-            TestesNativo.NovoFeed();
-            using (var b = BandejaCom("lo", "eth0"))
+            using (var b = Apoio.BandejaCom("lo", "eth0"))
             {
                 b.LigarMonitor();
                 Assert.True(b.Monitor.Ativo);
@@ -100,7 +90,7 @@ namespace SellaTro.Testes
         [Fact]
         public void PermitirERemoverARedeAtualMudaALista()
         {
-            using (var b = BandejaCom("eth0", "lo"))
+            using (var b = Apoio.BandejaCom("eth0", "lo"))
             {
                 Assert.True(b.PermitirRedeAtual());
                 string assinatura = b.RedesPermitidas().Keys.Single();

@@ -12,15 +12,6 @@ namespace SellaTro.Testes
     // A sonda da bandeja: vazamento do Firefox pela Ethernet, reconhecimento e placa ausente.
     public class TestesSonda
     {
-        private static BandejaRede Bandeja(string wifi, string ethernet)
-        {
-            string estado = Apoio.NovoEstado();
-            Directory.CreateDirectory(estado);
-            File.WriteAllText(Path.Combine(estado, "preferencias.json"), "{\"placaWifi\":\"" + wifi + "\",\"placaEthernet\":\"" + ethernet + "\"}");
-            TestesNativo.NovoFeed();
-            return new BandejaRede();
-        }
-
         [Fact]
         public void VazamentoDoFirefoxDaUmAlertaCriticoSoEUmInfoQuandoPara()
         {
@@ -28,7 +19,7 @@ namespace SellaTro.Testes
             File.Copy("/bin/sleep", falso);
             Process.Start("chmod", "+x " + falso).WaitForExit();
             using (var firefox = Process.Start(falso, "30"))
-            using (var b = Bandeja("lo", "eth0"))
+            using (var b = Apoio.BandejaCom("lo", "eth0"))
             {
                 b.LigarMonitor();
                 b.Monitor.Registrar(10, TestesMonitor.CargaTcp(firefox.Id, 5000, BandejaRede.Ipv4(b.PlacaEthernet), "8.8.8.8", 50000, 443));
@@ -60,7 +51,7 @@ namespace SellaTro.Testes
         [Fact]
         public void PlacaAusenteDaAviso()
         {
-            using (var b = Bandeja("nao-existe", "eth0"))
+            using (var b = Apoio.BandejaCom("nao-existe", "eth0"))
             {
                 b.Sondar(true);
                 var alerta = b.Sonda.Lista().Single(a => a.Chave == "placa-wifi");
