@@ -26,7 +26,6 @@ namespace SellaTro.Testes
         {
             string raiz = PastaTemporaria();
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", raiz);
-            SellaTro.Host.BandejaRede.ArquivoLicenca = Path.Combine(raiz, "licenca.dat");
             return Path.Combine(raiz, "sellatro");
         }
 

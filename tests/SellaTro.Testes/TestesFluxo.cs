@@ -160,24 +160,43 @@ namespace SellaTro.Testes
             }
         }
 
+        // O intervalo do monitor vai para o histórico no fim de cada minuto de tiques.
+        private static void UmMinuto(BandejaRede b)
+        {
+            for (int i = 0; i < 60; i++) b.Tique();
+        }
+
         [Fact]
-        public void AjusteDoHistoricoParaDeGravarApagaEResume()
+        public void AjusteDoHistoricoParaDeGravarApagaResumeERetem()
         {
             using (var b = Apoio.BandejaCom("lo", "eth0"))
             {
                 b.LigarMonitor();
                 Trafego(b, 4242, "8.8.8.8", 5000);
                 b.Tique();
+                Assert.Equal(0, b.Historico.Resumo().Dias);
+                UmMinuto(b);
                 Assert.Equal(1, b.Historico.Resumo().Dias);
                 var j = b.AbrirFluxo(false);
                 var ajuste = b.AbrirAjusteHistorico(j);
                 Assert.StartsWith("1 dia(s)", ajuste.Resumo);
+
+                IntervaloHistorico antigo;
+                using (var m = TestesMonitor.MonitorComTrafego()) antigo = m.DrenarIntervalo();
+                antigo.InicioUtc = DateTime.UtcNow.AddDays(-10);
+                b.Historico.Gravar(antigo);
+                Assert.Equal(2, b.Historico.Resumo().Dias);
+                ajuste.AbasRetencao.Selecionada = 0;
+                Assert.True(Apoio.Esperar(() => { Application.DoEvents(); return ajuste.Resumo.StartsWith("1 dia(s)"); }));
+                Assert.Equal(7, b.Pref("retencaoDias", 0));
+                Assert.Contains("1 dia(s) de histórico apagados pela retenção de 7 dias", File.ReadAllText(Path.Combine(Comum.PastaDoEstado(), "eventos.jsonl")));
+
                 b.ApagarHistorico();
                 b.AtualizarAjuste(ajuste);
                 Assert.Equal("Nada gravado ainda.", ajuste.Resumo);
                 ajuste.CaixaGravar.Marcada = false;
                 Trafego(b, 4242, "8.8.8.8", 5000);
-                b.Tique();
+                UmMinuto(b);
                 Assert.Equal(0, b.Historico.Resumo().Dias);
                 j.Close();
             }

@@ -29,7 +29,7 @@ namespace SellaTro.Testes
 
             Apoio.NovoEstado();
             long quinzeDias = ClienteLicenca.AgoraUnix() - 15 * 86400;
-            new ArmazemLicenca(BandejaRede.ArquivoLicenca).Gravar(new DadosLicenca { PrimeiraExecucao = quinzeDias, MaiorDataVista = quinzeDias });
+            new ArmazemLicenca(BandejaRede.ArquivoLicenca()).Gravar(new DadosLicenca { PrimeiraExecucao = quinzeDias, MaiorDataVista = quinzeDias });
             using (var b = new BandejaRede())
             {
                 Assert.Equal("Licença vencida", Botao(b));
@@ -38,6 +38,24 @@ namespace SellaTro.Testes
                 Assert.False(b.Monitor.Ativo);
                 Assert.Equal("falha", b.Painel.Faixa.Estado);
                 Assert.True(b.Painel.AlertaVisivel);
+            }
+        }
+
+        [Fact]
+        public void TesteQueVenceComABandejaRodandoDesligaOMonitorNoTiqueDaLicenca()
+        {
+            using (var b = Apoio.BandejaCom("lo", "eth0"))
+            {
+                b.LigarMonitor();
+                Assert.True(b.Monitor.Ativo);
+                b.Licenca = new ClienteLicenca(new TransporteHttps("1.0.0"), new ArmazemLicenca(BandejaRede.ArquivoLicenca()),
+                    ChavesConhecidas.Producao(), "1.0.0", () => "dev", () => ClienteLicenca.AgoraUnix() + 15 * 86400, null);
+                typeof(BandejaRede).GetField("tiquesLicenca", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(b, 3599);
+                b.Tique();
+                Assert.False(b.Monitor.Ativo);
+                Assert.Equal("Licença necessária", b.Painel.Faixa.Titulo);
+                Assert.True(b.Painel.AlertaVisivel);
+                Assert.Equal("Licença vencida", Botao(b));
             }
         }
 

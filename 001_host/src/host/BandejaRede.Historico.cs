@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Threading;
 using System.Windows.Forms;
 using SellaTro.Geo;
 using SellaTro.Modelo;
@@ -12,10 +13,12 @@ namespace SellaTro.Host {
   public sealed partial class BandejaRede {
     public const string VariavelBaseGeo = "SELLATRO_BASE_GEO_URL";
     private const int TiquesDia = 86400;
+    private const int TiquesGravar = 60;
 
     public DownloadBaseGeo Download;
     private readonly Dictionary<bool, string> assinaturas = new Dictionary<bool, string>();
     private int tiquesHistorico;
+    private volatile bool expurgando;
 
     public static string PastaGeo() { return Path.Combine(Comum.PastaDoEstado(), "geo"); }
 
@@ -28,22 +31,37 @@ namespace SellaTro.Host {
           Registrar("FALHA", "geo", "A base de localização não abriu: " + erro.Message);
         }
       }
-      Expurgar();
     }
 
-    private void Expurgar() {
+    // Retencao e compactacao fora da thread da interface: cada bloco lido custa uma chamada a DPAPI.
+    // Enquanto rodam, o intervalo do monitor espera (o ArmazemHistorico fica travado) e segue no seguinte.
+    private void Expurgar(Action depois = null) {
       int dias = AjusteHistorico.NormalizarRetencao(Pref("retencaoDias", AjusteHistorico.RetencaoPadraoDias));
-      int apagados = Historico.Expurgar(dias, DateTime.UtcNow);
-      Historico.Compactar(DateTime.UtcNow);
-      if (apagados > 0) Registrar("INFO", "historico", apagados + " dia(s) de histórico apagados pela retenção de " + dias + " dias.");
+      expurgando = true;
+      ThreadPool.QueueUserWorkItem(_ => {
+        try {
+          int apagados = Historico.Expurgar(dias, DateTime.UtcNow);
+          Historico.Compactar(DateTime.UtcNow);
+          if (apagados > 0) RegistrarDeFundo("INFO", "historico", apagados + " dia(s) de histórico apagados pela retenção de " + dias + " dias.");
+        } catch (Exception erro) {
+          RegistrarDeFundo("FALHA", "historico", "Retenção do histórico falhou: " + erro.GetType().Name + ": " + erro.Message);
+        } finally {
+          expurgando = false;
+        }
+        if (depois != null) NaInterface(depois);
+      });
+    }
+
+    // O intervalo do monitor vai para o historico uma vez por minuto (e ao desligar), nao a cada tique.
+    private void GravarIntervalo() {
+      if (!Monitor.Ativo || expurgando) return;
+      IntervaloHistorico intervalo = Monitor.DrenarIntervalo();
+      if (Pref("gravarHistorico", true)) Historico.Gravar(intervalo);
     }
 
     private void TiqueHistorico() {
-      if (Monitor.Ativo) {
-        IntervaloHistorico intervalo = Monitor.DrenarIntervalo();
-        if (Pref("gravarHistorico", true)) Historico.Gravar(intervalo);
-      }
-      if (++tiquesHistorico % TiquesDia == 0) Expurgar();
+      if (++tiquesHistorico % TiquesGravar == 0) GravarIntervalo();
+      if (tiquesHistorico % TiquesDia == 0) Expurgar();
       if (Download == null) return;
       string estado = Download.Estado;
       if (estado == DownloadBaseGeo.EstadoConcluido) {
@@ -134,7 +152,10 @@ namespace SellaTro.Host {
         DefinirPref("gravarHistorico", ajuste.Gravar);
         Registrar("INFO", "historico", ajuste.Gravar ? "Gravação do histórico ligada." : "Gravação do histórico desligada.");
       };
-      ajuste.RetencaoMudou += (s, e) => { DefinirPref("retencaoDias", ajuste.RetencaoDias); Expurgar(); AtualizarAjuste(ajuste); };
+      ajuste.RetencaoMudou += (s, e) => {
+        DefinirPref("retencaoDias", ajuste.RetencaoDias);
+        Expurgar(() => { if (!ajuste.IsDisposed) AtualizarAjuste(ajuste); });
+      };
       ajuste.ApagarPedido += (s, e) => {
         if (MessageBox.Show(j, "Apagar todo o histórico gravado? Isto não se desfaz.", Comum.NomeApp, MessageBoxButtons.YesNo,
           MessageBoxIcon.Warning) != DialogResult.Yes) return;

@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Threading;
@@ -15,8 +16,8 @@ namespace SellaTro.Host {
   public sealed partial class BandejaRede {
     private const int TiquesLicenca = 3600;
 
-    internal static string ArquivoLicenca = Path.Combine(
-      Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "sellatro", "licenca.dat");
+    // Na pasta do estado, onde quem roda a bandeja sempre pode gravar.
+    public static string ArquivoLicenca() { return Path.Combine(Comum.PastaDoEstado(), "licenca.dat"); }
 
     public ClienteLicenca Licenca;
     public SituacaoLicenca Situacao;
@@ -25,20 +26,30 @@ namespace SellaTro.Host {
     private int tiquesLicenca;
 
     private void PrepararLicenca() {
-      Licenca = ClienteLicenca.CriarProducao(Versao(), ArquivoLicenca, t => RegistrarDeFundo("INFO", "licenca", t));
+      Licenca = ClienteLicenca.CriarProducao(Versao(), ArquivoLicenca(), t => RegistrarDeFundo("INFO", "licenca", t));
       Painel.LicencaPedida += (s, e) => AbrirLicenca();
       AtualizarLicenca();
     }
 
+    // A data que a compilacao grava no assembly (SellaTro.csproj), e nao a hora do arquivo, que qualquer um muda.
     public static DateTime DataCompilacao() {
-      return File.GetLastWriteTimeUtc(Assembly.GetExecutingAssembly().Location).Date;
+      string data = Assembly.GetExecutingAssembly().GetCustomAttributes<AssemblyMetadataAttribute>().First(a => a.Key == "DataCompilacao").Value;
+      return DateTime.ParseExact(data, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal);
     }
 
     // Log de uma thread de fundo: grava pelo Comum ja, e poe na lista pela thread da interface.
     private void RegistrarDeFundo(string nivel, string origem, string texto) {
       Comum.RegistrarEvento(nivel, origem, texto);
       var linha = new LinhaEvento { Hora = DateTime.Now, Nivel = nivel, Origem = origem, Texto = texto };
-      if (Painel.IsHandleCreated && !Painel.IsDisposed) Painel.BeginInvoke(new Action(() => Adicionar(linha)));
+      NaInterface(() => Adicionar(linha));
+    }
+
+    // Volta a thread da interface; sem o painel (fechando), nao ha a quem voltar.
+    private void NaInterface(Action acao) {
+      try {
+        if (Painel.IsHandleCreated && !Painel.IsDisposed) Painel.BeginInvoke(acao);
+      } catch (InvalidOperationException) {
+      }
     }
 
     public void AtualizarLicenca() {
@@ -61,6 +72,14 @@ namespace SellaTro.Host {
           break;
       }
       if (janelaLicenca != null && !janelaLicenca.IsDisposed) MostrarSituacao(janelaLicenca);
+      // Um teste que vence com a bandeja rodando desliga o monitor ja ligado.
+      if (Monitor.Ativo && LicencaBloqueia()) {
+        GravarIntervalo();
+        Monitor.Parar();
+        UltimaCaptura = null;
+        Registrar("AVISO", "licenca", "Monitor desligado: " + Situacao.Mensagem);
+        AtualizarCartoes();
+      }
     }
 
     // O monitor e a funcao paga: sem licenca que permita, a faixa e o alerta levam a janela de licenca.
@@ -81,7 +100,7 @@ namespace SellaTro.Host {
           ResultadoLicenca r = Licenca.RevalidarSeNecessario(agora, anterior);
           if (r.Tipo == TipoResultadoLicenca.Dispensada) return;
           ultimaRevalidacao = agora;
-          if (Painel.IsHandleCreated && !Painel.IsDisposed) Painel.BeginInvoke(new Action(AtualizarLicenca));
+          NaInterface(AtualizarLicenca);
         } catch (Exception erro) {
           RegistrarDeFundo("FALHA", "licenca", "Revalidação falhou: " + erro.GetType().Name + ": " + erro.Message);
         }

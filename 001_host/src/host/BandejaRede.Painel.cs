@@ -159,6 +159,7 @@ namespace SellaTro.Host {
 
     public void LigarMonitor() {
       monitorDesligado = false;
+      AtualizarLicenca();
       if (LicencaBloqueia()) return;
       if (Monitor.Iniciar()) {
         monitorDesde = DateTime.Now;
@@ -176,6 +177,7 @@ namespace SellaTro.Host {
 
     public void DesligarMonitor() {
       monitorDesligado = true;
+      GravarIntervalo();
       Monitor.Parar();
       UltimaCaptura = null;
       Faixa("inativo", "Monitor desligado", "Ligue pelo botão para voltar a monitorar", "Ligar");

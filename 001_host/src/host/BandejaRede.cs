@@ -122,6 +122,7 @@ namespace SellaTro.Host {
       MostrarPainel();
       IniciarMonitor();
       ConferirPlacas();
+      Expurgar();
       Relogio.Start();
     }
 
@@ -169,6 +170,7 @@ namespace SellaTro.Host {
       SalvarPreferencias();
       saindo = true;
       Relogio.Stop();
+      GravarIntervalo();
       Monitor.Parar();
       Icone.Visible = false;
       Painel.Close();

@@ -228,7 +228,7 @@ namespace SellaTro.Licenca
         }
     }
 
-    /// <summary>O arquivo de licença: JSON protegido pela DPAPI da máquina, gravado de uma vez.</summary>
+    /// <summary>O arquivo de licença: JSON protegido pela DPAPI do usuário, gravado de uma vez.</summary>
     public class ArmazemLicenca
     {
         private static readonly byte[] Entropia = Encoding.UTF8.GetBytes("SellaTro.Licenca.v1");
@@ -245,7 +245,7 @@ namespace SellaTro.Licenca
             {
                 ConferirPasta();
                 if (!File.Exists(_caminho)) return new LeituraLicenca();
-                byte[] claro = ProtectedData.Unprotect(File.ReadAllBytes(_caminho), Entropia, DataProtectionScope.LocalMachine);
+                byte[] claro = ProtectedData.Unprotect(File.ReadAllBytes(_caminho), Entropia, DataProtectionScope.CurrentUser);
                 DadosLicenca d = new JavaScriptSerializer().Deserialize<DadosLicenca>(Encoding.UTF8.GetString(claro));
                 return new LeituraLicenca { Existe = true, Dados = d ?? new DadosLicenca(), Corrompido = d == null };
             }
@@ -266,7 +266,7 @@ namespace SellaTro.Licenca
             string pasta = Path.GetDirectoryName(Path.GetFullPath(_caminho));
             Directory.CreateDirectory(pasta);
             byte[] protegido = ProtectedData.Protect(Encoding.UTF8.GetBytes(new JavaScriptSerializer().Serialize(dados)),
-                Entropia, DataProtectionScope.LocalMachine);
+                Entropia, DataProtectionScope.CurrentUser);
             string tmp = _caminho + ".tmp";
             File.WriteAllBytes(tmp, protegido);
             if (File.Exists(_caminho)) File.Replace(tmp, _caminho, null); else File.Move(tmp, _caminho);
