@@ -167,6 +167,33 @@ namespace SellaTro.Testes
         }
 
         [Fact]
+        public void LocalizacaoDoWindowsPropoeAOrigemEOSimASalvaParaARede()
+        {
+            Environment.SetEnvironmentVariable("SELLATRO_LOCALIZACAO", "-22.9,-43.2");
+            using (var b = Apoio.BandejaCom("lo", "eth0", Apoio.BaseDeTeste()))
+            {
+                var j = b.AbrirFluxo(false);
+                Application.DoEvents();
+                Assert.True(j.Globo.Visao.OfereceWindows);
+                Func<int, bool> clicar = i =>
+                {
+                    var r = j.Globo.RetanguloBotaoCartao(i);
+                    j.Globo.SimularClique(r.X + r.Width / 2, r.Y + r.Height / 2);
+                    return !r.IsEmpty;
+                };
+                Assert.True(clicar(1));
+                Assert.True(Apoio.Esperar(() => { Application.DoEvents(); return j.Globo.Visao.CartaoOrigem == OrigemEnderecoGlobo.CartaoProposto; }, 5000));
+                Assert.Equal(-43.2, j.Globo.Visao.OrigemLongitude, 3);
+                Assert.True(clicar(0));
+                object[] origem = b.Origens()[BandejaRede.AssinaturaDe(b.PlacaEthernet)];
+                Assert.Equal(-22.9, Convert.ToDouble(origem[0]), 3);
+                Assert.Equal(BandejaRede.NomeLocalizacaoWindows, origem[2]);
+                Assert.True(j.Globo.Visao.TemOrigem);
+                j.Close();
+            }
+        }
+
+        [Fact]
         public void AjusteDoHistoricoParaDeGravarApagaResumeERetem()
         {
             using (var b = Apoio.BandejaCom("lo", "eth0"))

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Device.Location;
 using System.IO;
 using System.Threading;
 using System.Windows.Forms;
@@ -15,10 +16,20 @@ namespace SellaTro.Host {
     private const int TiquesDia = 86400;
     private const int TiquesGravar = 60;
 
+    public const string NomeLocalizacaoWindows = "Localização do Windows";
+
     public DownloadBaseGeo Download;
     private readonly Dictionary<bool, string> assinaturas = new Dictionary<bool, string>();
+    private readonly Dictionary<bool, LocalizacaoWindows> localizacoes = new Dictionary<bool, LocalizacaoWindows>();
     private int tiquesHistorico;
     private volatile bool expurgando;
+
+    // A localizacao do Windows pedida pelo globo de uma placa: o observador enquanto espera, depois o ponto ou a falta dele.
+    private sealed class LocalizacaoWindows {
+      public GeoCoordinateWatcher Observador;
+      public bool Chegou, Indisponivel;
+      public double Latitude, Longitude;
+    }
 
     public static string PastaGeo() { return Path.Combine(Comum.PastaDoEstado(), "geo"); }
 
@@ -48,7 +59,7 @@ namespace SellaTro.Host {
         } finally {
           expurgando = false;
         }
-        if (depois != null) NaInterface(depois);
+        if (depois != null) NaJanela(Painel, depois);
       });
     }
 
@@ -100,14 +111,62 @@ namespace SellaTro.Host {
       j.Globo.AcaoPedida += (s, e) => BaixarBase();
       j.Globo.AcaoOrigem += (s, e) => {
         string acao = j.Globo.UltimaAcaoOrigem;
-        if (acao == "salvar" || acao == "confirmar") SalvarOrigem(j.Wifi, j.Globo.PropostaLatitude, j.Globo.PropostaLongitude, j.Globo.PropostaNome);
+        LocalizacaoWindows l;
+        localizacoes.TryGetValue(j.Wifi, out l);
+        if (acao == PainelGlobo.AcaoWindows) {
+          PedirLocalizacao(j);
+        } else if (acao == PainelGlobo.AcaoCancelarWindows) {
+          PararLocalizacao(j.Wifi);
+        } else if (acao == PainelGlobo.AcaoConfirmar && l != null && l.Chegou) {
+          PararLocalizacao(j.Wifi);
+          SalvarOrigem(j.Wifi, l.Latitude, l.Longitude, NomeLocalizacaoWindows);
+        } else if (acao == PainelGlobo.AcaoSalvar) {
+          PararLocalizacao(j.Wifi);
+          SalvarOrigem(j.Wifi, j.Globo.PropostaLatitude, j.Globo.PropostaLongitude, j.Globo.PropostaNome);
+        }
         AlimentarFluxo(j, true);
       };
+      j.FormClosed += (s, e) => PararLocalizacao(j.Wifi);
       j.Globo.ProcessoSelecionadoMudou += (s, e) => {
         if (j.Globo.ProcessoSelecionado.Length > 0) AbrirDetalhes(j, j.Globo.ProcessoSelecionado); else j.FecharGaveta();
       };
       j.Servicos.ChaveExpandidaMudou += (s, e) => j.Globo.ProcessoSelecionado = j.Servicos.ChaveExpandida ?? "";
       j.HistoricoPedido += (s, e) => AbrirAjusteHistorico(j);
+    }
+
+    // "Localização do Windows": o observador responde depois, noutra thread; a resposta volta pela janela.
+    private void PedirLocalizacao(JanelaFluxo j) {
+      PararLocalizacao(j.Wifi);
+      var l = new LocalizacaoWindows { Observador = new GeoCoordinateWatcher() };
+      localizacoes[j.Wifi] = l;
+      l.Observador.PositionChanged += (s, e) => NaJanela(j, () => ChegouLocalizacao(j, l, e.Position.Location));
+      l.Observador.StatusChanged += (s, e) => {
+        if (e.Status == GeoPositionStatus.Disabled || e.Status == GeoPositionStatus.NoData) NaJanela(j, () => ChegouLocalizacao(j, l, null));
+      };
+      l.Observador.Start();
+    }
+
+    private void ChegouLocalizacao(JanelaFluxo j, LocalizacaoWindows l, GeoCoordinate ponto) {
+      LocalizacaoWindows atual;
+      if (!localizacoes.TryGetValue(j.Wifi, out atual) || atual != l || l.Observador == null) return;
+      l.Observador.Dispose();
+      l.Observador = null;
+      if (ponto == null || double.IsNaN(ponto.Latitude)) {
+        l.Indisponivel = true;
+        Registrar("AVISO", "globo", "A localização do Windows não está disponível (desligada ou sem dados).");
+      } else {
+        l.Chegou = true;
+        l.Latitude = ponto.Latitude;
+        l.Longitude = ponto.Longitude;
+      }
+      AlimentarFluxo(j, true);
+    }
+
+    private void PararLocalizacao(bool wifi) {
+      LocalizacaoWindows l;
+      if (!localizacoes.TryGetValue(wifi, out l)) return;
+      if (l.Observador != null) l.Observador.Dispose();
+      localizacoes.Remove(wifi);
     }
 
     public void SalvarOrigem(bool wifi, double latitude, double longitude, string nome) {
@@ -136,10 +195,29 @@ namespace SellaTro.Host {
         v.OrigemLongitude = Convert.ToDouble(origem[1]);
         v.OrigemLocal = Convert.ToString(origem[2]);
         v.OrigemFonte = "Escolhida no mapa para esta rede";
+        return v;
+      }
+      LocalizacaoWindows l;
+      localizacoes.TryGetValue(j.Wifi, out l);
+      if (l != null && l.Chegou) {
+        v.TemOrigem = true;
+        v.OrigemLatitude = l.Latitude;
+        v.OrigemLongitude = l.Longitude;
+        v.OrigemLocal = NomeLocalizacaoWindows;
+        v.OrigemFonte = NomeLocalizacaoWindows;
+        v.CartaoOrigem = OrigemEnderecoGlobo.CartaoProposto;
+        v.CartaoTitulo = "Você está aqui?";
+        v.CartaoDetalhe = "A localização do Windows indica este ponto. Está certo?";
+      } else if (l != null && !l.Indisponivel) {
+        v.CartaoOrigem = OrigemEnderecoGlobo.CartaoWindows;
+        v.CartaoTitulo = "Aguardando a localização do Windows…";
+        v.CartaoDetalhe = "O Windows está procurando onde este computador está.";
       } else {
         v.CartaoOrigem = OrigemEnderecoGlobo.CartaoEscolher;
+        v.OfereceWindows = rede.Length > 0;
         v.CartaoTitulo = "De onde sai o tráfego?";
-        v.CartaoDetalhe = rede.Length > 0 ? "Escolha no mapa o seu lugar nesta rede." : "Esta rede não pôde ser identificada (sem gateway no cache ARP).";
+        v.CartaoDetalhe = rede.Length == 0 ? "Esta rede não pôde ser identificada (sem gateway no cache ARP)." :
+          l != null ? "A localização do Windows não está disponível. Escolha no mapa o seu lugar nesta rede." : "Escolha no mapa o seu lugar nesta rede.";
       }
       return v;
     }

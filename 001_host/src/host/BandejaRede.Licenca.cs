@@ -6,6 +6,7 @@ using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Threading;
+using System.Windows.Forms;
 using SellaTro.Licenca;
 
 [assembly: InternalsVisibleTo("SellaTro.Testes")]
@@ -41,13 +42,13 @@ namespace SellaTro.Host {
     private void RegistrarDeFundo(string nivel, string origem, string texto) {
       Comum.RegistrarEvento(nivel, origem, texto);
       var linha = new LinhaEvento { Hora = DateTime.Now, Nivel = nivel, Origem = origem, Texto = texto };
-      NaInterface(() => Adicionar(linha));
+      NaJanela(Painel, () => Adicionar(linha));
     }
 
-    // Volta a thread da interface; sem o painel (fechando), nao ha a quem voltar.
-    private void NaInterface(Action acao) {
+    // Volta a thread da interface pela janela; sem ela (fechada ou fechando), nao ha a quem voltar.
+    private static void NaJanela(Control janela, Action acao) {
       try {
-        if (Painel.IsHandleCreated && !Painel.IsDisposed) Painel.BeginInvoke(acao);
+        if (janela.IsHandleCreated && !janela.IsDisposed) janela.BeginInvoke(acao);
       } catch (InvalidOperationException) {
       }
     }
@@ -100,7 +101,7 @@ namespace SellaTro.Host {
           ResultadoLicenca r = Licenca.RevalidarSeNecessario(agora, anterior);
           if (r.Tipo == TipoResultadoLicenca.Dispensada) return;
           ultimaRevalidacao = agora;
-          NaInterface(AtualizarLicenca);
+          NaJanela(Painel, AtualizarLicenca);
         } catch (Exception erro) {
           RegistrarDeFundo("FALHA", "licenca", "Revalidação falhou: " + erro.GetType().Name + ": " + erro.Message);
         }
