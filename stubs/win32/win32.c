@@ -7,8 +7,9 @@
  *
  * ETW: uma sessão de tempo real cujo ProcessTrace entrega ao callback EVENT_RECORDs de
  * Kernel-Network e DNS-Client montados a partir das linhas do arquivo SELLATRO_ETW_FEED, lido do
- * começo e seguido enquanto cresce, até a sessão parar. Sem a variável a sessão roda e não entrega
- * nada. Formato de uma linha (campos separados por espaços; '#' começa comentário):
+ * começo e seguido enquanto cresce, até a sessão parar; uma sessão nova no mesmo processo segue de
+ * onde a anterior parou. Sem a variável a sessão roda e não entrega nada; com um arquivo que existe
+ * mas não pode ser lido, StartTrace falha como no Windows sem direitos (acesso negado). Formato de uma linha (campos separados por espaços; '#' começa comentário):
  *
  *   tcp|udp send|recv PID BYTES IP_LOCAL PORTA_LOCAL IP_REMOTO PORTA_REMOTA
  *   dns PID NOME IP[,IP...]
@@ -44,6 +45,10 @@ static void (*retorno)(void *);
 
 uint32_t StartTraceW(uint64_t *h, const wchar *nome, void *props) {
   if (sessaoAtiva) return ERRO_JA_EXISTE;
+  const char *caminho = getenv("SELLATRO_ETW_FEED");
+  FILE *f = caminho && *caminho ? fopen(caminho, "r") : NULL;
+  if (f) fclose(f);
+  else if (caminho && *caminho && errno == EACCES) return ERRO_ACESSO_NEGADO;
   sessaoAtiva = 1; parar = 0; *h = 1;
   return 0;
 }
@@ -112,17 +117,25 @@ static void Linha(char *l) {
   }
 }
 
+/* Onde a última sessão parou, e em qual arquivo. */
+static char feedLido[4096];
+static long posicaoFeed;
+
 uint32_t ProcessTrace(uint64_t *handles, uint32_t n, void *inicio, void *fim) {
   const char *caminho = getenv("SELLATRO_ETW_FEED");
   FILE *f = NULL;
   char l[2048];
   while (!parar) {
-    if (!f && caminho && *caminho) f = fopen(caminho, "r");
+    if (!f && caminho && *caminho && (f = fopen(caminho, "r"))) {
+      if (strcmp(feedLido, caminho) != 0) { snprintf(feedLido, sizeof(feedLido), "%s", caminho); posicaoFeed = 0; }
+      fseek(f, posicaoFeed, SEEK_SET);
+    }
     while (f && !parar) {
       long pos = ftell(f);
       if (!fgets(l, sizeof(l), f)) { clearerr(f); break; }
       if (!strchr(l, '\n')) { fseek(f, pos, SEEK_SET); break; }
       Linha(l);
+      posicaoFeed = ftell(f);
     }
     usleep(100000);
   }

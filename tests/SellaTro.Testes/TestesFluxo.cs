@@ -24,6 +24,15 @@ namespace SellaTro.Testes
             return (T)o.GetType().GetField(nome, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
         }
 
+        // Expande a linha da tabela com um clique, como o usuário.
+        private static void Expandir(JanelaFluxo j, string chave)
+        {
+            Application.DoEvents();
+            var r = j.Servicos.RetanguloLinha(chave);
+            typeof(Control).GetMethod("OnMouseClick", BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(j.Servicos, new object[] { new MouseEventArgs(MouseButtons.Left, 1, r.X + 40, r.Y + r.Height / 2, 0) });
+        }
+
         [Fact]
         public void AoVivoMostraOsProcessosDaPlacaEOGraficoAnda()
         {
@@ -63,6 +72,9 @@ namespace SellaTro.Testes
                 Assert.Contains("500 B", j.Total.TextoValor);
                 Assert.Single(j.Servicos.Visao.Linhas);
                 Assert.StartsWith("Histórico de", j.Servicos.Visao.Estado);
+                Expandir(j, j.Servicos.Visao.Linhas.Single().Chave);
+                Assert.Equal(1, j.Gaveta.Ficha.SemNomeDestinos);
+                Assert.Equal(500, j.Gaveta.Ficha.SemNomeBytes, 0);
                 j.Close();
             }
         }
@@ -78,9 +90,7 @@ namespace SellaTro.Testes
                 var j = b.AbrirFluxo(false);
                 Application.DoEvents();
                 string chave = j.Servicos.Visao.Linhas.Single().Chave;
-                var r = j.Servicos.RetanguloLinha(chave);
-                typeof(Control).GetMethod("OnMouseClick", BindingFlags.NonPublic | BindingFlags.Instance)
-                    .Invoke(j.Servicos, new object[] { new MouseEventArgs(MouseButtons.Left, 1, r.X + 40, r.Y + r.Height / 2, 0) });
+                Expandir(j, chave);
                 Assert.True(j.Gaveta.Aberta);
                 Assert.Equal(chave, j.Gaveta.Chave);
                 Assert.True(Apoio.Esperar(() => { Application.DoEvents(); b.Tique(); return j.Gaveta.Ficha != null && j.Gaveta.Ficha.Estado == "pronta"; }, 10000));

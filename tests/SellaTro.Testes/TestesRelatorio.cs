@@ -29,10 +29,10 @@ namespace SellaTro.Testes
         [Fact]
         public void ComHistoricoTrazProgramasETrafegoMascaradoEPdf()
         {
-            Apoio.NovoEstado();
-            using (var b = new BandejaRede())
+            using (var b = Apoio.BandejaCom("lo", "eth0"))
             {
                 b.Painel.Show();
+                b.Painel.IpsVisiveis = true;
                 IntervaloHistorico i;
                 using (var m = TestesMonitor.MonitorComTrafego()) i = m.DrenarIntervalo();
                 i.InicioUtc = DateTime.UtcNow.AddDays(-2);
@@ -44,6 +44,9 @@ namespace SellaTro.Testes
                 Assert.Contains("data:image/png;base64,", html);
                 Assert.Contains("8.8.x.x", html);
                 Assert.DoesNotContain(">8.8.8.8<", html);
+                string ip = BandejaRede.Ipv4(b.PlacaEthernet);
+                Assert.Contains("eth0 · " + SellaTro.Modelo.ModeloServicos.MascararEndereco(ip), html);
+                Assert.DoesNotContain(ip, html);
                 Assert.Equal("%PDF", new string(File.ReadAllText(Directory.GetFiles(pasta, "*.pdf").Single()).Take(4).ToArray()));
             }
         }

@@ -18,6 +18,7 @@ namespace SellaTro.Host {
     private readonly Dictionary<bool, JanelaFluxo> janelasFluxo = new Dictionary<bool, JanelaFluxo>();
     private readonly Dictionary<int, IdentidadeProcesso> identidades = new Dictionary<int, IdentidadeProcesso>();
     private readonly HashSet<int> lendoIdentidade = new HashSet<int>();
+    private readonly Dictionary<bool, Captura> capturasPeriodo = new Dictionary<bool, Captura>();
 
     // Periodos das abas: duracao do balde e quantos baldes.
     private static readonly Dictionary<string, Tuple<TimeSpan, int, string>> Periodos = new Dictionary<string, Tuple<TimeSpan, int, string>> {
@@ -42,8 +43,7 @@ namespace SellaTro.Host {
       }
       j = new JanelaFluxo(wifi);
       janelasFluxo[wifi] = j;
-      var placa = wifi ? PlacaWifi : PlacaEthernet;
-      j.DefinirPlaca(placa == null ? "sem placa" : placa.Name);
+      j.DefinirPlaca(NomePlaca(wifi));
       j.Servicos.ValoresVisiveis = Painel.IpsVisiveis;
       j.Globo.ValoresVisiveis = Painel.IpsVisiveis;
       j.PeriodoMudou += (s, e) => AlimentarFluxo(j, true);
@@ -91,7 +91,8 @@ namespace SellaTro.Host {
         j.Servicos.PeriodoExterno = true;
         DateTime de, ate;
         j.DefinirPeriodo(SerieDoPeriodo(j.ChavePeriodo, j.Wifi, out de, out ate));
-        r = Modelo.Calcular(Historico.Consultar(de, ate), placa, ModeloServicos.PeriodoHistorico, localizar, null);
+        capturasPeriodo[j.Wifi] = Historico.Consultar(de, ate);
+        r = Modelo.Calcular(capturasPeriodo[j.Wifi], placa, ModeloServicos.PeriodoHistorico, localizar, null);
       }
       j.Servicos.Visao = r.Servicos;
       j.Globo.Visao = VisaoDoGlobo(j, r.Globo);
@@ -153,7 +154,9 @@ namespace SellaTro.Host {
     }
 
     private void MostrarDetalhes(JanelaFluxo j, string chave) {
-      Captura c = j.AoVivo ? UltimaCaptura : null;
+      // A gaveta le a mesma captura que a tabela mostra: a ao vivo ou a do periodo gravado.
+      Captura c = UltimaCaptura;
+      if (!j.AoVivo) capturasPeriodo.TryGetValue(j.Wifi, out c);
       UsoProcesso uso = c == null ? null : Modelo.LocalizarUso(c, ChavePlaca(j.Wifi), chave);
       int pid;
       int.TryParse(chave, out pid);
@@ -170,7 +173,8 @@ namespace SellaTro.Host {
         try {
           SalvarImagem(j, bloco, dialogo.FileName);
           Registrar("INFO", "imagem", "Imagem salva em " + dialogo.FileName + ".");
-        } catch (Exception erro) when (erro is IOException || erro is UnauthorizedAccessException || erro is System.Runtime.InteropServices.ExternalException) {
+        } catch (Exception erro) {
+          // No Mono, o libgdiplus falha com um System.Exception simples ("Generic Error").
           Registrar("FALHA", "imagem", "Não consegui salvar a imagem: " + erro.Message);
         }
       }

@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -144,7 +143,7 @@ namespace SellaTro.Host {
       j.LiberarPedido += (s, e) => Falar(j, Licenca.Liberar, false);
       j.CompraPedida += (s, e) => {
         try {
-          Process.Start(new ProcessStartInfo(TransporteHttps.PaginaCompra) { UseShellExecute = true });
+          Abrir(TransporteHttps.PaginaCompra);
         } catch (Exception erro) {
           Registrar("FALHA", "licenca", "Não consegui abrir a página de compra: " + erro.Message);
         }

@@ -83,8 +83,12 @@ namespace SellaTro.Host {
 
     // Mostra o IP inteiro ou mascarado (192.168.x.x), como o olho do painel manda.
     public string Ip(string ip) {
+      return Ip(ip, Painel.IpsVisiveis);
+    }
+
+    public static string Ip(string ip, bool completo) {
       if (string.IsNullOrEmpty(ip)) return "—";
-      return Painel.IpsVisiveis ? ip : ModeloServicos.MascararEndereco(ip);
+      return completo ? ip : ModeloServicos.MascararEndereco(ip);
     }
 
     // Relê as placas; quando os enderecos mudam, o monitor e o amostrador passam a segui-los.
@@ -99,7 +103,13 @@ namespace SellaTro.Host {
         assinaturas.Clear();
         Monitor.DefinirEnderecosLocais(wifi, ethernet);
       }
+      foreach (JanelaFluxo j in janelasFluxo.Values) j.DefinirPlaca(NomePlaca(j.Wifi));
       AtualizarCartoes();
+    }
+
+    public string NomePlaca(bool wifi) {
+      NetworkInterface ni = wifi ? PlacaWifi : PlacaEthernet;
+      return ni == null ? "sem placa" : ni.Name;
     }
 
     public void AtualizarCartoes() {
@@ -187,6 +197,7 @@ namespace SellaTro.Host {
 
     private void Faixa(string estado, string titulo, string subtitulo, string botao) {
       Painel.Faixa.Estado = estado;
+      Painel.Cabecalho.CorPonto = Painel.Faixa.CorEstado;
       Painel.Faixa.Titulo = titulo;
       Painel.Faixa.Subtitulo = subtitulo;
       Painel.Faixa.BotaoAcao.Text = botao;
@@ -216,10 +227,16 @@ namespace SellaTro.Host {
     private void AbrirPasta() {
       try {
         System.IO.Directory.CreateDirectory(Comum.PastaDoEstado());
-        Process.Start(new ProcessStartInfo(Comum.PastaDoEstado()) { UseShellExecute = true });
+        Abrir(Comum.PastaDoEstado());
       } catch (Exception erro) {
         Registrar("FALHA", "bandeja", "Não consegui abrir a pasta " + Comum.PastaDoEstado() + ": " + erro.Message);
       }
+    }
+
+    // Abre uma pasta, um arquivo ou uma pagina: no Windows pelo shell; fora dele, onde o Mono nao abre pelo shell, pelo xdg-open.
+    public static void Abrir(string alvo) {
+      if (Environment.OSVersion.Platform == PlatformID.Win32NT) Process.Start(new ProcessStartInfo(alvo) { UseShellExecute = true });
+      else Process.Start(new ProcessStartInfo("xdg-open", "\"" + alvo.Replace("\"", "\\\"") + "\"") { UseShellExecute = false });
     }
 
     private void Copiar(string texto) {

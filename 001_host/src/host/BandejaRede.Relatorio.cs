@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Threading;
 using System.Windows.Forms;
@@ -34,10 +33,10 @@ namespace SellaTro.Host {
       return j;
     }
 
-    private List<string> LinhasRedes() {
+    private List<string> LinhasRedes(bool completos) {
       var linhas = new List<string> {
-        "Wi-Fi pessoal (Firefox): " + (PlacaWifi == null ? "sem placa" : PlacaWifi.Name + " · " + Ip(Ipv4(PlacaWifi))),
-        "Ethernet da empresa (Chrome e Windows): " + (PlacaEthernet == null ? "sem placa" : PlacaEthernet.Name + " · " + Ip(Ipv4(PlacaEthernet))),
+        "Wi-Fi pessoal (Firefox): " + (PlacaWifi == null ? "sem placa" : PlacaWifi.Name + " · " + Ip(Ipv4(PlacaWifi), completos)),
+        "Ethernet da empresa (Chrome e Windows): " + (PlacaEthernet == null ? "sem placa" : PlacaEthernet.Name + " · " + Ip(Ipv4(PlacaEthernet), completos)),
       };
       foreach (string rotulo in RedesPermitidas().Values) linhas.Add("Rede Wi-Fi permitida: " + rotulo);
       if (RedesPermitidas().Count == 0) linhas.Add("Nenhuma rede Wi-Fi na lista de permitidas.");
@@ -48,8 +47,8 @@ namespace SellaTro.Host {
       int minha = ++geracao;
       var gerador = new GeradorRelatorio {
         Periodo = e.Periodo, IpsCompletos = e.IpsCompletos, Pasta = e.Pasta, Historico = Historico, Modelo = Modelo, Base = Base,
-        ArquivoEventos = Path.Combine(Comum.PastaDoEstado(), ArquivoEventos), Redes = LinhasRedes(),
-        NomeWifi = PlacaWifi == null ? "sem placa" : PlacaWifi.Name, NomeEthernet = PlacaEthernet == null ? "sem placa" : PlacaEthernet.Name
+        ArquivoEventos = Path.Combine(Comum.PastaDoEstado(), ArquivoEventos), Redes = LinhasRedes(e.IpsCompletos),
+        NomeWifi = NomePlaca(true), NomeEthernet = NomePlaca(false)
       };
       Action<Action> naJanela = a => { if (minha == geracao && !j.IsDisposed && j.IsHandleCreated) j.BeginInvoke(new Action(() => { if (minha == geracao) a(); })); };
       ThreadPool.QueueUserWorkItem(_ => {
@@ -72,11 +71,11 @@ namespace SellaTro.Host {
     }
 
     private void AbrirArquivo(string caminho, bool selecionar) {
+      string alvo = selecionar ? Path.GetDirectoryName(caminho) : caminho;
       try {
-        string alvo = selecionar ? Path.GetDirectoryName(caminho) : caminho;
-        Process.Start(new ProcessStartInfo(alvo) { UseShellExecute = true });
+        Abrir(alvo);
       } catch (Exception erro) {
-        Registrar("FALHA", "relatorio", "Não consegui abrir " + caminho + ": " + erro.Message);
+        Registrar("FALHA", "relatorio", "Não consegui abrir " + alvo + ": " + erro.Message);
       }
     }
   }

@@ -54,7 +54,8 @@ namespace SellaTro.Host {
       return 0;
     }
 
-    // A bandeja que roda para este usuario, ou null.
+    // A bandeja que roda para este usuario, ou null. Um bandeja.pid que sobrou (queda, falta de luz) pode ter um PID
+    // reaproveitado: so conta o processo que ja rodava quando o arquivo foi gravado.
     private static Process OutraBandeja(string pasta) {
       int id;
       string caminho = Path.Combine(pasta, ArquivoPid);
@@ -62,7 +63,7 @@ namespace SellaTro.Host {
       if (id == Process.GetCurrentProcess().Id) return null;
       try {
         Process p = Process.GetProcessById(id);
-        return p.HasExited ? null : p;
+        return p.HasExited || p.StartTime > File.GetLastWriteTime(caminho) ? null : p;
       } catch (ArgumentException) {
         return null;
       }
@@ -104,8 +105,8 @@ namespace SellaTro.Host {
       Painel.PreferenciaMudou += (s, e) => SalvarPreferencias();
       Painel.IpsVisiveisMudou += (s, e) => SalvarPreferencias();
 
-      CarregarPreferencias();
       CarregarEventos();
+      CarregarPreferencias();
       PrepararPainel();
       PrepararSonda();
       PrepararLicenca();
@@ -242,6 +243,7 @@ namespace SellaTro.Host {
         Painel.Agrupar.Marcada = Pref("agrupar", Painel.Agrupar.Marcada);
         Painel.Fixado = Pref("fixado", Painel.Fixado);
         Painel.Ancorado = Pref("ancorado", Painel.Ancorado);
+        if (!Painel.Ancorado) Painel.Location = new Point(Pref("esquerda", Painel.Left), Pref("topo", Painel.Top));
         Painel.AlturaExpandida = Pref("alturaExpandida", Painel.AlturaExpandida);
         Painel.Recolhido = Pref("recolhido", Painel.Recolhido);
         Painel.IpsVisiveis = Pref("ipsVisiveis", Painel.IpsVisiveis);
@@ -273,6 +275,10 @@ namespace SellaTro.Host {
       prefs["agrupar"] = Painel.Agrupar.Marcada;
       prefs["fixado"] = Painel.Fixado;
       prefs["ancorado"] = Painel.Ancorado;
+      if (!Painel.Ancorado) {
+        prefs["esquerda"] = Painel.Left;
+        prefs["topo"] = Painel.Top;
+      }
       prefs["alturaExpandida"] = Painel.AlturaExpandida;
       prefs["recolhido"] = Painel.Recolhido;
       prefs["ipsVisiveis"] = Painel.IpsVisiveis;

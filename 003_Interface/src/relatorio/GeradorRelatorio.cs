@@ -37,6 +37,7 @@ namespace SellaTro
         public string ArquivoEventos = "";
         public string NomeWifi = "", NomeEthernet = "";
         public List<string> Redes = new List<string>();
+        private string textoPeriodo = "";
 
         public string CaminhoHtml { get; private set; }
         public string CaminhoPdf { get; private set; }
@@ -71,6 +72,7 @@ namespace SellaTro
         public void Gerar(Action<int, string> progresso, Func<bool> cancelado)
         {
             DateTime agora = DateTime.UtcNow, de = Inicio(Periodo, agora, Historico);
+            textoPeriodo = de.ToLocalTime().ToString("dd/MM/yyyy HH:mm", PtBr) + " a " + agora.ToLocalTime().ToString("dd/MM/yyyy HH:mm", PtBr);
             Action<int, string> passo = (p, t) =>
             {
                 if (cancelado()) throw new OperationCanceledException();
@@ -82,8 +84,7 @@ namespace SellaTro
                 .Append("table{border-collapse:collapse;width:100%;font-size:12px}td,th{padding:4px 6px;border-bottom:1px solid #242a31;text-align:left}th{color:#a3abb5}")
                 .Append(".n{text-align:right;font-family:Consolas,monospace}.m{color:#a3abb5}.falha{color:#f87171}img{max-width:100%}@media print{body{margin:12px}}</style></head><body>")
                 .Append("<h1>Sellatro · Relatório de rede</h1><p class=\"m\">")
-                .Append(H(de.ToLocalTime().ToString("dd/MM/yyyy HH:mm", PtBr) + " a " + agora.ToLocalTime().ToString("dd/MM/yyyy HH:mm", PtBr)
-                    + " · gerado em " + DateTime.Now.ToString("dd/MM/yyyy HH:mm", PtBr) + " · " + (IpsCompletos ? "endereços completos" : "endereços mascarados")))
+                .Append(H(textoPeriodo + " · gerado em " + DateTime.Now.ToString("dd/MM/yyyy HH:mm", PtBr) + " · " + (IpsCompletos ? "endereços completos" : "endereços mascarados")))
                 .Append("</p>");
 
             passo(5, "Lendo o histórico…");
@@ -140,7 +141,7 @@ namespace SellaTro
         // Gráfico do período pelo próprio GraficoFluxo, em PNG embutido.
         private void Grafico(StringBuilder html, string titulo, SerieHistorico s, double[] rx, double[] tx, Color cor)
         {
-            var serie = new SeriePeriodo { InicioLocal = s.InicioUtc.ToLocalTime(), SegundosPorBalde = Math.Max(1, s.SegundosPorBalde), Rotulo = titulo,
+            var serie = new SeriePeriodo { InicioLocal = s.InicioUtc.ToLocalTime(), SegundosPorBalde = Math.Max(1, s.SegundosPorBalde), Rotulo = textoPeriodo,
                 Rx = rx.Select(v => (float)(v / Math.Max(1, s.SegundosPorBalde))).ToArray(), Tx = tx.Select(v => (float)(v / Math.Max(1, s.SegundosPorBalde))).ToArray() };
             using (var g = new GraficoFluxo { Cor = cor, Size = new Size(Tema.D(900), Tema.D(ImagemBloco.AlturaMinimaGraficoLogica)) })
             {

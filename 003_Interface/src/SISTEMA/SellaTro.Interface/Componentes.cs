@@ -386,7 +386,7 @@ namespace SellaTro {
 		public string Titulo { get { return titulo; } set { titulo = value ?? ""; Invalidate(); } }
 		public string Subtitulo { get { return subtitulo; } set { subtitulo = value ?? ""; Invalidate(); } }
 
-		private Color CorEstado { get { return estado == "inativo" ? Tema.TextoSecundario : Tema.Cor(estado); } }
+		public Color CorEstado { get { return estado == "inativo" ? Tema.TextoSecundario : Tema.Cor(estado); } }
 
 		protected override void OnLayout(LayoutEventArgs levent) {
 			base.OnLayout(levent);

@@ -35,6 +35,9 @@ namespace SellaTro
         public void DefinirPlacas(string novoAliasWifi, string novoAliasEthernet)
         {
             if (novoAliasWifi == aliasWifi && novoAliasEthernet == aliasEthernet) return;
+            // A série da placa trocada não mostra o último minuto da anterior.
+            if (novoAliasWifi != aliasWifi) { Array.Clear(wifiRx, 0, Amostras); Array.Clear(wifiTx, 0, Amostras); }
+            if (novoAliasEthernet != aliasEthernet) { Array.Clear(ethRx, 0, Amostras); Array.Clear(ethTx, 0, Amostras); }
             aliasWifi = novoAliasWifi;
             aliasEthernet = novoAliasEthernet;
             ultWifiRx = ultWifiTx = ultEthRx = ultEthTx = -1;
