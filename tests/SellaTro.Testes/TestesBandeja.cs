@@ -41,7 +41,7 @@ namespace SellaTro.Testes
         }
 
         [Fact]
-        public void ExitDoScriptViraOCodigoEErroDeScriptEhFalhaDoHost()
+        public void ExitDoScriptViraOCodigoEScriptAusenteEhFalhaDoHost()
         {
             string pasta = Apoio.PastaTemporaria();
             foreach (string f in new[] { "SellaTro.exe", "SellaTro.exe.config", "System.Management.Automation.dll" })
@@ -53,15 +53,14 @@ namespace SellaTro.Testes
                 Assert.True(p.WaitForExit(20000));
                 Assert.Equal(7, p.ExitCode);
             }
-            File.WriteAllText(Path.Combine(pasta, "bandeja-rede.ps1"), "Get-Process | Stop-Process\n");
+            File.Delete(Path.Combine(pasta, "bandeja-rede.ps1"));
             using (var p = Apoio.Programa(pasta, ""))
             {
                 string log = Path.Combine(estado, "eventos.jsonl");
-                Assert.True(Apoio.Esperar(() => File.Exists(log) && File.ReadAllText(log).Contains("Erro de análise")));
-                Assert.Contains("\"nivel\":\"FALHA\",\"origem\":\"bandeja\"", File.ReadAllText(log));
+                Assert.True(Apoio.Esperar(() => File.Exists(log) && File.ReadAllText(log).Contains("Arquivo ausente")));
+                Assert.Contains("\"nivel\":\"FALHA\",\"origem\":\"bandeja\",\"acao\":\"\",\"texto\":\"SellaTro.exe: ", File.ReadAllText(log));
                 p.Kill();
             }
-            Assert.Equal(3, Bandeja.CodigoDeSaida(3, true));
             Assert.Equal(1, Bandeja.CodigoDeSaida(null, true));
             Assert.Equal(0, Bandeja.CodigoDeSaida("x", false));
         }

@@ -1,8 +1,6 @@
 using System;
 using System.IO;
-using System.IO.Compression;
 using System.Text;
-using System.Threading;
 using SellaTro.Geo;
 using SellaTro.Host;
 using SellaTro.Rede;
@@ -33,33 +31,6 @@ namespace SellaTro.Testes
             string lixo = Path.Combine(pasta, "lixo.mmdb");
             File.WriteAllBytes(lixo, Encoding.ASCII.GetBytes(new string('x', 4000)));
             Assert.Throws<InvalidDataException>(() => BaseGeo.Abrir(lixo));
-        }
-
-        private static string Baixar(Func<string, (int, byte[], string)> responder, string pasta)
-        {
-            using (var srv = new Apoio.ServidorHttp((caminho, corpo) => responder(caminho)))
-            using (var d = new DownloadBaseGeo(pasta))
-            {
-                d.DefinirOrigemParaTeste(srv.Base + "/free/dbip-city-lite-{0}.mmdb.gz", 0, 0);
-                d.Iniciar(new DateTime(2026, 12, 10, 0, 0, 0, DateTimeKind.Utc));
-                for (int i = 0; i < 200 && (d.Estado == DownloadBaseGeo.EstadoBaixando || d.Estado == DownloadBaseGeo.EstadoValidando); i++) Thread.Sleep(50);
-                return d.Estado + "|" + d.Erro;
-            }
-        }
-
-        [Fact]
-        public void DownloadInstalaBaseDoMesAnteriorEFalhaSemNenhuma()
-        {
-            var gz = new MemoryStream();
-            using (var z = new GZipStream(gz, CompressionMode.Compress, true)) { byte[] b = Apoio.BaseDeTeste(); z.Write(b, 0, b.Length); }
-            string pasta = Apoio.PastaTemporaria();
-            string estado = Baixar(c => c.Contains("2026-11") ? (200, gz.ToArray(), null) : (404, new byte[0], null), pasta);
-            Assert.Equal(DownloadBaseGeo.EstadoConcluido + "|", estado);
-            using (var b = BaseGeo.Abrir(Path.Combine(pasta, BaseGeo.NomeArquivo))) Assert.Equal("US", b.Localizar("8.8.8.8").Pais);
-
-            string vazia = Apoio.PastaTemporaria();
-            Assert.StartsWith(DownloadBaseGeo.EstadoFalhou + "|Base do mês", Baixar(c => (404, new byte[0], null), vazia));
-            Assert.False(File.Exists(Path.Combine(vazia, BaseGeo.NomeArquivo)));
         }
 
         [Fact]

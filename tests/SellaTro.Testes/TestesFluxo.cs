@@ -103,28 +103,6 @@ namespace SellaTro.Testes
         }
 
         [Fact]
-        public void GloboAgrupaDestinosLocalizadosEContaOsOutros()
-        {
-            using (var b = Apoio.BandejaCom("lo", "eth0", Apoio.BaseDeTeste()))
-            {
-                b.LigarMonitor();
-                Trafego(b, 4242, "8.8.8.8", 5000);
-                Trafego(b, 4242, "8.8.8.4", 1000);
-                Trafego(b, 4343, "9.9.9.9", 700);
-                b.Tique();
-                var j = b.AbrirFluxo(false);
-                var v = j.Globo.Visao;
-                Assert.True(v.Disponivel);
-                Assert.Equal("US", v.Pontos.Single().Pais);
-                Assert.Equal("4242", v.Processos.Single().Chave);
-                Assert.Equal(1, v.NaoLocalizados);
-                Assert.Contains("DB-IP", v.Rodape);
-                Assert.Equal(OrigemEnderecoGlobo.CartaoEscolher, v.CartaoOrigem);
-                j.Close();
-            }
-        }
-
-        [Fact]
         public void BaseBaixadaPeloBotaoEntraSemReiniciarEFalhaDizPorque()
         {
             var gz = new MemoryStream();
@@ -139,7 +117,8 @@ namespace SellaTro.Testes
                     Assert.Null(b.Base);
                     Assert.Contains("não foi baixada", File.ReadAllText(Path.Combine(Comum.PastaDoEstado(), "eventos.jsonl")));
                 }
-                using (var srv = new Apoio.ServidorHttp((c, corpo) => (200, gz.ToArray(), null)))
+                // A base do mês ainda não saiu: vale a do mês anterior.
+                using (var srv = new Apoio.ServidorHttp((c, corpo) => c.Contains(DateTime.UtcNow.ToString("yyyy-MM")) ? (404, new byte[0], null) : (200, gz.ToArray(), null)))
                 {
                     Environment.SetEnvironmentVariable(BandejaRede.VariavelBaseGeo, srv.Base);
                     var j = b.AbrirFluxo(false);
@@ -149,6 +128,7 @@ namespace SellaTro.Testes
                     Assert.Equal("US", b.Base.Localizar("8.8.8.8").Pais);
                     b.Tique();
                     Assert.True(j.Globo.Visao.Disponivel);
+                    Assert.Contains("DB-IP", j.Globo.Visao.Rodape);
                     j.Close();
                 }
             }

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Drawing;
 using System.Windows.Forms;
 using Xunit;
@@ -24,45 +23,28 @@ namespace SellaTro.Testes
                 lista.Adicionar(Linha(2, "FALHA", "sem rede"));
                 lista.Adicionar(Linha(3, "FALHA", "sem rede"));
                 lista.Adicionar(Linha(4, "INFO", "voltou"));
+                lista.Adicionar(Linha(5, "FALHA", "sem rede"));
                 lista.Reconstruir();
-                Assert.Equal(3, lista.TotalVisivel);
+                // Só as repetições seguidas se agrupam.
+                Assert.Equal(4, lista.TotalVisivel);
                 Assert.Equal(1, lista.RepeticoesAgrupadas);
-                Assert.Equal(2, lista.TotalFalhas);
+                Assert.Equal(3, lista.TotalFalhas);
 
                 painel.Agrupar.Marcada = false;
-                Assert.Equal(4, lista.TotalVisivel);
+                Assert.Equal(5, lista.TotalVisivel);
                 painel.Abas.Definir(0, "Todos", Tema.TextoSecundario);
                 painel.Abas.Definir(1, "Falhas", Tema.Vermelho);
                 lista.Filtro = FiltroEventos.Falhas;
-                Assert.Equal(2, lista.TotalVisivel);
+                Assert.Equal(3, lista.TotalVisivel);
+                painel.Agrupar.Marcada = true;
+                Assert.Equal(1, lista.TotalVisivel);
 
                 lista.SelecionarTudo();
                 lista.Copiar(false);
                 string copiado = Clipboard.GetText();
-                Assert.Contains("FALHA\tbandeja\tsem rede", copiado);
+                Assert.Contains("09:05:00\tFALHA\tbandeja\tsem rede (×3)", copiado);
                 Assert.DoesNotContain("iniciou", copiado);
             }
-        }
-
-        [Fact]
-        public void FiltroAgrupaSoRepeticoesSeguidasEGuardaPrimeiraEUltima()
-        {
-            var a = Linha(1, "FALHA", "x");
-            var b = Linha(2, "FALHA", "x");
-            var c = Linha(3, "INFO", "y");
-            var d = Linha(4, "FALHA", "x");
-            var todas = new List<LinhaEvento> { a, b, c, d };
-            var grupos = FiltroEventos.Aplicar(todas, FiltroEventos.Todos, true);
-            Assert.Equal(3, grupos.Count);
-            Assert.Same(a, grupos[0].Primeira);
-            Assert.Same(b, grupos[0].Ultima);
-            Assert.Equal(2, grupos[0].Contagem);
-            var falhas = FiltroEventos.Aplicar(todas, FiltroEventos.Falhas, true);
-            Assert.Single(falhas);
-            Assert.Equal(3, falhas[0].Contagem);
-            Assert.Equal(3, FiltroEventos.ContarFalhas(todas));
-            Assert.Contains("(×3)", FiltroEventos.TextoParaCopiar(falhas));
-            Assert.Equal("", FiltroEventos.TextoParaCopiar(new List<GrupoEvento>()));
         }
 
         [Fact]

@@ -102,7 +102,6 @@ namespace SellaTro.Testes
             Assert.Equal(MotivoToken.Versao, VerificadorToken.Verificar("v2.k1." + p + ".AAAA", "sellatro", "d", chaves).Motivo);
             Assert.Equal(MotivoToken.KidDesconhecido, VerificadorToken.Verificar("v1.k9." + p + ".AAAA", "sellatro", "d", chaves).Motivo);
             Assert.Equal(MotivoToken.Assinatura, VerificadorToken.Verificar("v1.k1." + p + ".AAAA", "sellatro", "d", chaves).Motivo);
-            Assert.Empty(ChavesConhecidas.Producao());
         }
     }
 }

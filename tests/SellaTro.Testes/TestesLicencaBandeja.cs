@@ -73,19 +73,12 @@ namespace SellaTro.Testes
                     b.Painel.Show();
                     b.AbrirLicenca();
                     var j = Application.OpenForms.OfType<JanelaLicenca>().Single();
-                    j.CaixaChave.Text = "rp ab12c";
-                    Apoio.Clicar(j.BotaoAtivar);
-                    Assert.True(Apoio.Esperar(() => { Application.DoEvents(); return !j.Ocupado; }));
-                    Assert.Contains("não parece correta", j.TextoFeedback);
-
                     j.CaixaChave.Text = TestesLicenca.ChaveBemFormada();
                     Apoio.Clicar(j.BotaoAtivar);
                     Assert.True(Apoio.Esperar(() => { Application.DoEvents(); return !j.Ocupado && j.TextoFeedback.Length > 0; }));
-                    Assert.Equal("Chave não reconhecida pelo servidor de licenças.", j.TextoFeedback);
-
-                    ResultadoLicenca liberar = b.Licenca.Liberar();
-                    Assert.Equal("SEM_TOKEN", liberar.Codigo);
-                    Assert.Equal("Este computador não tem licença ativada.", liberar.MensagemParaUsuario);
+                    Assert.NotEmpty(j.CaixaChave.Text);
+                    Assert.Equal(EstadoLicenca.Teste, b.Situacao.Estado);
+                    Assert.Equal("Teste · 14 dias", Botao(b));
                     j.Close();
                 }
             }

@@ -69,7 +69,7 @@ namespace SellaTro.Testes
             }
         }
         [Fact]
-        public void FaixaDesligaERelisgaOMonitor()
+        public void FaixaDesligaEReligaOMonitor()
         {
             using (var b = Apoio.BandejaCom("lo", "eth0"))
             {

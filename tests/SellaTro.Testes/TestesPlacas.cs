@@ -22,11 +22,11 @@ namespace SellaTro.Testes
         [Fact]
         public void EscolhaSalvaRepontaAmostradorEMonitorESobreviveAoReinicio()
         {
-            Apoio.NovoEstado();
-            var ethernet = BandejaRede.Candidatas(false);
-            var outra = ethernet.FirstOrDefault(n => n.Name != "eth0") ?? ethernet.First();
-            using (var b = new BandejaRede())
+            // A Ethernet salva não existe mais: sem o Salvar, a escolha não volta no reinício.
+            var outra = BandejaRede.Candidatas(false).First();
+            using (var b = Apoio.BandejaCom("lo", "nao-existe"))
             {
+                Assert.Null(b.PlacaEthernet);
                 b.AbrirPlacas();
                 var j = Application.OpenForms.OfType<JanelaPlacas>().Single();
                 Todos(j).OfType<RadioButton>().Single(r => r.Text.StartsWith(outra.Name + " ")).Checked = true;

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -45,6 +46,27 @@ namespace SellaTro.Testes
                 Assert.Equal(0, b.Painel.Cabecalho.BotaoSonda.Pendentes);
                 janela.Close();
                 firefox.Kill();
+            }
+        }
+
+        [Fact]
+        public void WifiNumaRedeNaoPermitidaEhCriticoAteSerPermitidaEOutrosProgramasNoWifiSaoAviso()
+        {
+            using (var b = Apoio.BandejaCom("eth0", "lo"))
+            {
+                b.DefinirPref("redesPermitidas", new Dictionary<string, string> { { "outra-rede", "Rede do gateway 10.0.x.x" } });
+                b.LigarMonitor();
+                b.Monitor.Registrar(10, TestesMonitor.CargaTcp(Process.GetCurrentProcess().Id, 5000, BandejaRede.Ipv4(b.PlacaWifi), "8.8.8.8", 50000, 443));
+                Assert.True(Apoio.Esperar(() => { b.Tique(); return b.UltimaCaptura.Wifi.Any(u => u.Info != null && u.Info.Nome.Length > 0); }, 5000));
+                b.Sondar(false);
+                Assert.Equal(AlertaSonda.Critico, b.Sonda.Lista().Single(a => a.Chave == "rede-wifi").Nivel);
+                Assert.Equal(AlertaSonda.Aviso, b.Sonda.Lista().Single(a => a.Chave == "outros-wifi").Nivel);
+                Assert.Equal("falha", b.Painel.Faixa.Estado);
+
+                Assert.True(b.PermitirRedeAtual());
+                b.Sondar(false);
+                Assert.Contains(b.Sonda.Lista(), a => a.Chave == "rede-wifi" && a.Nivel == AlertaSonda.Info);
+                Assert.Equal("aviso", b.Painel.Faixa.Estado);
             }
         }
 

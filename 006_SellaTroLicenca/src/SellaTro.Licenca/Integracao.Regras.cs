@@ -40,7 +40,7 @@ namespace SellaTro.Licenca
                 {
                     return Falha(MotivoToken.KidDesconhecido);
                 }
-                using (var rsa = new RSACryptoServiceProvider())
+                using (RSACryptoServiceProvider rsa = new RSACryptoServiceProvider())
                 {
                     rsa.ImportCspBlob(chave);
                     byte[] assinado = Encoding.ASCII.GetBytes(partes[0] + "." + partes[1] + "." + partes[2]);
@@ -49,7 +49,7 @@ namespace SellaTro.Licenca
                         return Falha(MotivoToken.Assinatura);
                     }
                 }
-                var d = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(Encoding.UTF8.GetString(payload));
+                Dictionary<string, object> d = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(Encoding.UTF8.GetString(payload));
                 if (Texto(d, "prod") != produto)
                 {
                     return Falha(MotivoToken.Produto);
@@ -59,10 +59,15 @@ namespace SellaTro.Licenca
                     return Falha(MotivoToken.Pc);
                 }
                 DateTime cobertura;
-                var t = new TokenAtivacao
+                TokenAtivacao t = new TokenAtivacao
                 {
-                    Produto = produto, Dev = dev, Sufixo = Texto(d, "sufixo"), Plano = Texto(d, "plano"),
-                    Emitido = Numero(d, "emitido"), RevalidarApos = Numero(d, "revalidar_apos"), Expira = Numero(d, "expira")
+                    Produto = produto,
+                    Dev = dev,
+                    Sufixo = Texto(d, "sufixo"),
+                    Plano = Texto(d, "plano"),
+                    Emitido = Numero(d, "emitido"),
+                    RevalidarApos = Numero(d, "revalidar_apos"),
+                    Expira = Numero(d, "expira")
                 };
                 if (string.IsNullOrEmpty(t.Sufixo) || t.Plano == null || t.Emitido <= 0 || t.RevalidarApos <= 0 || t.Expira <= 0
                     || !DateTime.TryParseExact(Texto(d, "cobertura"), "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out cobertura))
@@ -70,23 +75,38 @@ namespace SellaTro.Licenca
                     return Falha(MotivoToken.Payload);
                 }
                 t.CoberturaAte = cobertura;
-                return new ResultadoToken { Valido = true, Motivo = MotivoToken.Nenhum, Token = t };
+                return new ResultadoToken
+                {
+                    Valido = true,
+                    Motivo = MotivoToken.Nenhum,
+                    Token = t
+                };
             }
             catch (Exception ex)
             {
-                if (ex is OutOfMemoryException) throw;
+                if (ex is OutOfMemoryException)
+                {
+                    throw;
+                }
                 return Falha(ex is CryptographicException ? MotivoToken.Assinatura : MotivoToken.Payload);
             }
         }
 
         private static ResultadoToken Falha(MotivoToken motivo)
         {
-            return new ResultadoToken { Valido = false, Motivo = motivo };
+            return new ResultadoToken
+            {
+                Valido = false,
+                Motivo = motivo
+            };
         }
 
         private static byte[] Base64Url(string s)
         {
-            if (string.IsNullOrEmpty(s)) return null;
+            if (string.IsNullOrEmpty(s))
+            {
+                return null;
+            }
             string b = s.Replace('-', '+').Replace('_', '/');
             b += new string('=', (4 - b.Length % 4) % 4);
             try
@@ -108,7 +128,10 @@ namespace SellaTro.Licenca
         private static long Numero(Dictionary<string, object> d, string chave)
         {
             object v;
-            if (d == null || !d.TryGetValue(chave, out v) || !(v is int || v is long || v is decimal)) return 0;
+            if (d == null || !d.TryGetValue(chave, out v) || !(v is int || v is long || v is decimal))
+            {
+                return 0;
+            }
             return Convert.ToInt64(v, CultureInfo.InvariantCulture);
         }
     }
@@ -131,17 +154,29 @@ namespace SellaTro.Licenca
         public static AvaliacaoLicenca Avaliar(TokenAtivacao token, long agora, long maiorDataVista,
             long primeiraExecucao, DateTime dataCompilacao, bool revogada, bool semLicenca)
         {
-            var a = new AvaliacaoLicenca { AgoraEfetivo = Math.Max(agora, maiorDataVista) };
+            AvaliacaoLicenca a = new AvaliacaoLicenca { AgoraEfetivo = Math.Max(agora, maiorDataVista) };
             if (revogada)
             {
                 a.Estado = EstadoLicenca.Revogada;
             }
             else if (token != null)
             {
-                if (dataCompilacao.Date > token.CoberturaAte.Date) a.Estado = EstadoLicenca.ForaDaCobertura;
-                else if (a.AgoraEfetivo < token.RevalidarApos) a.Estado = EstadoLicenca.Ativa;
-                else if (a.AgoraEfetivo < token.Expira) a.Estado = EstadoLicenca.Revalidar;
-                else a.Estado = EstadoLicenca.RevalidacaoVencida;
+                if (dataCompilacao.Date > token.CoberturaAte.Date)
+                {
+                    a.Estado = EstadoLicenca.ForaDaCobertura;
+                }
+                else if (a.AgoraEfetivo < token.RevalidarApos)
+                {
+                    a.Estado = EstadoLicenca.Ativa;
+                }
+                else if (a.AgoraEfetivo < token.Expira)
+                {
+                    a.Estado = EstadoLicenca.Revalidar;
+                }
+                else
+                {
+                    a.Estado = EstadoLicenca.RevalidacaoVencida;
+                }
             }
             else if (semLicenca)
             {
@@ -151,7 +186,10 @@ namespace SellaTro.Licenca
             {
                 long fim = primeiraExecucao + DiasDeTeste * SegundosPorDia;
                 a.Estado = a.AgoraEfetivo < fim ? EstadoLicenca.Teste : EstadoLicenca.TesteVencido;
-                if (a.Estado == EstadoLicenca.Teste) a.DiasRestantes = (int)((fim - a.AgoraEfetivo + SegundosPorDia - 1) / SegundosPorDia);
+                if (a.Estado == EstadoLicenca.Teste)
+                {
+                    a.DiasRestantes = (int)((fim - a.AgoraEfetivo + SegundosPorDia - 1) / SegundosPorDia);
+                }
             }
             a.BloqueiaFuncaoPaga = a.Estado != EstadoLicenca.Teste && a.Estado != EstadoLicenca.Ativa && a.Estado != EstadoLicenca.Revalidar;
             return a;
@@ -169,28 +207,49 @@ namespace SellaTro.Licenca
 
         public static string Normalizar(string digitada)
         {
-            if (digitada == null) return null;
-            var sb = new StringBuilder();
+            if (digitada == null)
+            {
+                return null;
+            }
+            StringBuilder sb = new StringBuilder();
             foreach (char c in digitada.ToUpperInvariant())
             {
-                if (c == '-' || char.IsWhiteSpace(c)) continue;
-                if (Alfabeto.IndexOf(c) < 0) return null;
+                if (c == '-' || char.IsWhiteSpace(c))
+                {
+                    continue;
+                }
+                if (Alfabeto.IndexOf(c) < 0)
+                {
+                    return null;
+                }
                 sb.Append(c);
             }
             string s = sb.ToString();
-            if (s.Length != Prefixo.Length + TamanhoCorpo || !s.StartsWith(Prefixo, StringComparison.Ordinal)) return null;
-            var forma = new StringBuilder(Prefixo);
-            for (int i = 0; i < TamanhoCorpo; i += TamanhoGrupo) forma.Append('-').Append(s, Prefixo.Length + i, TamanhoGrupo);
+            if (s.Length != Prefixo.Length + TamanhoCorpo || !s.StartsWith(Prefixo, StringComparison.Ordinal))
+            {
+                return null;
+            }
+            StringBuilder forma = new StringBuilder(Prefixo);
+            for (int i = 0; i < TamanhoCorpo; i += TamanhoGrupo)
+            {
+                forma.Append('-').Append(s, Prefixo.Length + i, TamanhoGrupo);
+            }
             return forma.ToString();
         }
 
         public static bool VerificadorValido(string chave)
         {
             string n = Normalizar(chave);
-            if (n == null) return false;
+            if (n == null)
+            {
+                return false;
+            }
             string corpo = n.Substring(Prefixo.Length).Replace("-", "");
             int soma = 0;
-            for (int i = 0; i < TamanhoCorpo - 1; i++) soma += (i + 1) * Alfabeto.IndexOf(corpo[i]);
+            for (int i = 0; i < TamanhoCorpo - 1; i++)
+            {
+                soma += (i + 1) * Alfabeto.IndexOf(corpo[i]);
+            }
             return corpo[TamanhoCorpo - 1] == Alfabeto[soma % Alfabeto.Length];
         }
 
@@ -217,12 +276,18 @@ namespace SellaTro.Licenca
 
         public static string CalcularDev(string produto, string machineGuid)
         {
-            if (string.IsNullOrEmpty(machineGuid)) return null;
+            if (string.IsNullOrEmpty(machineGuid))
+            {
+                return null;
+            }
             using (SHA256 sha = SHA256.Create())
             {
                 byte[] h = sha.ComputeHash(Encoding.UTF8.GetBytes(Sal + produto + "|" + machineGuid.Trim().ToLowerInvariant()));
-                var sb = new StringBuilder(32);
-                for (int i = 0; i < 16; i++) sb.Append(h[i].ToString("x2", CultureInfo.InvariantCulture));
+                StringBuilder sb = new StringBuilder(32);
+                for (int i = 0; i < 16; i++)
+                {
+                    sb.Append(h[i].ToString("x2", CultureInfo.InvariantCulture));
+                }
                 return sb.ToString();
             }
         }
@@ -244,19 +309,39 @@ namespace SellaTro.Licenca
             try
             {
                 ConferirPasta();
-                if (!File.Exists(_caminho)) return new LeituraLicenca();
+                if (!File.Exists(_caminho))
+                {
+                    return new LeituraLicenca();
+                }
                 byte[] claro = ProtectedData.Unprotect(File.ReadAllBytes(_caminho), Entropia, DataProtectionScope.CurrentUser);
                 DadosLicenca d = new JavaScriptSerializer().Deserialize<DadosLicenca>(Encoding.UTF8.GetString(claro));
-                return new LeituraLicenca { Existe = true, Dados = d ?? new DadosLicenca(), Corrompido = d == null };
+                return new LeituraLicenca
+                {
+                    Existe = true,
+                    Dados = d ?? new DadosLicenca(),
+                    Corrompido = d == null
+                };
             }
             catch (ArmazemInseguroException ex)
             {
-                return new LeituraLicenca { Existe = File.Exists(_caminho), Corrompido = true, Motivo = ex.Motivo };
+                return new LeituraLicenca
+                {
+                    Existe = File.Exists(_caminho),
+                    Corrompido = true,
+                    Motivo = ex.Motivo
+                };
             }
             catch (Exception ex)
             {
-                if (ex is OutOfMemoryException) throw;
-                return new LeituraLicenca { Existe = true, Corrompido = true };
+                if (ex is OutOfMemoryException)
+                {
+                    throw;
+                }
+                return new LeituraLicenca
+                {
+                    Existe = true,
+                    Corrompido = true
+                };
             }
         }
 
@@ -269,13 +354,20 @@ namespace SellaTro.Licenca
                 Entropia, DataProtectionScope.CurrentUser);
             string tmp = _caminho + ".tmp";
             File.WriteAllBytes(tmp, protegido);
-            if (File.Exists(_caminho)) File.Replace(tmp, _caminho, null); else File.Move(tmp, _caminho);
+            if (File.Exists(_caminho))
+            {
+                File.Replace(tmp, _caminho, null);
+            }
+            else
+            {
+                File.Move(tmp, _caminho);
+            }
         }
 
         // Uma pasta que é link poderia levar o arquivo para onde outro usuário escreve.
         private void ConferirPasta()
         {
-            var pasta = new DirectoryInfo(Path.GetDirectoryName(Path.GetFullPath(_caminho)));
+            DirectoryInfo pasta = new DirectoryInfo(Path.GetDirectoryName(Path.GetFullPath(_caminho)));
             if (pasta.Exists && (pasta.Attributes & FileAttributes.ReparsePoint) != 0)
             {
                 throw new ArmazemInseguroException("a pasta da licença é um link");
@@ -307,7 +399,7 @@ namespace SellaTro.Licenca
         public RespostaHttp Enviar(string rota, string corpoJson)
         {
             ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
-            var pedido = (HttpWebRequest)WebRequest.Create(Base() + "/" + rota);
+            HttpWebRequest pedido = (HttpWebRequest)WebRequest.Create(Base() + "/" + rota);
             pedido.Method = "POST";
             pedido.ContentType = "application/json; charset=utf-8";
             pedido.UserAgent = "SellaTro/" + _versao;
@@ -315,16 +407,28 @@ namespace SellaTro.Licenca
             pedido.ReadWriteTimeout = TimeoutMs;
             byte[] corpo = Encoding.UTF8.GetBytes(corpoJson ?? "");
             pedido.ContentLength = corpo.Length;
-            using (Stream s = pedido.GetRequestStream()) s.Write(corpo, 0, corpo.Length);
+            using (Stream s = pedido.GetRequestStream())
+            {
+                s.Write(corpo, 0, corpo.Length);
+            }
             try
             {
-                using (var r = (HttpWebResponse)pedido.GetResponse()) return Ler(r);
+                using (HttpWebResponse r = (HttpWebResponse)pedido.GetResponse())
+                {
+                    return Ler(r);
+                }
             }
             catch (WebException ex)
             {
-                var r = ex.Response as HttpWebResponse;
-                if (r == null) throw;
-                using (r) return Ler(r);
+                HttpWebResponse r = ex.Response as HttpWebResponse;
+                if (r == null)
+                {
+                    throw;
+                }
+                using (r)
+                {
+                    return Ler(r);
+                }
             }
         }
 
@@ -332,14 +436,22 @@ namespace SellaTro.Licenca
         {
             int retry;
             int.TryParse(r.Headers["Retry-After"], NumberStyles.Integer, CultureInfo.InvariantCulture, out retry);
-            var m = new MemoryStream();
+            MemoryStream m = new MemoryStream();
             using (Stream s = r.GetResponseStream())
             {
-                var buf = new byte[8192];
+                byte[] buf = new byte[8192];
                 int n;
-                while (s != null && (n = s.Read(buf, 0, buf.Length)) > 0 && m.Length < MaxBytesResposta) m.Write(buf, 0, n);
+                while (s != null && (n = s.Read(buf, 0, buf.Length)) > 0 && m.Length < MaxBytesResposta)
+                {
+                    m.Write(buf, 0, n);
+                }
             }
-            return new RespostaHttp { Status = (int)r.StatusCode, Corpo = Encoding.UTF8.GetString(m.ToArray()), RetryAfterSegundos = Math.Max(0, retry) };
+            return new RespostaHttp
+            {
+                Status = (int)r.StatusCode,
+                Corpo = Encoding.UTF8.GetString(m.ToArray()),
+                RetryAfterSegundos = Math.Max(0, retry)
+            };
         }
     }
 }
