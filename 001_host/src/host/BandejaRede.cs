@@ -64,7 +64,8 @@ namespace SellaTro.Host {
       try {
         Process p = Process.GetProcessById(id);
         return p.HasExited || p.StartTime > File.GetLastWriteTime(caminho) ? null : p;
-      } catch (ArgumentException) {
+      } catch (Exception erro) when (erro is ArgumentException || erro is System.ComponentModel.Win32Exception) {
+        // Um PID reaproveitado por um processo que este usuario nem consulta (servico) nao e a bandeja dele.
         return null;
       }
     }
