@@ -9,7 +9,8 @@
  * Kernel-Network e DNS-Client montados a partir das linhas do arquivo SELLATRO_ETW_FEED, lido do
  * começo e seguido enquanto cresce, até a sessão parar; uma sessão nova no mesmo processo segue de
  * onde a anterior parou. Sem a variável a sessão roda e não entrega nada; com um arquivo que existe
- * mas não pode ser lido, StartTrace falha como no Windows sem direitos (acesso negado). Formato de uma linha (campos separados por espaços; '#' começa comentário):
+ * mas não pode ser lido, StartTrace falha como no Windows sem direitos (acesso negado). Formato de
+ * uma linha (campos separados por espaços; '#' começa comentário):
  *
  *   tcp|udp send|recv PID BYTES IP_LOCAL PORTA_LOCAL IP_REMOTO PORTA_REMOTA
  *   dns PID NOME IP[,IP...]

@@ -52,7 +52,7 @@ namespace SellaTro.Host {
       j.DetalhesPedido += (s, e) => AbrirDetalhes(j, e.Chave);
       j.ImagemPedida += (s, e) => PedirImagem(j, e.Bloco);
       // Leituras pendentes voltam pela janela que fecha: sem ela, os PIDs ficariam marcados como lendo para sempre.
-      j.FormClosed += (s, e) => { janelasFluxo.Remove(wifi); lendoIdentidade.Clear(); };
+      j.FormClosed += (s, e) => { janelasFluxo.Remove(wifi); capturasPeriodo.Remove(wifi); lendoIdentidade.Clear(); };
       PrepararJanelaGlobo(j);
       j.Show();
       AlimentarFluxo(j, true);

@@ -74,9 +74,7 @@ namespace SellaTro.Host {
       if (janelaLicenca != null && !janelaLicenca.IsDisposed) MostrarSituacao(janelaLicenca);
       // Um teste que vence com a bandeja rodando desliga o monitor ja ligado.
       if (Monitor.Ativo && LicencaBloqueia()) {
-        GravarIntervalo();
-        Monitor.Parar();
-        UltimaCaptura = null;
+        PararMonitor();
         Registrar("AVISO", "licenca", "Monitor desligado: " + Situacao.Mensagem);
         AtualizarCartoes();
       }

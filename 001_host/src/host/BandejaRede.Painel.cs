@@ -187,12 +187,17 @@ namespace SellaTro.Host {
 
     public void DesligarMonitor() {
       monitorDesligado = true;
-      GravarIntervalo();
-      Monitor.Parar();
-      UltimaCaptura = null;
+      PararMonitor();
       Faixa("inativo", "Monitor desligado", "Ligue pelo botão para voltar a monitorar", "Ligar");
       Registrar("INFO", "monitor", "Monitor desligado.");
       AtualizarCartoes();
+    }
+
+    // Grava o minuto em curso e para a captura (o Parar do monitor zera o que nao foi drenado).
+    private void PararMonitor() {
+      GravarIntervalo();
+      Monitor.Parar();
+      UltimaCaptura = null;
     }
 
     private void Faixa(string estado, string titulo, string subtitulo, string botao) {

@@ -172,8 +172,7 @@ namespace SellaTro.Host {
       SalvarPreferencias();
       saindo = true;
       Relogio.Stop();
-      GravarIntervalo();
-      Monitor.Parar();
+      PararMonitor();
       Icone.Visible = false;
       Painel.Close();
       Application.ExitThread();
