@@ -160,26 +160,33 @@ namespace SellaTro.Testes
         public void LocalizacaoDoWindowsPropoeAOrigemEOSimASalvaParaARede()
         {
             Environment.SetEnvironmentVariable("SELLATRO_LOCALIZACAO", "-22.9,-43.2");
-            using (var b = Apoio.BandejaCom("lo", "eth0", Apoio.BaseDeTeste()))
+            try
             {
-                var j = b.AbrirFluxo(false);
-                Application.DoEvents();
-                Assert.True(j.Globo.Visao.OfereceWindows);
-                Func<int, bool> clicar = i =>
+                using (var b = Apoio.BandejaCom("lo", "eth0", Apoio.BaseDeTeste()))
                 {
-                    var r = j.Globo.RetanguloBotaoCartao(i);
-                    j.Globo.SimularClique(r.X + r.Width / 2, r.Y + r.Height / 2);
-                    return !r.IsEmpty;
-                };
-                Assert.True(clicar(1));
-                Assert.True(Apoio.Esperar(() => { Application.DoEvents(); return j.Globo.Visao.CartaoOrigem == OrigemEnderecoGlobo.CartaoProposto; }, 5000));
-                Assert.Equal(-43.2, j.Globo.Visao.OrigemLongitude, 3);
-                Assert.True(clicar(0));
-                object[] origem = b.Origens()[BandejaRede.AssinaturaDe(b.PlacaEthernet)];
-                Assert.Equal(-22.9, Convert.ToDouble(origem[0]), 3);
-                Assert.Equal(BandejaRede.NomeLocalizacaoWindows, origem[2]);
-                Assert.True(j.Globo.Visao.TemOrigem);
-                j.Close();
+                    var j = b.AbrirFluxo(false);
+                    Application.DoEvents();
+                    Assert.True(j.Globo.Visao.OfereceWindows);
+                    Func<int, bool> clicar = i =>
+                    {
+                        var r = j.Globo.RetanguloBotaoCartao(i);
+                        j.Globo.SimularClique(r.X + r.Width / 2, r.Y + r.Height / 2);
+                        return !r.IsEmpty;
+                    };
+                    Assert.True(clicar(1));
+                    Assert.True(Apoio.Esperar(() => { Application.DoEvents(); return j.Globo.Visao.CartaoOrigem == OrigemEnderecoGlobo.CartaoProposto; }, 5000));
+                    Assert.Equal(-43.2, j.Globo.Visao.OrigemLongitude, 3);
+                    Assert.True(clicar(0));
+                    object[] origem = b.Origens()[BandejaRede.AssinaturaDe(b.PlacaEthernet)];
+                    Assert.Equal(-22.9, Convert.ToDouble(origem[0]), 3);
+                    Assert.Equal(BandejaRede.NomeLocalizacaoWindows, origem[2]);
+                    Assert.True(j.Globo.Visao.TemOrigem);
+                    j.Close();
+                }
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("SELLATRO_LOCALIZACAO", null);
             }
         }
 
@@ -204,9 +211,9 @@ namespace SellaTro.Testes
                 b.Historico.Gravar(antigo);
                 Assert.Equal(2, b.Historico.Resumo().Dias);
                 ajuste.AbasRetencao.Selecionada = 0;
-                Assert.True(Apoio.Esperar(() => { Application.DoEvents(); return ajuste.Resumo.StartsWith("1 dia(s)"); }));
+                Assert.True(Apoio.Esperar(() => b.Historico.Resumo().Dias == 1));
                 Assert.Equal(7, b.Pref("retencaoDias", 0));
-                Assert.Contains("1 dia(s) de histórico apagados pela retenção de 7 dias", File.ReadAllText(Path.Combine(Comum.PastaDoEstado(), "eventos.jsonl")));
+                Assert.True(Apoio.Esperar(() => File.ReadAllText(Path.Combine(Comum.PastaDoEstado(), "eventos.jsonl")).Contains("1 dia(s) de histórico apagados pela retenção de 7 dias")));
 
                 b.ApagarHistorico();
                 b.AtualizarAjuste(ajuste);

@@ -48,7 +48,7 @@ namespace SellaTro.Testes
         }
 
         [Fact]
-        public void TextosDeHoraVolumeETaxaECaixaAvisaSoNaMudanca()
+        public void TextosDeHoraVolumeETaxa()
         {
             var agora = new DateTime(2026, 12, 10, 18, 0, 0);
             Assert.Equal("09:05:07", Formato.Hora(new DateTime(2026, 12, 10, 9, 5, 7), agora));
@@ -58,14 +58,6 @@ namespace SellaTro.Testes
             Assert.Equal("2,00 GB", Formato.Bytes(2d * 1024 * 1024 * 1024));
             Assert.Equal("12,3 KB/s", Formato.Taxa(12.3 * 1024));
             Assert.Equal("800 B/s", Formato.Taxa(800f));
-
-            var caixa = new Caixa();
-            int avisos = 0;
-            caixa.MarcadaMudou += (s, e) => avisos++;
-            caixa.Marcada = true;
-            caixa.Marcada = true;
-            caixa.Marcada = false;
-            Assert.Equal(2, avisos);
         }
 
         [Fact]

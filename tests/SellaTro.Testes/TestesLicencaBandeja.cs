@@ -38,6 +38,9 @@ namespace SellaTro.Testes
                 Assert.False(b.Monitor.Ativo);
                 Assert.Equal("falha", b.Painel.Faixa.Estado);
                 Assert.True(b.Painel.AlertaVisivel);
+                b.Sondar(true);
+                Assert.Equal("Licença necessária", b.Painel.Faixa.Titulo);
+                Assert.DoesNotContain(b.Sonda.Lista(), a => a.Chave == "monitor");
             }
         }
 
@@ -76,6 +79,7 @@ namespace SellaTro.Testes
                     j.CaixaChave.Text = TestesLicenca.ChaveBemFormada();
                     Apoio.Clicar(j.BotaoAtivar);
                     Assert.True(Apoio.Esperar(() => { Application.DoEvents(); return !j.Ocupado && j.TextoFeedback.Length > 0; }));
+                    Assert.Equal("Chave não reconhecida pelo servidor de licenças.", j.TextoFeedback);
                     Assert.NotEmpty(j.CaixaChave.Text);
                     Assert.Equal(EstadoLicenca.Teste, b.Situacao.Estado);
                     Assert.Equal("Teste · 14 dias", Botao(b));

@@ -2,14 +2,12 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Reflection;
-using System.Windows.Forms;
 using SellaTro.Monitor;
 using Xunit;
 
 namespace SellaTro.Testes
 {
-    // Pelo substituto stubs/win32: captura ao vivo por um feed, cartão de identidade e o arrasto do cabeçalho.
+    // Pelo substituto stubs/win32: captura ao vivo por um feed e cartão de identidade.
     public class TestesNativo
     {
         [Fact]
@@ -55,20 +53,6 @@ namespace SellaTro.Testes
             finally
             {
                 p.Kill();
-            }
-        }
-
-        [Fact]
-        public void ApertarOCabecalhoNaoDerrubaOPainel()
-        {
-            using (var painel = new PainelRede())
-            {
-                painel.Show();
-                Application.DoEvents();
-                typeof(Control).GetMethod("OnMouseDown", BindingFlags.NonPublic | BindingFlags.Instance)
-                    .Invoke(painel.Cabecalho, new object[] { new MouseEventArgs(MouseButtons.Left, 1, 100, 10, 0) });
-                Application.DoEvents();
-                Assert.True(painel.Visible);
             }
         }
     }

@@ -113,7 +113,7 @@ namespace SellaTro.Host {
       SituacaoLicenca s = Situacao;
       string estado, cor;
       switch (s.Estado) {
-        case EstadoLicenca.Teste: estado = "Teste · " + s.DiasRestantes + " dias"; cor = s.DiasRestantes <= 3 ? "aviso" : "ok"; break;
+        case EstadoLicenca.Teste: estado = "Teste · " + s.DiasRestantes + (s.DiasRestantes == 1 ? " dia" : " dias"); cor = s.DiasRestantes <= 3 ? "aviso" : "ok"; break;
         case EstadoLicenca.Ativa: estado = "Ativa"; cor = "ok"; break;
         case EstadoLicenca.Revalidar: estado = "Revalidar"; cor = "aviso"; break;
         case EstadoLicenca.TesteVencido: estado = "Teste vencido"; cor = "falha"; break;
