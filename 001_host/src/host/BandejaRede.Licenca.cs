@@ -82,11 +82,16 @@ namespace SellaTro.Host {
 
     // O monitor e a funcao paga: sem licenca que permita, a faixa e o alerta levam a janela de licenca.
     private bool LicencaBloqueia() {
-      if (Situacao == null || !Situacao.BloqueiaFuncaoPaga) return false;
+      if (!SemLicencaQuePermita()) return false;
       Faixa("falha", "Licença necessária", Situacao.Mensagem, "Ligar");
       MostrarAlerta("falha", "O monitor não liga sem licença", Situacao.Mensagem,
         "Ative a licença com a chave, ou compre uma na janela de licença.", "Abrir licença", AbrirLicenca);
       return true;
+    }
+
+    // So a pergunta, sem mexer na faixa nem no alerta (a sonda pergunta a cada minuto).
+    private bool SemLicencaQuePermita() {
+      return Situacao != null && Situacao.BloqueiaFuncaoPaga;
     }
 
     private void TiqueLicenca() {

@@ -53,7 +53,7 @@ namespace SellaTro.Host {
       if (redes.Count > 0 && Ligada(PlacaWifi) && !redes.ContainsKey(AssinaturaDe(PlacaWifi))) c.Add(new Condicao { Chave = "rede-wifi",
         Nivel = AlertaSonda.Critico, Texto = "O Wi-Fi está numa rede que não está entre as permitidas.", Fim = "O Wi-Fi voltou a uma rede permitida." });
       Captura cap = UltimaCaptura;
-      if (!monitorDesligado && (Situacao == null || !Situacao.BloqueiaFuncaoPaga) && (!Monitor.Ativo || (cap != null && !string.IsNullOrEmpty(cap.Erro)))) c.Add(new Condicao {
+      if (!monitorDesligado && !SemLicencaQuePermita() && (!Monitor.Ativo || (cap != null && !string.IsNullOrEmpty(cap.Erro)))) c.Add(new Condicao {
         Chave = "monitor", Nivel = AlertaSonda.Aviso, Texto = "O monitor de tráfego está indisponível: " + (cap != null && cap.Erro.Length > 0 ? cap.Erro : Monitor.UltimoErro),
         Fim = "O monitor de tráfego voltou." });
       if (cap == null) return c;
