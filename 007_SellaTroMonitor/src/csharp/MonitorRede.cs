@@ -181,6 +181,7 @@ namespace SellaTro.Monitor {
     public bool Iniciar() {
       lock (travaCiclo) {
         if (ativo) return true;
+        Parar();   // o que sobrou de uma sessão que terminou sozinha
         try {
           if (!Environment.Is64BitProcess) return Falha("monitor exige processo de 64 bits");
           ZerarDados();
@@ -228,7 +229,7 @@ namespace SellaTro.Monitor {
     }
     void ProcessarTraco() {
       try { uint r = ApiEtw.ProcessTrace(new ulong[] { handleTraco }, 1, IntPtr.Zero, IntPtr.Zero);
-        if (r != 0 && !parando) { Falha("ProcessTrace terminou, código " + r); ativo = false; }
+        if (!parando) { Falha("ProcessTrace terminou, código " + r); ativo = false; }
       } catch (Exception ex) { Falha("ProcessTrace: " + ex.GetType().Name + ": " + ex.Message); ativo = false; }
     }
     public void Parar() {
@@ -250,7 +251,7 @@ namespace SellaTro.Monitor {
         ZerarDados();
       }
     }
-    public void Dispose() { Parar(); }
+    public void Dispose() { Parar(); sinalPendentes.Dispose(); }
     void ZerarDados() {
       lock (trava) {
         wifi = new Dictionary<int, Acumulado>(); ethernet = new Dictionary<int, Acumulado>(); clientes = new Dictionary<int, Acumulado>();
