@@ -711,7 +711,7 @@ namespace SellaTro.Modelo {
             if (addr.AddressFamily == AddressFamily.InterNetwork) {
                 if (bytes[0] == 127) return "Loopback";
                 if (bytes[0] >= 224 && bytes[0] <= 239) return "Multicast";
-                if (bytes[3] == 255) return "Difusão";
+                if (IPAddress.Broadcast.Equals(addr)) return "Difusão";
                 if (bytes[0] == 10) return "Rede local";
                 if (bytes[0] == 172 && bytes[1] >= 16 && bytes[1] <= 31) return "Rede local";
                 if (bytes[0] == 192 && bytes[1] == 168) return "Rede local";
@@ -852,7 +852,7 @@ namespace SellaTro.Modelo {
         private static string SubLinha(UsoProcesso uso) {
             string nomeExe = NomeDoExe(uso);
             string partes = "";
-            if (!RegexNomeSemProcesso.IsMatch(nomeExe)) {
+            if (nomeExe.Length > 0 && !RegexNomeSemProcesso.IsMatch(nomeExe)) {
                 partes = IgualCI(nomeExe, "system") ? nomeExe + SeparadorServico : nomeExe + ".exe · ";
             }
             if (IgualCI(nomeExe, "svchost") && uso.Servicos != null) {
