@@ -68,6 +68,19 @@ namespace SellaTro.Testes
                 .Invoke(c, new object[] { EventArgs.Empty });
         }
 
+        public static T Campo<T>(object o, string nome)
+        {
+            return (T)o.GetType().GetField(nome, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(o);
+        }
+
+        // Um giro da roda (120 é um clique inteiro; touchpads mandam menos) e o topo da rolagem depois dele.
+        public static int Rolar(System.Windows.Forms.Control c, int delta)
+        {
+            typeof(System.Windows.Forms.Control).GetMethod("OnMouseWheel", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                .Invoke(c, new object[] { new System.Windows.Forms.MouseEventArgs(System.Windows.Forms.MouseButtons.None, 0, 0, 0, delta) });
+            return Campo<int>(c, "topo");
+        }
+
         public static bool Esperar(Func<bool> condicao, int ms = 20000)
         {
             for (int i = 0; i < ms / 50; i++)

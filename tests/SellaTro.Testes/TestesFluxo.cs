@@ -19,11 +19,6 @@ namespace SellaTro.Testes
             b.Monitor.Registrar(11, TestesMonitor.CargaTcp(pid, bytes, BandejaRede.Ipv4(b.PlacaEthernet), destino, 50000, 443));
         }
 
-        private static T Campo<T>(object o, string nome)
-        {
-            return (T)o.GetType().GetField(nome, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
-        }
-
         // Expande a linha da tabela com um clique, como o usuário.
         private static void Expandir(JanelaFluxo j, string chave)
         {
@@ -43,11 +38,17 @@ namespace SellaTro.Testes
                 b.Tique();
                 var j = b.AbrirFluxo(false);
                 Assert.Same(j, b.AbrirFluxo(false));
-                int antes = Campo<int>(j.Grafico, "preenchidas");
+                int antes = Apoio.Campo<int>(j.Grafico, "preenchidas");
                 b.Tique();
                 Assert.Equal("4242", j.Servicos.Visao.Linhas.Single().Chave);
-                Assert.True(Campo<int>(j.Grafico, "preenchidas") > antes);
+                Assert.True(Apoio.Campo<int>(j.Grafico, "preenchidas") > antes);
                 Assert.False(j.Grafico.ModoPeriodo);
+
+                // Com mais processos que cabem, um giro curto de touchpad rola a tabela.
+                var muitos = new VisaoServicos(true, "");
+                for (int i = 0; i < 40; i++) muitos.Linhas.Add(new LinhaServico("p" + i, "p" + i, "", "outros", 0, "", false, "", 1, 0, 0, 1, 1, null));
+                j.Servicos.Visao = muitos;
+                Assert.True(Apoio.Rolar(j.Servicos, -40) > 0);
                 j.Close();
             }
         }
@@ -94,6 +95,11 @@ namespace SellaTro.Testes
                 Assert.True(j.Gaveta.Aberta);
                 Assert.Equal(chave, j.Gaveta.Chave);
                 Assert.True(Apoio.Esperar(() => { Application.DoEvents(); b.Tique(); return j.Gaveta.Ficha != null && j.Gaveta.Ficha.Estado == "pronta"; }, 10000));
+                // A ficha que chega com outro nome repinta também a barra de título, onde o nome fica.
+                var areas = new System.Collections.Generic.List<System.Drawing.Rectangle>();
+                j.Gaveta.Invalidated += (s, e) => areas.Add(e.InvalidRect);
+                Assert.True(j.Gaveta.Mostrar(new FichaProcessoVisao(chave, "outro nome")));
+                Assert.Contains(areas, r => r.Top == 0);
 
                 string png = Path.Combine(Apoio.PastaTemporaria(), "grafico.png");
                 b.SalvarImagem(j, "grafico", png);
@@ -130,6 +136,15 @@ namespace SellaTro.Testes
                     Assert.True(j.Globo.Visao.Disponivel);
                     Assert.Contains("DB-IP", j.Globo.Visao.Rodape);
                     j.Close();
+
+                    // Baixada, mas ilegível quando o tique a abre: fica a falha, sem base fechada na mão nem download preso.
+                    b.BaixarBase();
+                    Assert.True(Apoio.Esperar(() => b.Download.Estado == DownloadBaseGeo.EstadoConcluido));
+                    File.WriteAllText(Path.Combine(BandejaRede.PastaGeo(), BaseGeo.NomeArquivo), "ilegível");
+                    b.Tique();
+                    Assert.Null(b.Download);
+                    Assert.Null(b.Base);
+                    Assert.Contains("não abriu", File.ReadAllText(Path.Combine(Comum.PastaDoEstado(), "eventos.jsonl")));
                 }
             }
         }

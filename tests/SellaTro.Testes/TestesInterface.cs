@@ -45,6 +45,35 @@ namespace SellaTro.Testes
                 Assert.Contains("09:05:00\tFALHA\tbandeja\tsem rede (×3)", copiado);
                 Assert.DoesNotContain("iniciou", copiado);
             }
+
+            // Lotada, a entrada nova desce o cursor junto com a linha em que ele estava.
+            using (var cheia = new ListaEventos { MaxEntradas = 10 })
+            {
+                Action<Keys> tecla = k => typeof(Control).GetMethod("OnKeyDown", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                    .Invoke(cheia, new object[] { new KeyEventArgs(k) });
+                GrupoEvento aberto = null;
+                cheia.DetalheClicado += (s, e) => aberto = e.Grupo;
+                for (int i = 0; i < 10; i++) cheia.Adicionar(Linha(i, "INFO", "e" + i));
+                cheia.Reconstruir();
+                tecla(Keys.Down);
+                tecla(Keys.Down);
+                cheia.Adicionar(Linha(10, "INFO", "e10"));
+                cheia.Reconstruir();
+                tecla(Keys.Return);
+                Assert.Equal("e8", aberto.Primeira.Texto);
+            }
+        }
+
+        [Fact]
+        public void AlertaDoPainelOcultoContaALinhaDoBotao()
+        {
+            using (var painel = new PainelRede())
+            {
+                painel.MostrarAlerta("falha", "O monitor não iniciou", "StartTrace falhou", "", "");
+                int sem = painel.Alerta.AlturaPara(400);
+                painel.MostrarAlerta("falha", "O monitor não iniciou", "StartTrace falhou", "", "Tentar de novo");
+                Assert.True(painel.Alerta.AlturaPara(400) > sem);
+            }
         }
 
         [Fact]

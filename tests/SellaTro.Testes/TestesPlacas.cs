@@ -48,6 +48,7 @@ namespace SellaTro.Testes
                 var placa = System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces().First(n => BandejaRede.Ipv4(n).Length > 0);
                 var janela = b.AbrirAdaptador(placa, false);
                 var lista = Todos(janela).OfType<ListaAdaptador>().Single();
+                Assert.True(Apoio.Rolar(lista, -40) > 0, "um giro curto de touchpad não rolou a ficha");
                 var ip = lista.Ficha.Secoes.SelectMany(s => s.Linhas).First(l => l.Rotulo == "IPv4");
                 Assert.Equal(BandejaRede.Ipv4(placa), ip.Valor);
                 Assert.Equal(ip.Mascarado, ip.Texto(lista.ValoresVisiveis));

@@ -77,8 +77,9 @@ namespace SellaTro.Host {
       string estado = Download.Estado;
       if (estado == DownloadBaseGeo.EstadoConcluido) {
         if (Base != null) Base.Dispose();
-        Base = BaseGeo.Abrir(Path.Combine(PastaGeo(), BaseGeo.NomeArquivo));
-        Registrar("INFO", "geo", "Base de localização instalada (" + Base.DataBase.ToString("MM/yyyy") + ").");
+        Base = null;
+        PrepararHistorico();   // uma base que não abre fica registrada como falha, e Base fica nula
+        if (Base != null) Registrar("INFO", "geo", "Base de localização instalada (" + Base.DataBase.ToString("MM/yyyy") + ").");
       } else if (estado == DownloadBaseGeo.EstadoFalhou || estado == DownloadBaseGeo.EstadoParado) {
         Registrar("FALHA", "geo", "A base de localização não foi baixada: " + Download.Erro);
       } else {

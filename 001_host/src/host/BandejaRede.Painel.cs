@@ -217,7 +217,7 @@ namespace SellaTro.Host {
     // Botoes da linha de acoes.
     public int EncerrarFirefox() {
       int n = 0;
-      foreach (Process p in Process.GetProcessesByName(NomeFirefox)) {
+      foreach (Process p in Process.GetProcessesByName(NomeFirefox)) using (p) {
         try {
           p.Kill();
           n++;

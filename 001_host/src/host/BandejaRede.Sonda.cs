@@ -54,7 +54,7 @@ namespace SellaTro.Host {
         Nivel = AlertaSonda.Critico, Texto = "O Wi-Fi está numa rede que não está entre as permitidas.", Fim = "O Wi-Fi voltou a uma rede permitida." });
       Captura cap = UltimaCaptura;
       if (!monitorDesligado && !SemLicencaQuePermita() && (!Monitor.Ativo || (cap != null && !string.IsNullOrEmpty(cap.Erro)))) c.Add(new Condicao {
-        Chave = "monitor", Nivel = AlertaSonda.Aviso, Texto = "O monitor de tráfego está indisponível: " + (cap != null && cap.Erro.Length > 0 ? cap.Erro : Monitor.UltimoErro),
+        Chave = "monitor", Nivel = AlertaSonda.Aviso, Texto = "O monitor de tráfego está indisponível: " + (cap != null && !string.IsNullOrEmpty(cap.Erro) ? cap.Erro : Monitor.UltimoErro),
         Fim = "O monitor de tráfego voltou." });
       if (cap == null) return c;
       var vazando = cap.Ethernet.Where(u => NomeDe(u) == NomeFirefox && u.Rx60 + u.Tx60 > 0).ToList();

@@ -28,7 +28,7 @@ namespace SellaTro {
       this.minimo = minimo;
       this.maximo = maximo;
       this.passo = Math.Max(1, passo);
-      valor = Ajustar(valor);
+      Valor = valor;   // reajusta o valor e avisa se ele mudou
       Invalidate();
     }
 

@@ -83,7 +83,7 @@ namespace SellaTro {
 
     protected override void OnMouseWheel(MouseEventArgs e) {
       Recalcular();
-      topo -= (e.Delta / 120) * Tema.D(48);
+      topo -= e.Delta * Tema.D(48) / 120;
       LimitarTopo();
       Invalidate();
       base.OnMouseWheel(e);

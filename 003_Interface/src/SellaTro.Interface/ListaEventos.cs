@@ -158,19 +158,23 @@ namespace SellaTro
         // pontas fazem o topo derivar, para a lista continuar a ler-se no mesmo lugar.
         public void Reconstruir()
         {
-            var antes = vista.Count;
+            var antes = vista.Count > 0 ? vista[vista.Count - 1].Primeira : null;
             vista = FiltroEventos.Aplicar(todas, filtro, agrupar);
+            // Linhas novas acima da que estava no topo (as que saem do fim não mexem no topo).
+            var novas = 0;
+            while (antes != null && novas < vista.Count && vista[vista.Count - 1 - novas].Primeira != antes) novas++;
+            if (novas == vista.Count) novas = 0;
             if (topo > 0)
             {
-                topo += Math.Max(0, vista.Count - antes);
+                topo += novas;
             }
             if (cursor >= 0)
             {
-                cursor = Math.Min(cursor + Math.Max(0, vista.Count - antes), vista.Count - 1);
+                cursor = Math.Min(cursor + novas, vista.Count - 1);
             }
             if (ancora >= 0)
             {
-                ancora = Math.Min(ancora + Math.Max(0, vista.Count - antes), vista.Count - 1);
+                ancora = Math.Min(ancora + novas, vista.Count - 1);
             }
             LimitarTopo();
             hover = -1;
@@ -574,7 +578,7 @@ namespace SellaTro
         protected override void OnMouseWheel(MouseEventArgs e)
         {
             // 3 linhas por clique.
-            topo -= (e.Delta / 120) * 3;
+            topo -= e.Delta * 3 / 120;
             LimitarTopo();
             Invalidate();
             base.OnMouseWheel(e);
@@ -677,6 +681,15 @@ namespace SellaTro
         {
             Invalidate();
             base.OnLostFocus(e);
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+            {
+                dica.Dispose();
+            }
+            base.Dispose(disposing);
         }
 
         private void SelecionarFaixa(int a, int b)

@@ -266,7 +266,7 @@ namespace SellaTro
                 if (dominio != null)
                 {
                     s.Append('\u001F').Append('D').Append(dominio.Nome)
-                     .Append(dominio.Bytes).Append(dominio.Ips).Append(dominio.Fonte);
+                     .Append(dominio.Bytes).Append('\u001F').Append(dominio.Ips).Append(dominio.Fonte);
                 }
             }
             foreach (string item in portasTrafego)

@@ -263,7 +263,7 @@ namespace SellaTro
             escutas = OrdenarEscutas(nova);
             comandoLarg = -1;
             sujo = true;
-            InvalidarConteudo();
+            Invalidate();   // o nome e o subtítulo da ficha vão na barra de título
             return true;
         }
 
@@ -284,7 +284,7 @@ namespace SellaTro
             if (r == alvoFinal)
                 return;
 
-            if (r.Width != alvoFinal.Width)
+            if (r.Size != alvoFinal.Size)
                 sujo = true;
             alvoFinal = r;
 
@@ -1403,12 +1403,15 @@ namespace SellaTro
             // "Copiado" é um aviso, não vira etiqueta permanente ao mover o cursor.
             if (hoverAcao.Length > 0 || copiado.Length > 0)
             {
-                Rectangle antigo = RetAcao(hoverAcao.Length > 0 ? hoverAcao : copiado);
+                Rectangle antigo = RetAcao(hoverAcao);
+                Rectangle copia = RetAcao(copiado);
                 hoverAcao = "";
                 copiado = "";
                 Cursor = Cursors.Default;
                 if (!antigo.IsEmpty)
                     Invalidate(Rectangle.Inflate(antigo, 1, 1));
+                if (!copia.IsEmpty)
+                    Invalidate(Rectangle.Inflate(copia, 1, 1));
             }
             AtualizarDica("");
             base.OnMouseLeave(e);

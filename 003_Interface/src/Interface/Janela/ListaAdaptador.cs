@@ -203,7 +203,7 @@ namespace SellaTro
         protected override void OnResize(EventArgs e) { larguraCalculada = -1; base.OnResize(e); }
         protected override void OnMouseWheel(MouseEventArgs e)
         {
-            Recalcular(); topo -= e.Delta / 120 * Tema.D(48f); LimitarTopo();
+            Recalcular(); topo -= e.Delta * Tema.D(48f) / 120; LimitarTopo();
             hover = LinhaEm(PointToClient(Control.MousePosition)); Invalidate(); base.OnMouseWheel(e);
         }
         protected override void OnMouseDown(MouseEventArgs e)

@@ -111,7 +111,7 @@ namespace SellaTro {
 			int h = Margem + Desenho.AlturaParagrafo(titulo, FonteTitulo, util);
 			if (corpo.Length > 0) h += Tema.D(4f) + Desenho.AlturaParagrafo(corpo, FonteCorpo, util);
 			if (dica.Length > 0) h += Tema.D(4f) + Desenho.AlturaParagrafo(dica, FonteDica, util);
-			if (Botao.Visible) h += Tema.D(10f) + AlturaBotao;
+			if (Botao.Text.Length > 0) h += Tema.D(10f) + AlturaBotao;   // Visible é false com o alerta ainda oculto
 			return h + Margem;
 		}
 

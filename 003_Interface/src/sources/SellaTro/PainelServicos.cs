@@ -637,7 +637,7 @@ public class PainelServicos : Elemento {
 
 	protected override void OnMouseWheel(MouseEventArgs e) {
 		Recalcular();
-		topo -= (e.Delta / 120) * PassoRolagem;
+		topo -= e.Delta * PassoRolagem / 120;
 		LimitarTopo(); Invalidate();
 		base.OnMouseWheel(e);
 	}
