@@ -61,11 +61,16 @@ namespace SellaTro.Testes
             return new SellaTro.Host.BandejaRede();
         }
 
-        // Um clique como o do usuário, pelo OnClick do controle.
+        // Um gesto do usuário pelo método On... protegido do controle (OnClick, OnKeyDown, OnMouseWheel...).
+        public static void Disparar(System.Windows.Forms.Control c, string metodo, EventArgs e)
+        {
+            typeof(System.Windows.Forms.Control).GetMethod(metodo, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                .Invoke(c, new object[] { e });
+        }
+
         public static void Clicar(System.Windows.Forms.Control c)
         {
-            typeof(System.Windows.Forms.Control).GetMethod("OnClick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
-                .Invoke(c, new object[] { EventArgs.Empty });
+            Disparar(c, "OnClick", EventArgs.Empty);
         }
 
         public static T Campo<T>(object o, string nome)
@@ -76,8 +81,7 @@ namespace SellaTro.Testes
         // Um giro da roda (120 é um clique inteiro; touchpads mandam menos) e o topo da rolagem depois dele.
         public static int Rolar(System.Windows.Forms.Control c, int delta)
         {
-            typeof(System.Windows.Forms.Control).GetMethod("OnMouseWheel", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
-                .Invoke(c, new object[] { new System.Windows.Forms.MouseEventArgs(System.Windows.Forms.MouseButtons.None, 0, 0, 0, delta) });
+            Disparar(c, "OnMouseWheel", new System.Windows.Forms.MouseEventArgs(System.Windows.Forms.MouseButtons.None, 0, 0, 0, delta));
             return Campo<int>(c, "topo");
         }
 

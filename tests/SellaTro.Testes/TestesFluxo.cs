@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
-using System.Reflection;
 using System.Windows.Forms;
 using SellaTro.Geo;
 using SellaTro.Host;
@@ -24,8 +23,7 @@ namespace SellaTro.Testes
         {
             Application.DoEvents();
             var r = j.Servicos.RetanguloLinha(chave);
-            typeof(Control).GetMethod("OnMouseClick", BindingFlags.NonPublic | BindingFlags.Instance)
-                .Invoke(j.Servicos, new object[] { new MouseEventArgs(MouseButtons.Left, 1, r.X + 40, r.Y + r.Height / 2, 0) });
+            Apoio.Disparar(j.Servicos, "OnMouseClick", new MouseEventArgs(MouseButtons.Left, 1, r.X + 40, r.Y + r.Height / 2, 0));
         }
 
         [Fact]

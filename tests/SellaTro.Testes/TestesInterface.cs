@@ -49,8 +49,7 @@ namespace SellaTro.Testes
             // Lotada, a entrada nova desce o cursor junto com a linha em que ele estava.
             using (var cheia = new ListaEventos { MaxEntradas = 10 })
             {
-                Action<Keys> tecla = k => typeof(Control).GetMethod("OnKeyDown", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
-                    .Invoke(cheia, new object[] { new KeyEventArgs(k) });
+                Action<Keys> tecla = k => Apoio.Disparar(cheia, "OnKeyDown", new KeyEventArgs(k));
                 GrupoEvento aberto = null;
                 cheia.DetalheClicado += (s, e) => aberto = e.Grupo;
                 for (int i = 0; i < 10; i++) cheia.Adicionar(Linha(i, "INFO", "e" + i));
