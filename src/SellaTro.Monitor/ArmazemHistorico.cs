@@ -13,7 +13,7 @@ namespace SellaTro.Monitor
     /// <summary>
     /// Histórico persistente do uso de banda, indexado por dia (data LOCAL do
     /// início do intervalo, em arquivo YYYY-MM-DD.rph). Camada própria de
-    /// persistência: Metricas.cs continua sem saber que existe disco. Uma
+    /// persistência: MonitorRede.cs continua sem saber que existe disco. Uma
     /// entrada por processo por ciclo; bytes CUMULATIVOS.
     /// FORMATO v2: cada intervalo é um bloco independente:
     /// início(i64), segundos(i32), tabela de textos (UTF-8), tabela de
