@@ -41,9 +41,9 @@ namespace SellaTro.Host {
       Environment.SetEnvironmentVariable("PSExecutionPolicyPreference", "Bypass");
 
       try {
-        var runspaces = InitialSessionState.CreateDefault();
-        runspaces.ExecutionPolicy = ExecutionPolicy.Bypass;
-        using (Runspace runspace = RunspaceFactory.CreateRunspace(runspaces)) {
+        var estadoInicial = InitialSessionState.CreateDefault();
+        estadoInicial.ExecutionPolicy = ExecutionPolicy.Bypass;
+        using (Runspace runspace = RunspaceFactory.CreateRunspace(estadoInicial)) {
           // O script roda na propria thread STA do processo.
           runspace.ApartmentState = ApartmentState.STA;
           runspace.ThreadOptions = PSThreadOptions.UseCurrentThread;

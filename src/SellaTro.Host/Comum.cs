@@ -53,7 +53,7 @@ namespace SellaTro.Host {
     public static bool RegistrarEvento(string nivel, string origem, string texto) {
       string pasta = PastaDoEstado();
       string linha = LinhaEvento(DateTime.Now, nivel, origem, texto) + "\n";
-      for (int pos = 1; pos <= TentativasGravar; pos++) {
+      for (int tentativa = 1; tentativa <= TentativasGravar; tentativa++) {
         try {
           Directory.CreateDirectory(pasta);
           File.AppendAllText(Path.Combine(pasta, ArquivoEventos), linha, new UTF8Encoding(false));
