@@ -47,14 +47,14 @@ namespace SellaTro.Modelo {
             new Categoria("comunicacao", "Comunicação", 4),
             new Categoria("nuvem", "Nuvem e atualizações", 5),
             new Categoria("dev", "Desenvolvimento", 6),
-            new Categoria("outros", "Outros", -1)
+            new Categoria("outros", "Outros", SlotOutros)
         };
         private static readonly Categoria[] ProtocolosResumo = {
             new Categoria("https", "HTTPS", 0),
             new Categoria("quic", "QUIC (HTTP/3)", 1),
             new Categoria("dns", "DNS", 2),
             new Categoria("http", "HTTP sem criptografia", 3),
-            new Categoria("outro", "Outros", -1)
+            new Categoria("outro", "Outros", SlotOutros)
         };
         private static readonly Dictionary<string, Categoria> CategoriaPorChave = CriarCategoriaPorChave();
         private static Dictionary<string, Categoria> CriarCategoriaPorChave() {
@@ -166,7 +166,7 @@ namespace SellaTro.Modelo {
         // não casar dentro de outros nomes.
         private static readonly Regex RegexSeguranca = new Regex(
             @"(?<![A-Za-z])(ESET|AVG)(?![A-Za-z])|Sangfor|EasyConnect|ECAgent|OpenVPN|WireGuard|Fortinet|FortiClient|GlobalProtect|AnyConnect|Kaspersky|Avast|Bitdefender|Malwarebytes",
-            RegexOptions.IgnoreCase | RegexOptions.Compiled);
+            OpcoesRegexServicos);
 
         // A raiz vem da máquina, não de uma unidade escrita à mão.
         // este é o computador que roda o monitor.
@@ -180,7 +180,7 @@ namespace SellaTro.Modelo {
         }
 
         private static readonly Regex RegexNomeSemProcesso = new Regex(
-            @"^PID \d+$", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
+            PadraoNomeSemProcesso, RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 
         private const string EstadoIniciando = "Iniciando o monitor…";
         private const string EstadoIndisponivel = "Monitor indisponível: ";
@@ -391,7 +391,7 @@ namespace SellaTro.Modelo {
             var porCluster = new Hashtable(StringComparer.CurrentCultureIgnoreCase);
             var processos = new List<ProcessoGlobo>();
             var todosPaises = NovoDicionario<bool>();
-            int nao = 0, destinos = 0;
+            int naoLocalizados = 0, destinos = 0;
 
             if (itens != null) foreach (var uso in itens) {
                 if (uso == null || uso.Destinos == null) continue;
@@ -418,7 +418,7 @@ namespace SellaTro.Modelo {
                     string ip = destino.Endereco;
 
                     var l = localizador(ip);
-                    if (l == null) { nao++; continue; }
+                    if (l == null) { naoLocalizados++; continue; }
                     if (classe == null) classe = ClasseDe(uso, pidProxy);
 
                     double v = sessao ? destino.BytesSessao : destino.Bytes60;
@@ -429,16 +429,16 @@ namespace SellaTro.Modelo {
                     string cidade = (l.Cidade ?? "").Trim();
                     string chave = cidade.Length > 0
                         ? (l.Pais ?? "") + "|" + cidade
-                        : Math.Round(lat, 1).ToString(Invariante) + "|" + Math.Round(lon, 1).ToString(Invariante);
+                        : Math.Round(lat, CasasCoordenadaGlobo).ToString(Invariante) + "|" + Math.Round(lon, CasasCoordenadaGlobo).ToString(Invariante);
                     var ponto = (PontoCalc)porCluster[chave];
                     if (ponto == null) {
                         // nome composto: país sozinho, cidade sozinha ou
                         // "Cidade, País", conforme o que a base trouxe.
-                        string pO = (l.NomePais ?? "").Trim();
-                        string chaveN = cidade.Length > 0 && pO.Length > 0 ? cidade + ", " + pO :
-                            cidade.Length > 0 ? cidade : pO;
-                        ponto = new PontoCalc(lat, lon, chaveN, l.Pais ?? "") {
-                            Cidade = cidade, NomePais = pO
+                        string nomePais = (l.NomePais ?? "").Trim();
+                        string nomeLocal = cidade.Length > 0 && nomePais.Length > 0 ? cidade + ", " + nomePais :
+                            cidade.Length > 0 ? cidade : nomePais;
+                        ponto = new PontoCalc(lat, lon, nomeLocal, l.Pais ?? "") {
+                            Cidade = cidade, NomePais = nomePais
                         };
                         porCluster[chave] = ponto;
                     }
@@ -520,7 +520,7 @@ namespace SellaTro.Modelo {
             resultado.Processos.AddRange(processos);
             resultado.Estado = destinos == 0 ? EstadoGloboVazio
                 : FormatarContagem(destinos, "destino", "destinos") + " em " + FormatarContagem(todosPaises.Count, "país", "países");
-            resultado.NaoLocalizados = nao;
+            resultado.NaoLocalizados = naoLocalizados;
             resultado.Destinos = destinos;
             resultado.Paises = todosPaises.Count;
             return resultado;
@@ -685,8 +685,8 @@ namespace SellaTro.Modelo {
         private string TextoDaPorta(string protocolo, int porta, bool entrada) {
             string chave = protocolo + "/" + porta.ToString(Invariante) + "/" + (entrada ? "True" : "False");
             lock (trava) {
-                string eHit;
-                if (cacheTextoPorta.TryGetValue(chave, out eHit)) return eHit;
+                string guardado;
+                if (cacheTextoPorta.TryGetValue(chave, out guardado)) return guardado;
             }
             string numero = porta.ToString(Invariante);
             string nome = NomeDaPorta(protocolo, porta);
@@ -749,8 +749,8 @@ namespace SellaTro.Modelo {
 
         private DadosIp DadosDoIp(string ip) {
             lock (trava) {
-                DadosIp eHitIp;
-                if (cacheDadosIp.TryGetValue(ip, out eHitIp)) return eHitIp;
+                DadosIp guardados;
+                if (cacheDadosIp.TryGetValue(ip, out guardados)) return guardados;
             }
             string mascarado = MascararEndereco(ip);
             var dados = new DadosIp {
@@ -1075,8 +1075,8 @@ namespace SellaTro.Modelo {
                     if (bytes <= 0d) continue;
                     if (porNome == null) porNome = new Hashtable(StringComparer.CurrentCultureIgnoreCase);
                     string chave = nome.ToLowerInvariant();
-                    object eHit = porNome[chave];
-                    porNome[chave] = (eHit == null ? 0d : (double)eHit) + bytes;
+                    object anterior = porNome[chave];
+                    porNome[chave] = (anterior == null ? 0d : (double)anterior) + bytes;
                 }
             }
             var resultado = new DominioPrincipal();
