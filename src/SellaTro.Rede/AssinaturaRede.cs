@@ -1,6 +1,7 @@
 using System;
 using System.Net;
 using System.Net.NetworkInformation;
+using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
@@ -41,15 +42,15 @@ namespace SellaTro.Rede
                     return string.Empty;
 
                 IPInterfaceProperties props = placa.GetIPProperties();
-                IPv4InterfaceProperties p4 = props.GetIPv4Properties();
-                if (p4 == null) return string.Empty;
+                IPv4InterfaceProperties propsV4 = props.GetIPv4Properties();
+                if (propsV4 == null) return string.Empty;
 
                 foreach (GatewayIPAddressInformation gw in props.GatewayAddresses)
                 {
-                    if (gw.Address.AddressFamily != System.Net.Sockets.AddressFamily.InterNetwork)
+                    if (gw.Address.AddressFamily != AddressFamily.InterNetwork)
                         continue;
 
-                    byte[] mac = MacNoCache(p4.Index, gw.Address);
+                    byte[] mac = MacNoCache(propsV4.Index, gw.Address);
                     if (mac != null)
                         return Hash(mac);
                 }
@@ -84,7 +85,7 @@ namespace SellaTro.Rede
             int enderecoGateway = BitConverter.ToInt32(gateway.GetAddressBytes(), 0);
 
             int tamanho = 0;
-            for (int t = 0; t < MaxTentativas; t++)
+            for (int tentativa = 0; tentativa < MaxTentativas; tentativa++)
             {
                 IntPtr buffer = IntPtr.Zero;
                 try
