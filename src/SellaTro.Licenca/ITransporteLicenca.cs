@@ -1,5 +1,3 @@
-using System.Security.Cryptography;
-
 namespace SellaTro.Licenca
 {
     public interface ITransporteLicenca
