@@ -287,14 +287,14 @@ namespace SellaTro.Monitor
 
         private string TextoDeEndereco(byte[] b)
         {
-            var al = new char[b.Length];
-            for (int i = 0; i < b.Length; i++) al[i] = (char)b[i];
-            string key = new string(al);
+            var caracteres = new char[b.Length];
+            for (int i = 0; i < b.Length; i++) caracteres[i] = (char)b[i];
+            string chave = new string(caracteres);
             string texto;
-            if (enderecosTexto.TryGetValue(key, out texto)) return texto;
+            if (enderecosTexto.TryGetValue(chave, out texto)) return texto;
             if (enderecosTexto.Count >= MaxEnderecos) enderecosTexto.Clear();
             texto = new IPAddress(b).ToString();
-            enderecosTexto[key] = texto;
+            enderecosTexto[chave] = texto;
             return texto;
         }
 
@@ -662,15 +662,15 @@ namespace SellaTro.Monitor
             {
                 try
                 {
-                    double spb = (ateUtc - deUtc).TotalSeconds / PontosSerie;
+                    double segundosPorBalde = (ateUtc - deUtc).TotalSeconds / PontosSerie;
                     var pidPorId = new Dictionary<string, int>();
-                    var buckets = new Dictionary<string, ProcConsulta>[3];
+                    var porGrupo = new Dictionary<string, ProcConsulta>[3];
                     for (int g = 0; g < 3; g++)
-                        buckets[g] = new Dictionary<string, ProcConsulta>();
+                        porGrupo[g] = new Dictionary<string, ProcConsulta>();
                     int pidProxy = 0;
                     foreach (IntervaloHistorico iv in IntervalosDoPeriodo(deUtc, ateUtc))
                     {
-                        int b = Balde(iv.InicioUtc, deUtc, spb, PontosSerie);
+                        int b = Balde(iv.InicioUtc, deUtc, segundosPorBalde, PontosSerie);
                         DateTime primeiro = iv.InicioUtc.ToLocalTime();
                         DateTime ultimo = iv.InicioUtc.AddSeconds(iv.Segundos).ToLocalTime();
                         RegistroProcesso[][] grupos = { iv.Wifi, iv.Ethernet, iv.ClientesProxy };
@@ -687,12 +687,12 @@ namespace SellaTro.Monitor
                                     pidPorId[id] = pid;
                                 }
                                 ProcConsulta pc;
-                                if (!buckets[g].TryGetValue(id, out pc))
+                                if (!porGrupo[g].TryGetValue(id, out pc))
                                 {
                                     pc = new ProcConsulta();
                                     pc.Pid = pid;
                                     pc.Acum = new AcumuladorRegistro(r);
-                                    buckets[g][id] = pc;
+                                    porGrupo[g][id] = pc;
                                 }
                                 pc.Acum.Somar(r, true);
                                 pc.Serie[b] += r.Rx + r.Tx;
@@ -703,9 +703,9 @@ namespace SellaTro.Monitor
                         }
                     }
                     c.PidProxy = pidProxy;
-                    c.Wifi = ConverterGrupo(buckets[0], spb);
-                    c.Ethernet = ConverterGrupo(buckets[1], spb);
-                    c.ClientesProxy = ConverterGrupo(buckets[2], spb);
+                    c.Wifi = ConverterGrupo(porGrupo[0], segundosPorBalde);
+                    c.Ethernet = ConverterGrupo(porGrupo[1], segundosPorBalde);
+                    c.ClientesProxy = ConverterGrupo(porGrupo[2], segundosPorBalde);
                 }
                 catch (Exception ex) { Falha("consulta do histórico falhou", ex); }
             }
@@ -713,7 +713,7 @@ namespace SellaTro.Monitor
         }
 
         private static UsoProcesso[] ConverterGrupo(
-            Dictionary<string, ProcConsulta> grupo, double spb)
+            Dictionary<string, ProcConsulta> grupo, double segundosPorBalde)
         {
             var itens = new List<UsoProcesso>(grupo.Count);
             foreach (ProcConsulta p in grupo.Values)
@@ -735,7 +735,7 @@ namespace SellaTro.Monitor
                 u.TxAgora = 0;
                 float[] serie = new float[PontosSerie];
                 for (int i = 0; i < PontosSerie; i++)
-                    serie[i] = (float)(p.Serie[i] / spb);
+                    serie[i] = (float)(p.Serie[i] / segundosPorBalde);
                 u.Serie = serie;
                 u.PrimeiroVisto = p.Primeiro == DateTime.MaxValue ? DateTime.MinValue : p.Primeiro;
                 u.UltimoVisto = p.Ultimo;
@@ -856,14 +856,14 @@ namespace SellaTro.Monitor
             serie.InicioUtc = deUtc;
             serie.SegundosPorBalde = segundosBalde;
             if (ateUtc <= deUtc || !(segundosBalde >= 1)) return serie;
-            double baldesRaw = Math.Ceiling((ateUtc - deUtc).TotalSeconds / segundosBalde);
-            if (baldesRaw > MaxBaldesSeriePorProcesso)
+            double baldesPedidos = Math.Ceiling((ateUtc - deUtc).TotalSeconds / segundosBalde);
+            if (baldesPedidos > MaxBaldesSeriePorProcesso)
             {
                 lock (trava)
                     ultimoErro = "série por programa pediu baldes demais";
                 return serie;
             }
-            int baldes = (int)baldesRaw;
+            int baldes = (int)baldesPedidos;
             if (baldes < 1) baldes = 1;
             serie.Baldes = baldes;
             var mapa = new Dictionary<string, SerieProcessoHistorico>();
@@ -873,7 +873,7 @@ namespace SellaTro.Monitor
                 {
                     foreach (IntervaloHistorico iv in IntervalosDoPeriodo(deUtc, ateUtc))
                     {
-                        int baldeIndex = Balde(iv.InicioUtc, deUtc, segundosBalde, baldes);
+                        int balde = Balde(iv.InicioUtc, deUtc, segundosBalde, baldes);
                         RegistroProcesso[][] grupos =
                             { iv.Wifi, iv.Ethernet, iv.ClientesProxy };
                         for (int g = 0; g < grupos.Length; g++)
@@ -897,8 +897,8 @@ namespace SellaTro.Monitor
                                     item.Tx = new double[baldes];
                                     mapa[chave] = item;
                                 }
-                                item.Rx[baldeIndex] += r.Rx;
-                                item.Tx[baldeIndex] += r.Tx;
+                                item.Rx[balde] += r.Rx;
+                                item.Tx[balde] += r.Tx;
                             }
                         }
                     }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Net;
 using System.Runtime.InteropServices;
+using System.Text;
 
 namespace SellaTro.Monitor
 {
@@ -46,41 +47,41 @@ namespace SellaTro.Monitor
             }
             if (chars == 0) return null;
 
-            int camposFixos = chars * 2 + 2;
-            if (camposFixos + TamCamposFixos > len) return null;
+            int inicioCamposFixos = chars * 2 + 2;
+            if (inicioCamposFixos + TamCamposFixos > len) return null;
 
             ConsultaDns r = new ConsultaDns();
-            r.Nome = NormalizarNome(System.Text.Encoding.Unicode.GetString(c, 0, chars * 2));
+            r.Nome = NormalizarNome(Encoding.Unicode.GetString(c, 0, chars * 2));
             if (r.Nome.Length == 0) return null;
 
-            uint tipo = BitConverter.ToUInt32(c, camposFixos);
+            uint tipo = BitConverter.ToUInt32(c, inicioCamposFixos);
             r.Tipo = (int)tipo;
-            r.Status = BitConverter.ToUInt32(c, camposFixos + DeslocStatus);
+            r.Status = BitConverter.ToUInt32(c, inicioCamposFixos + DeslocStatus);
 
             if (tipo != TipoA && tipo != TipoAaaa)
             {
                 return r;
             }
 
-            int i = camposFixos + TamCamposFixos;
-            int chars2 = (len - i) / 2;
-            if (chars2 <= 0) return r;
+            int i = inicioCamposFixos + TamCamposFixos;
+            int charsEnderecos = (len - i) / 2;
+            if (charsEnderecos <= 0) return r;
 
-            string joined = System.Text.Encoding.Unicode.GetString(c, i, chars2 * 2);
-            int term = joined.IndexOf('\0');
-            if (term >= 0) joined = joined.Substring(0, term);
+            string listaEnderecos = Encoding.Unicode.GetString(c, i, charsEnderecos * 2);
+            int fimTexto = listaEnderecos.IndexOf('\0');
+            if (fimTexto >= 0) listaEnderecos = listaEnderecos.Substring(0, fimTexto);
 
-            List<string> addrs = new List<string>();
-            int start = 0;
-            while (addrs.Count < MaxEnderecosPorConsulta)
+            List<string> enderecos = new List<string>();
+            int inicio = 0;
+            while (enderecos.Count < MaxEnderecosPorConsulta)
             {
-                int semi = joined.IndexOf(';', start);
-                if (semi < 0) break;
-                string endereco = NormalizarEndereco(joined, start, semi - start);
-                if (endereco != null) addrs.Add(endereco);
-                start = semi + 1;
+                int separador = listaEnderecos.IndexOf(';', inicio);
+                if (separador < 0) break;
+                string endereco = NormalizarEndereco(listaEnderecos, inicio, separador - inicio);
+                if (endereco != null) enderecos.Add(endereco);
+                inicio = separador + 1;
             }
-            r.Enderecos = addrs.ToArray();
+            r.Enderecos = enderecos.ToArray();
             return r;
         }
 

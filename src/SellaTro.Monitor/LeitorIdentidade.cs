@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
+using System.Net;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
@@ -638,7 +639,7 @@ namespace SellaTro.Monitor
             if (n <= 0 || 4L + (long)n * tamLinha > tamBuf) return;
 
             int offEndereco = (!udp && !v6) ? 4 : 0;
-            int offEnd = udp ? (v6 ? 24 : 8) : (v6 ? 52 : 20);
+            int offPid = udp ? (v6 ? 24 : 8) : (v6 ? 52 : 20);
             int offPort = v6 ? 20 : (udp ? 4 : 8);
             int tamEnd = v6 ? 16 : 4;
             string proto = udp ? "UDP" : "TCP";
@@ -646,7 +647,7 @@ namespace SellaTro.Monitor
             for (int i = 0; i < n; i++)
             {
                 int b = 4 + i * tamLinha;
-                int pid = Marshal.ReadInt32(buf, b + offEnd);
+                int pid = Marshal.ReadInt32(buf, b + offPid);
                 int portaRede = Marshal.ReadInt32(buf, b + offPort);
                 int porta = ((portaRede & 0xFF) << 8) | ((portaRede >> 8) & 0xFF);
 
@@ -655,7 +656,7 @@ namespace SellaTro.Monitor
                 e.Porta = porta;
                 byte[] enderecoBruto = new byte[tamEnd];
                 Marshal.Copy(new IntPtr(buf.ToInt64() + b + offEndereco), enderecoBruto, 0, tamEnd);
-                e.Endereco = new System.Net.IPAddress(enderecoBruto).ToString();
+                e.Endereco = new IPAddress(enderecoBruto).ToString();
 
                 string chave = pid + "|" + proto + "|" + e.Endereco + "|" + porta;
                 if (!vistos.Add(chave)) continue;
@@ -899,7 +900,7 @@ namespace SellaTro.Monitor
         {
             pedeProximo = false;
 
-            string r = ReQuery.Replace(token, new MatchEvaluator(AvaliarQuery));
+            string r = ReQuery.Replace(token, AvaliarQuery);
 
             Match m = ReCabeca.Match(r);
             if (!m.Success) return r;

@@ -22,7 +22,7 @@ namespace SellaTro.Monitor {
     readonly object travaCiclo = new object();
     readonly object travaErro = new object();
     readonly Stopwatch relogio = Stopwatch.StartNew();
-    readonly DateTime horaBase = System.DateTime.Now;
+    readonly DateTime horaBase = DateTime.Now;
     volatile Enderecos enderecos = new Enderecos();
     bool relogioManual;
     double relogioManualS;
@@ -51,8 +51,8 @@ namespace SellaTro.Monitor {
     long dnsRecebidos, dnsDescartados;
     public Func<IDictionary<string, string>> FonteDominiosProxy;
     IntPtr props = IntPtr.Zero;
-    readonly byte[] bufferCallback = new byte[64];
-    readonly byte[] bufferDns = new byte[2048];
+    readonly byte[] bufferCallback = new byte[MaxCargaCallback];
+    readonly byte[] bufferDns = new byte[DecodificadorDns.MaxBytesCarga];
     string ultimoErro = "";
     string ultimoErroDominios = "";
     ulong sessao, handleTraco;
@@ -165,13 +165,13 @@ namespace SellaTro.Monitor {
     void HabilitarDns(ulong s) {
       dnsAtivo = false; filtroDns = false;
       lock (travaErro) { ultimoErroDominios = ""; }
-      uint r = ApiEtw.HabilitarComFiltroDeId(s, ApiEtw.DnsClient, 4, 0x8000000000000000UL, IdDnsConsultaConcluida);
+      uint r = ApiEtw.HabilitarComFiltroDeId(s, ApiEtw.DnsClient, ApiEtw.NivelInformativo, ApiEtw.PalavrasChaveDns, IdDnsConsultaConcluida);
       if (r == 0) {
         dnsAtivo = true; filtroDns = true; return;
       }
       Guid provedorDns = ApiEtw.DnsClient;
       uint r2 = ApiEtw.EnableTraceEx2(s, ref provedorDns, ApiEtw.EVENT_CONTROL_CODE_ENABLE_PROVIDER,
-        4, 0x8000000000000000UL, 0, 0, IntPtr.Zero);
+        ApiEtw.NivelInformativo, ApiEtw.PalavrasChaveDns, 0, 0, IntPtr.Zero);
       if (r2 == 0) { dnsAtivo = true; return; }
       lock (travaErro) ultimoErroDominios = "EnableTraceEx2(DNS-Client) falhou, código " + r2;
     }
@@ -196,11 +196,11 @@ namespace SellaTro.Monitor {
             e = ApiEtw.StartTraceW(out h, nomeSessao, p);
           }
           if (e != 0) { Marshal.FreeHGlobal(p);
-            return Falha("StartTrace falhou, código " + e + (e == 5 ? " (exige administrador)" : ""));
+            return Falha("StartTrace falhou, código " + e + (e == ApiEtw.ErroAcessoNegado ? " (exige administrador)" : ""));
           }
           Guid g = ApiEtw.KernelNetwork;
-          e = ApiEtw.EnableTraceEx2(h, ref g, ApiEtw.EVENT_CONTROL_CODE_ENABLE_PROVIDER, 4,
-            0x30UL, 0, 0, IntPtr.Zero);
+          e = ApiEtw.EnableTraceEx2(h, ref g, ApiEtw.EVENT_CONTROL_CODE_ENABLE_PROVIDER, ApiEtw.NivelInformativo,
+            ApiEtw.PalavrasChaveIp, 0, 0, IntPtr.Zero);
           if (e != 0) { ApiEtw.ControlTraceW(h, null, p, ApiEtw.EVENT_TRACE_CONTROL_STOP); Marshal.FreeHGlobal(p);
             return Falha("EnableTraceEx2 falhou, código " + e);
           }
@@ -269,15 +269,15 @@ namespace SellaTro.Monitor {
 
     void AoEvento(IntPtr registro) {
       try {
-        int id = Marshal.ReadInt16(registro, 40) & 0xffff;
-        int tamanho = Marshal.ReadInt16(registro, 86) & 0xffff;
-        IntPtr dados = Marshal.ReadIntPtr(registro, 96);
+        int id = Marshal.ReadInt16(registro, ApiEtw.DeslocIdEvento) & 0xffff;
+        int tamanho = Marshal.ReadInt16(registro, ApiEtw.DeslocTamanhoDados) & 0xffff;
+        IntPtr dados = Marshal.ReadIntPtr(registro, ApiEtw.DeslocDados);
         if (dados == IntPtr.Zero || tamanho <= 0) return;
-        if (Marshal.ReadInt64(registro, 24) == ApiEtw.DnsProvedorBaixo
-            && Marshal.ReadInt64(registro, 32) == ApiEtw.DnsProvedorAlto) {
+        if (Marshal.ReadInt64(registro, ApiEtw.DeslocProvedor) == ApiEtw.DnsProvedorBaixo
+            && Marshal.ReadInt64(registro, ApiEtw.DeslocProvedor + 8) == ApiEtw.DnsProvedorAlto) {
           AoEventoDns(registro, id, tamanho, dados); return;
         }
-        int n = tamanho < 64 ? tamanho : 64;
+        int n = tamanho < MaxCargaCallback ? tamanho : MaxCargaCallback;
         Marshal.Copy(dados, bufferCallback, 0, n);
         Processar(id, bufferCallback, n);
       } catch (Exception ex) {
@@ -285,11 +285,11 @@ namespace SellaTro.Monitor {
       }
     }
     void AoEventoDns(IntPtr registro, int id, int tamanho, IntPtr dados) {
-      if (id != IdDnsConsultaConcluida || Marshal.ReadByte(registro, 42) != VersaoDnsConsultaConcluida) {
+      if (id != IdDnsConsultaConcluida || Marshal.ReadByte(registro, ApiEtw.DeslocVersaoEvento) != VersaoDnsConsultaConcluida) {
         Interlocked.Increment(ref dnsDescartados); return;
       }
-      int pidCliente = Marshal.ReadInt32(registro, 12);
-      int n = tamanho < 2048 ? tamanho : 2048;
+      int pidCliente = Marshal.ReadInt32(registro, ApiEtw.DeslocIdProcesso);
+      int n = tamanho < DecodificadorDns.MaxBytesCarga ? tamanho : DecodificadorDns.MaxBytesCarga;
       Marshal.Copy(dados, bufferDns, 0, n);
       ProcessarDns(pidCliente, bufferDns, n);
     }
