@@ -1,5 +1,6 @@
 using System;
 using System.Drawing;
+using System.Globalization;
 using System.Windows.Forms;
 
 namespace SellaTro {
@@ -38,7 +39,7 @@ namespace SellaTro {
             int altura = Tema.D(22);
             int topo = Tema.D(10);
             Font mono = Tema.Mono(8.25f);
-            string valor = Controle.Valor.ToString(System.Globalization.CultureInfo.InvariantCulture) + "%";
+            string valor = Controle.Valor.ToString(CultureInfo.InvariantCulture) + "%";
             int larguraValor = Desenho.Largura(valor, mono) + 2;
             Desenho.Texto(g, "Transparência", Tema.SansSemi(9f),
                 new Rectangle(margem, topo, Width - 2 * margem - larguraValor - Tema.D(8), altura),

@@ -1,5 +1,7 @@
+using System.Collections.Generic;
 using System;
 using System.Drawing;
+using System.Globalization;
 using System.Windows.Forms;
 
 namespace SellaTro
@@ -313,8 +315,8 @@ namespace SellaTro
         {
             private readonly Label titulo = new Label();
             private readonly Label vazio = new Label();
-            private readonly System.Collections.Generic.List<RadioButton> opcoes =
-                new System.Collections.Generic.List<RadioButton>();
+            private readonly List<RadioButton> opcoes =
+                new List<RadioButton>();
             private readonly EventHandler aoMudar;
 
             public GrupoOpcoes(string nome, EventHandler aoMudar)
@@ -483,7 +485,7 @@ namespace SellaTro
         private readonly bool peloProxy;
         private readonly double rxAgora, txAgora, rx, tx;
         private readonly float[] serie;
-        private readonly System.Collections.Generic.List<LinhaAdaptador> detalhes = new System.Collections.Generic.List<LinhaAdaptador>();
+        private readonly List<LinhaAdaptador> detalhes = new List<LinhaAdaptador>();
         private int outrosDominios;
         private string dominioPrincipal = "";
         private string sinalMaior = "";
@@ -522,7 +524,7 @@ namespace SellaTro
         public double Tx { get { return tx; } }
         public float[] Serie { get { return serie; } }
         public double Total { get { return rx + tx; } }
-        public System.Collections.Generic.List<LinhaAdaptador> Detalhes { get { return detalhes; } }
+        public List<LinhaAdaptador> Detalhes { get { return detalhes; } }
 
         public void AdicionarDetalhe(LinhaAdaptador linha)
         {
@@ -538,7 +540,7 @@ namespace SellaTro
             get
             {
                 if (dominioPrincipal.Length == 0) return "";
-                return outrosDominios > 0 ? dominioPrincipal + " · +" + outrosDominios.ToString(System.Globalization.CultureInfo.InvariantCulture) : dominioPrincipal;
+                return outrosDominios > 0 ? dominioPrincipal + " · +" + outrosDominios.ToString(CultureInfo.InvariantCulture) : dominioPrincipal;
             }
         }
     }
@@ -548,10 +550,10 @@ namespace SellaTro
     {
         private readonly bool ativo;
         private readonly string estado;
-        private readonly System.Collections.Generic.List<LinhaServico> linhas = new System.Collections.Generic.List<LinhaServico>();
-        private readonly System.Collections.Generic.List<FatiaServico> porCategoria = new System.Collections.Generic.List<FatiaServico>();
-        private readonly System.Collections.Generic.List<FatiaServico> porRota = new System.Collections.Generic.List<FatiaServico>();
-        private readonly System.Collections.Generic.List<FatiaServico> porProtocolo = new System.Collections.Generic.List<FatiaServico>();
+        private readonly List<LinhaServico> linhas = new List<LinhaServico>();
+        private readonly List<FatiaServico> porCategoria = new List<FatiaServico>();
+        private readonly List<FatiaServico> porRota = new List<FatiaServico>();
+        private readonly List<FatiaServico> porProtocolo = new List<FatiaServico>();
 
         public VisaoServicos(bool ativo, string estado)
         {
@@ -561,9 +563,9 @@ namespace SellaTro
 
         public bool Ativo { get { return ativo; } }
         public string Estado { get { return estado; } }
-        public System.Collections.Generic.List<LinhaServico> Linhas { get { return linhas; } }
-        public System.Collections.Generic.List<FatiaServico> PorCategoria { get { return porCategoria; } }
-        public System.Collections.Generic.List<FatiaServico> PorRota { get { return porRota; } }
-        public System.Collections.Generic.List<FatiaServico> PorProtocolo { get { return porProtocolo; } }
+        public List<LinhaServico> Linhas { get { return linhas; } }
+        public List<FatiaServico> PorCategoria { get { return porCategoria; } }
+        public List<FatiaServico> PorRota { get { return porRota; } }
+        public List<FatiaServico> PorProtocolo { get { return porProtocolo; } }
     }
 }

@@ -116,8 +116,8 @@ public class CartaoFluxo : Elemento
         float l = r.Width * 0.42f;
         using (Pen pen = new Pen(Tema.TextoPrimario, Tema.F(1.3f)))
         {
-            pen.StartCap = System.Drawing.Drawing2D.LineCap.Round;
-            pen.EndCap = System.Drawing.Drawing2D.LineCap.Round;
+            pen.StartCap = LineCap.Round;
+            pen.EndCap = LineCap.Round;
             g.DrawLines(pen, new[] { new PointF(r.Right - l, r.Y), new PointF(r.Right, r.Y), new PointF(r.Right, r.Y + l) });
             g.DrawLines(pen, new[] { new PointF(r.X, r.Bottom - l), new PointF(r.X, r.Bottom), new PointF(r.X + l, r.Bottom) });
         }

@@ -253,9 +253,9 @@ public class CartaoRota : Elemento
         y += hIp + Tema.D(7f);
 
         // Duas linhas de detalhe.
-        int hL = Tema.D(20f);
-        PintarLinha(g, rotulo1, valor1, cor1, new Rectangle(margem, y, larguraEfetiva, hL)); y += hL;
-        PintarLinha(g, rotulo2, valor2, cor2, new Rectangle(margem, y, larguraEfetiva, hL)); y += hL + Tema.D(5f);
+        int altLinha = Tema.D(20f);
+        PintarLinha(g, rotulo1, valor1, cor1, new Rectangle(margem, y, larguraEfetiva, altLinha)); y += altLinha;
+        PintarLinha(g, rotulo2, valor2, cor2, new Rectangle(margem, y, larguraEfetiva, altLinha)); y += altLinha + Tema.D(5f);
 
         Desenho.Traco(g, Tema.Borda, margem, y, Width - margem);
         y += Tema.D(5f);

@@ -1,5 +1,7 @@
+using System.Drawing.Drawing2D;
 using System;
 using System.Drawing;
+using System.Globalization;
 using System.Windows.Forms;
 
 namespace SellaTro {
@@ -132,7 +134,7 @@ namespace SellaTro {
 
 		private int LarguraContador() {
 			if (contador <= 0) return 0;
-			return Math.Max(Tema.D(18f), Desenho.Largura(contador.ToString(System.Globalization.CultureInfo.InvariantCulture), FonteContador) + Tema.D(10f));
+			return Math.Max(Tema.D(18f), Desenho.Largura(contador.ToString(CultureInfo.InvariantCulture), FonteContador) + Tema.D(10f));
 		}
 
 		private int LarguraConteudo(string texto) {
@@ -204,7 +206,7 @@ namespace SellaTro {
 				Rectangle caixa = new Rectangle(x, cy - hc / 2, wc, hc);
 				Desenho.Preencher(g, caixa, hc / 2f, Tema.Tinta(Tema.Vermelho, 0.22f));
 				Desenho.Contornar(g, caixa, hc / 2f, Tema.Tinta(Tema.Vermelho, 0.55f), 1f);
-				Desenho.Texto(g, contador.ToString(System.Globalization.CultureInfo.InvariantCulture), FonteContador, caixa, Tema.Vermelho,
+				Desenho.Texto(g, contador.ToString(CultureInfo.InvariantCulture), FonteContador, caixa, Tema.Vermelho,
 					TextFormatFlags.EndEllipsis | TextFormatFlags.HorizontalCenter | TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine |
 					TextFormatFlags.VerticalCenter | TextFormatFlags.PreserveGraphicsClipping | TextFormatFlags.NoPadding);
 				x += wc + Espaco;
@@ -241,7 +243,7 @@ namespace SellaTro {
 		}
 
 		public static string TextoSelo(int n) {
-			return n <= MaximoNoSelo ? n.ToString(System.Globalization.CultureInfo.InvariantCulture) : MaximoNoSelo.ToString(System.Globalization.CultureInfo.InvariantCulture) + "+";
+			return n <= MaximoNoSelo ? n.ToString(CultureInfo.InvariantCulture) : MaximoNoSelo.ToString(CultureInfo.InvariantCulture) + "+";
 		}
 
 		protected override void OnPaint(PaintEventArgs e) {
@@ -402,7 +404,7 @@ namespace SellaTro {
 			Rectangle area = ClientRectangle;
 			if (area.Width <= 0 || area.Height <= 0) return;
 
-			using (System.Drawing.Drawing2D.LinearGradientBrush pincel = new System.Drawing.Drawing2D.LinearGradientBrush(
+			using (LinearGradientBrush pincel = new LinearGradientBrush(
 				area, Tema.Tinta(cor, 0.12f), Tema.Fundo, 0f))
 				g.FillRectangle(pincel, area);
 

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Drawing2D;
+using System.Globalization;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
 
@@ -427,7 +428,7 @@ namespace SellaTro
 
         /// <summary>A largura que o alvo terá; o layout é calculado sobre ela.</summary>
         private int LarguraFinal { get { return alvoFinal.Width <= 0 ? Tema.D(LarguraLogica) : alvoFinal.Width; } }
-        private int CW { get { return LarguraFinal - 2 * Pad; }}
+        private int LarguraConteudo { get { return LarguraFinal - 2 * Pad; }}
         private int AlturaVista { get { return Math.Max(0, Height - TopoConteudo - 1); } }
 
         /// <summary>Desloca o conteúdo quando o painel entra mais estreito que o planejado.</summary>
@@ -456,10 +457,10 @@ namespace SellaTro
             // e o texto não é guardado em lugar nenhum.
             string conteudo = s.Length <= 96
                 ? s
-                : s.Length + "#" + s.GetHashCode().ToString(System.Globalization.CultureInfo.InvariantCulture);
-            return tipo + f.SizeInPoints.ToString(System.Globalization.CultureInfo.InvariantCulture) +
+                : s.Length + "#" + s.GetHashCode().ToString(CultureInfo.InvariantCulture);
+            return tipo + f.SizeInPoints.ToString(CultureInfo.InvariantCulture) +
                    f.Name + "|" +
-                   largura.ToString(System.Globalization.CultureInfo.InvariantCulture) + "|" + conteudo;
+                   largura.ToString(CultureInfo.InvariantCulture) + "|" + conteudo;
         }
 
         private int Larg(string s, Font f)
@@ -505,7 +506,7 @@ namespace SellaTro
         {
             return n == 1
                 ? "1 " + singular
-                : n.ToString(System.Globalization.CultureInfo.InvariantCulture) + " " + plural;
+                : n.ToString(CultureInfo.InvariantCulture) + " " + plural;
         }
 
         private void LimitarTopo()
@@ -736,7 +737,7 @@ namespace SellaTro
                 int wt = Larg(titulo, fRotulo) + 2;
                 Tx(titulo, fRotulo, x, cy, wt, alt, Tema.TextoSecundario);
 
-                int fim = x + CW;
+                int fim = x + LarguraConteudo;
                 if (direita.Length > 0)
                 {
                     int wd = Larg(direita, fLegenda) + 2;
@@ -754,7 +755,7 @@ namespace SellaTro
         private void Nota(string texto)
         {
             int x = Pad;
-            int w = CW;
+            int w = LarguraConteudo;
             int t = AltPar(texto, fChip, w);
             int h = t + Tema.D(8);
 
@@ -766,7 +767,7 @@ namespace SellaTro
         private void Esqueleto(double[] fracoes, int altLinha)
         {
             int x = Pad;
-            int w = CW;
+            int w = LarguraConteudo;
             int alt = Tema.D(10);
 
             if (Visivel(cy, fracoes.Length * altLinha))
@@ -783,7 +784,7 @@ namespace SellaTro
         private void Aviso(string texto)
         {
             int x = Pad;
-            int w = CW;
+            int w = LarguraConteudo;
             int borda = Tema.D(12);
             int mx = Tema.D(9);
             int icone = Tema.D(22);
@@ -822,7 +823,7 @@ namespace SellaTro
         {
             Color cor = CorSinal(s.Severidade);
             int x = Pad;
-            int w = CW;
+            int w = LarguraConteudo;
             int bx = Tema.D(10);
             int my = Tema.D(7);
             int etiqueta = Tema.D(46);
@@ -868,7 +869,7 @@ namespace SellaTro
         private void CampoCaminho(string caminho)
         {
             int x = Pad;
-            int w = CW;
+            int w = LarguraConteudo;
             int rot = Tema.D(18);
             int val = Tema.D(20);
             bool disponivel = caminho.Length > 0;  // não disponível exibe um texto
@@ -893,7 +894,7 @@ namespace SellaTro
         private void CampoComando(string comando)
         {
             int x = Pad;
-            int w = CW;
+            int w = LarguraConteudo;
             int rot = Tema.D(18);
             bool disponivel = comando.Length > 0;
 
@@ -938,7 +939,7 @@ namespace SellaTro
             {
                 string txt = comandoCompleto
                     ? "mostrar menos"
-                    : "mostrar tudo (" + comandoLinhas.ToString(System.Globalization.CultureInfo.InvariantCulture) + " linhas)";
+                    : "mostrar tudo (" + comandoLinhas.ToString(CultureInfo.InvariantCulture) + " linhas)";
                 int wt = Larg(txt, fLegenda) + Tema.D(4);
                 int h = Tema.D(22);
 
@@ -956,7 +957,7 @@ namespace SellaTro
         private void LinhaInfo(string rotulo, string valor, Color cor, Font fonte)
         {
             int x = Pad;
-            int w = CW;
+            int w = LarguraConteudo;
             int h = Tema.D(24);
             int coluna = Tema.D(92);
 
@@ -971,7 +972,7 @@ namespace SellaTro
         private void LinhaAssinatura(FichaProcessoVisao f)
         {
             int x = Pad;
-            int w = CW;
+            int w = LarguraConteudo;
             int h = Tema.D(26);
             int coluna = Tema.D(92);
             string texto;
@@ -1022,7 +1023,7 @@ namespace SellaTro
         private void Elo(EloVisao e, bool primeiro, bool ultimo)
         {
             int x = Pad;
-            int w = CW;
+            int w = LarguraConteudo;
             int h = Tema.D(32);
             int fio = x + Tema.D(7);
 
@@ -1044,7 +1045,7 @@ namespace SellaTro
                 if (e.Encerrado)
                     nome += " (encerrado)";
 
-                string pid = e.Pid > 0 ? "PID " + e.Pid.ToString(System.Globalization.CultureInfo.InvariantCulture) : "";
+                string pid = e.Pid > 0 ? "PID " + e.Pid.ToString(CultureInfo.InvariantCulture) : "";
                 int wp = pid.Length > 0 ? Larg(pid, fMonoPeq) + 2 : 0;
                 int nx = x + Tema.D(24);
 
@@ -1060,7 +1061,7 @@ namespace SellaTro
         private void LinhaDominio(string nome, double bytes, int ips, string fonte, double maior, bool semNome)
         {
             int x = Pad;
-            int w = CW;
+            int w = LarguraConteudo;
             int h = Tema.D(42);
             int coluna = Tema.D(120);
             int nomeW = w - coluna - Tema.D(10);
@@ -1107,7 +1108,7 @@ namespace SellaTro
         private void Escuta(EscutaVisao e)
         {
             int x = Pad;
-            int w = CW;
+            int w = LarguraConteudo;
             int h = Tema.D(28);
 
             if (Visivel(cy, h))
@@ -1129,7 +1130,7 @@ namespace SellaTro
                     ? "[" + e.Endereco + "]"
                     : e.Endereco;
                 int nx = pillr.Right + Tema.D(10);
-                Tx(endereco + ":" + e.Porta.ToString(System.Globalization.CultureInfo.InvariantCulture),
+                Tx(endereco + ":" + e.Porta.ToString(CultureInfo.InvariantCulture),
                    fMono, nx, cy, w - (nx - x) - Tema.D(8), h,
                    e.Externa ? Tema.Ambar : Tema.TextoPrimario);
 
@@ -1145,7 +1146,7 @@ namespace SellaTro
         private void LinhaPorta(string texto)
         {
             int x = Pad;
-            int w = CW;
+            int w = LarguraConteudo;
             int h = Tema.D(22);
             if (Visivel(cy, h))
                 Tx(texto, fMono, x, cy, w, h, Tema.TextoSecundario);

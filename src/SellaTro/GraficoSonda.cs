@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Globalization;
 using System.Windows.Forms;
 
 namespace SellaTro {
@@ -241,7 +242,7 @@ namespace SellaTro {
         int x = (int)Math.Round(X(quando, agora, area));
         if (area.Right - x < larguraAgora + Tema.D(14)) continue;
         using (Pen guia = new Pen(Tema.BordaInterna)) g.DrawLine(guia, x, area.Y, x, area.Bottom);
-        string rotulo = quando.ToString("HH:mm", System.Globalization.CultureInfo.InvariantCulture);
+        string rotulo = quando.ToString("HH:mm", CultureInfo.InvariantCulture);
         int largura = Desenho.Largura(rotulo, escala);
         Desenho.Texto(g, rotulo, escala, new Rectangle(x - largura / 2, area.Bottom + Tema.D(4), largura + 2, Tema.D(16)), Tema.TextoMudo);
       }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Drawing.Drawing2D;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.Globalization;
@@ -158,9 +159,9 @@ namespace SellaTro
             using (Graphics g = Graphics.FromImage(r))
             {
                 g.InterpolationMode =
-                    System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
+                    InterpolationMode.HighQualityBicubic;
                 g.PixelOffsetMode =
-                    System.Drawing.Drawing2D.PixelOffsetMode.HighQuality;
+                    PixelOffsetMode.HighQuality;
                 g.DrawImage(b, new Rectangle(0, 0, r.Width, r.Height));
             }
             b.Dispose();

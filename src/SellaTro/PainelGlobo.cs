@@ -4,6 +4,8 @@ using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
+using System.Globalization;
+using System.IO;
 using System.Windows.Forms;
 
 namespace SellaTro {
@@ -256,7 +258,7 @@ namespace SellaTro {
         public const string TextoGirando = "Clique para pausar";
         private const string TextoDicaGiro = "arraste para girar · roda para aproximar";
         private static readonly int[] RastroAlfa = { 150, 90, 40 };
-        private static readonly System.Globalization.CultureInfo Cult = new System.Globalization.CultureInfo("pt-BR");
+        private static readonly CultureInfo Cult = new CultureInfo("pt-BR");
         private static readonly object travaMapa = new object();
         private static double[] mSinLat = new double[0], mCosLat = new double[0], mSinLon = new double[0], mCosLon = new double[0];
         private static int[] mIni = new int[0], mQtd = new int[0];
@@ -615,7 +617,7 @@ namespace SellaTro {
 
         private string TextoNaoLocalizados() {
             if (visao == null || !visao.Disponivel || visao.NaoLocalizados <= 0) return "";
-            return visao.NaoLocalizados.ToString(System.Globalization.CultureInfo.InvariantCulture) + " sem localização (rede local ou fora da base)";
+            return visao.NaoLocalizados.ToString(CultureInfo.InvariantCulture) + " sem localização (rede local ou fora da base)";
         }
 
         private string TextoRodape() {
@@ -690,17 +692,17 @@ namespace SellaTro {
                 if (mCaminho.Length == 0) { mErro = "caminho do mapa não definido"; return 0; }
                 byte[] arq;
                 try {
-                    var info = new System.IO.FileInfo(mCaminho);
+                    var info = new FileInfo(mCaminho);
                     if (!info.Exists) { mErro = "arquivo do mapa não encontrado"; return 0; }
                     if (info.Length > MapaMaxBytes) { mErro = "arquivo do mapa grande demais"; return 0; }
-                    arq = System.IO.File.ReadAllBytes(mCaminho);
-                } catch (System.IO.IOException ex) {
+                    arq = File.ReadAllBytes(mCaminho);
+                } catch (IOException ex) {
                     mErro = "falha ao ler o mapa: " + ex.GetType().Name; return 0;
-                } catch (System.UnauthorizedAccessException) {
+                } catch (UnauthorizedAccessException) {
                     mErro = "sem permissão para ler o mapa"; return 0;
-                } catch (System.ArgumentException) {
+                } catch (ArgumentException) {
                     mErro = "caminho do mapa inválido"; return 0;
-                } catch (System.NotSupportedException) {
+                } catch (NotSupportedException) {
                     mErro = "caminho do mapa inválido"; return 0;
                 } catch (System.Security.SecurityException) {
                     mErro = "sem permissão para ler o mapa"; return 0;
@@ -717,19 +719,19 @@ namespace SellaTro {
                 int off = 8, total = 0;
                 for (int i = 0; i < nPol; i++) {
                     if (off + 6 > arq.Length) { mErro = "arquivo do mapa truncado"; return 0; }
-                    int qQ = BitConverter.ToInt32(arq, off + 2);
+                    int qtdPontos = BitConverter.ToInt32(arq, off + 2);
                     nomes[i] = ((char)arq[off]).ToString() + ((char)arq[off + 1]).ToString();
                     off += 6;
-                    if (qQ < 4 || qQ > MapaMaxPontosPoligono) { mErro = "arquivo do mapa inválido (pontos)"; return 0; }
-                    if (off + 4L * qQ > arq.Length) { mErro = "arquivo do mapa truncado"; return 0; }
-                    if (total + qQ > MapaMaxPontosTotal) { mErro = "arquivo do mapa grande demais"; return 0; }
-                    ini[i] = total; qtd[i] = qQ;
-                    for (int j = 0; j < qQ; j++) {
+                    if (qtdPontos < 4 || qtdPontos > MapaMaxPontosPoligono) { mErro = "arquivo do mapa inválido (pontos)"; return 0; }
+                    if (off + 4L * qtdPontos > arq.Length) { mErro = "arquivo do mapa truncado"; return 0; }
+                    if (total + qtdPontos > MapaMaxPontosTotal) { mErro = "arquivo do mapa grande demais"; return 0; }
+                    ini[i] = total; qtd[i] = qtdPontos;
+                    for (int j = 0; j < qtdPontos; j++) {
                         lons.Add(BitConverter.ToInt16(arq, off) / 100.0);
                         lats.Add(BitConverter.ToInt16(arq, off + 2) / 100.0);
                         off += 4;
                     }
-                    total += qQ;
+                    total += qtdPontos;
                 }
                 var sinLat = new double[total]; var cosLat = new double[total];
                 var sinLon = new double[total]; var cosLon = new double[total];
@@ -1258,8 +1260,8 @@ namespace SellaTro {
         }
 
         private static string ChaveArco(PontoGlobo p) {
-            return p.Latitude.ToString("R", System.Globalization.CultureInfo.InvariantCulture) + "|"
-                 + p.Longitude.ToString("R", System.Globalization.CultureInfo.InvariantCulture);
+            return p.Latitude.ToString("R", CultureInfo.InvariantCulture) + "|"
+                 + p.Longitude.ToString("R", CultureInfo.InvariantCulture);
         }
 
         /// <summary>Refaz os arcos da origem aos maiores destinos, preservando a fase das partículas.</summary>
@@ -1812,9 +1814,9 @@ namespace SellaTro {
 
         private static string TextoDestinos(ProcessoGlobo p) {
             string destinos = p.Destinos == 1 ? "1 destino"
-                : p.Destinos.ToString(System.Globalization.CultureInfo.InvariantCulture) + " destinos";
+                : p.Destinos.ToString(CultureInfo.InvariantCulture) + " destinos";
             string paises = p.Paises == 1 ? "1 país"
-                : p.Paises.ToString(System.Globalization.CultureInfo.InvariantCulture) + " países";
+                : p.Paises.ToString(CultureInfo.InvariantCulture) + " países";
             return destinos + " · " + paises;
         }
 
@@ -1863,7 +1865,7 @@ namespace SellaTro {
             }
             if (n < visao.Processos.Count) {
                 int resto = visao.Processos.Count - n;
-                string mais = "+" + resto.ToString(System.Globalization.CultureInfo.InvariantCulture) + (resto == 1 ? " programa" : " programas");
+                string mais = "+" + resto.ToString(CultureInfo.InvariantCulture) + (resto == 1 ? " programa" : " programas");
                 if (listaEmColunas) {
                     int w = Math.Min(Desenho.Largura(mais, Tema.Sans(8.25f)) + 2, r.Width / 2);
                     Desenho.Texto(g, mais, Tema.Sans(8.25f), new Rectangle(r.Right - Tema.D(8) - w, r.Y, w, AlturaTituloLista), Tema.TextoMudo, LinhaDireita);
@@ -1924,9 +1926,9 @@ namespace SellaTro {
                 }
             }
             if (omitidos > 0)
-                linhas.Add(new LinhaDica { Texto = "+" + omitidos.ToString(System.Globalization.CultureInfo.InvariantCulture), Fonte = Tema.Sans(8f), Cor = Tema.TextoMudo, Recuo = true });
+                linhas.Add(new LinhaDica { Texto = "+" + omitidos.ToString(CultureInfo.InvariantCulture), Fonte = Tema.Sans(8f), Cor = Tema.TextoMudo, Recuo = true });
             if (partes.Count > MaxPartesDica)
-                linhas.Add(new LinhaDica { Texto = "+" + (partes.Count - MaxPartesDica).ToString(System.Globalization.CultureInfo.InvariantCulture) + " programas", Fonte = Tema.Sans(8f), Cor = Tema.TextoMudo });
+                linhas.Add(new LinhaDica { Texto = "+" + (partes.Count - MaxPartesDica).ToString(CultureInfo.InvariantCulture) + " programas", Fonte = Tema.Sans(8f), Cor = Tema.TextoMudo });
             DesenharCaixaDica(g, linhas);
         }
 

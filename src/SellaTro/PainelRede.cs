@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Globalization;
 using System.Windows.Forms;
 
 namespace SellaTro {
@@ -163,7 +164,7 @@ namespace SellaTro {
             int n = Cabecalho.BotaoSonda.Pendentes;
             Dicas.SetToolTip(Cabecalho.BotaoSonda, n <= 0 ? "Sonda: nenhum alerta pendente"
                 : n == 1 ? "Sonda: 1 alerta não reconhecido"
-                         : "Sonda: " + n.ToString(System.Globalization.CultureInfo.InvariantCulture) + " alertas não reconhecidos");
+                         : "Sonda: " + n.ToString(CultureInfo.InvariantCulture) + " alertas não reconhecidos");
         }
 
         public void DefinirLicenca(string texto, string cor) {
@@ -185,7 +186,7 @@ namespace SellaTro {
             int n = AjusteTransparencia.Controle.Valor;
             Cabecalho.BotaoTransparencia.Ativo = n > 0;
             Dicas.SetToolTip(Cabecalho.BotaoTransparencia,
-                n > 0 ? "Transparência: " + n.ToString(System.Globalization.CultureInfo.InvariantCulture) + "% · Ctrl+↑/↓ ajusta"
+                n > 0 ? "Transparência: " + n.ToString(CultureInfo.InvariantCulture) + "% · Ctrl+↑/↓ ajusta"
                       : "Transparência do painel · Ctrl+↑/↓ ajusta");
         }
 
