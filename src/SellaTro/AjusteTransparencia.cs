@@ -13,7 +13,7 @@ namespace SellaTro {
             BackColor = Tema.FundoDica;
             Controle.BackColor = Tema.FundoDica;
             Realce.BackColor = Tema.FundoDica;
-            Controle.DefinirFaixa(0, 75, 5);
+            Controle.DefinirFaixa(0, RealceOpacidade.TransparenciaMaxima, RealceOpacidade.PassoTransparencia);
             Realce.Text = "Opaca com o mouse em cima";
             Realce.Marcada = true;
             Controle.ValorMudou += delegate { Invalidate(); };
