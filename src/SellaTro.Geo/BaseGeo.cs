@@ -303,7 +303,7 @@ namespace SellaTro.Geo
                 throw new FormatoMmdbException("nó fora da árvore");
             }
 
-            System.Runtime.InteropServices.Marshal.Copy(new IntPtr(_mem.ToInt64() + (no * _bytesNo)),
+            Marshal.Copy(new IntPtr(_mem.ToInt64() + (no * _bytesNo)),
                 b, 0, _bytesNo);
             long b0 = b[0], b1 = b[1], b2 = b[2], b3 = b[3], b4 = b[4], b5 = b[5];
             switch (_recordSize)

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Runtime.InteropServices;
 using System.Text;
 
 namespace SellaTro.Geo
@@ -83,7 +84,7 @@ namespace SellaTro.Geo
                 // re-fetch sob demanda na janela de TamanhoJanela bytes
                 long restantes = _fim - pos;
                 var tam = (int)Math.Min(TamanhoJanela, restantes);
-                System.Runtime.InteropServices.Marshal.Copy(new IntPtr(_mem.ToInt64() + pos),
+                Marshal.Copy(new IntPtr(_mem.ToInt64() + pos),
                     _janela, 0, tam);
                 _janelaIni = pos;
                 _janelaLen = tam;
