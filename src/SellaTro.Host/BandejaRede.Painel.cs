@@ -2,9 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
+using System.IO;
 using System.Linq;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
+using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using SellaTro.Modelo;
 using SellaTro.Monitor;
@@ -231,7 +233,7 @@ namespace SellaTro.Host {
 
     private void AbrirPasta() {
       try {
-        System.IO.Directory.CreateDirectory(Comum.PastaDoEstado());
+        Directory.CreateDirectory(Comum.PastaDoEstado());
         Abrir(Comum.PastaDoEstado());
       } catch (Exception erro) {
         Registrar("FALHA", "bandeja", "Não consegui abrir a pasta " + Comum.PastaDoEstado() + ": " + erro.Message);
@@ -248,7 +250,7 @@ namespace SellaTro.Host {
       if (string.IsNullOrEmpty(texto)) return;
       try {
         Clipboard.SetDataObject(texto, true, 5, 100);
-      } catch (System.Runtime.InteropServices.ExternalException erro) {
+      } catch (ExternalException erro) {
         Registrar("FALHA", "bandeja", "Não consegui copiar: " + erro.Message);
       }
     }
