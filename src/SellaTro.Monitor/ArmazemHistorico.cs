@@ -718,7 +718,7 @@ namespace SellaTro.Monitor
             var itens = new List<UsoProcesso>(grupo.Count);
             foreach (ProcConsulta p in grupo.Values)
             {
-                RegistroProcesso r = p.Acum.Fechar(199, 256);
+                RegistroProcesso r = p.Acum.Fechar(MaxDestinosConsulta - 1, MaxPortasConsulta);
                 var u = new UsoProcesso();
                 u.Pid = p.Pid;
                 var info = new InfoProcesso();
